@@ -1,0 +1,9 @@
+namespace IconCtrl
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class AnySelector
+    {
+    }
+}

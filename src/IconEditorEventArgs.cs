@@ -1,0 +1,9 @@
+using System;
+
+namespace IconCtrl
+{
+    public class IconEditorEventArgs : EventArgs
+    {
+        public string Message { get; set; }
+    }
+}
