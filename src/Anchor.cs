@@ -22,6 +22,16 @@ namespace IconCtrl
     /// </summary>
     public class Anchor : BaseObj
     {
+        /// <summary>
+        /// Handle mode of a corner that only marks the bounds.
+        /// </summary>
+        public const int Part1 = 0;
+
+        public enum AnchorDirection
+        {
+            Horizontal = 1,
+        }
+
         private double _x;
         private double _y;
         private string _name;
@@ -35,7 +45,7 @@ namespace IconCtrl
         private bool _ashandle;
 
         private IconCtrl _parent;
-        private Ellipse _ellipse;
+        private System.Windows.Shapes.Ellipse _ellipse;
         private ScaleTransform _sform;
         private TranslateTransform _tform;
 
@@ -490,7 +500,7 @@ namespace IconCtrl
             RenderTransform = tg;
 
             // An 8×8 dot centred on the point, offset by -4.
-            _ellipse = new Ellipse();
+            _ellipse = new System.Windows.Shapes.Ellipse();
             _ellipse.SetValue(LeftProperty, -4.0);
             _ellipse.SetValue(TopProperty, -4.0);
             _ellipse.Width = 8.0;

@@ -13,7 +13,7 @@ namespace IconCtrl {
     /// Arrow head, the global object is rotated, scaled and translated.
     /// </summary>
     public class ArrowHead : BaseObj {
-        private Polygon _polygon;
+        private System.Windows.Shapes.Polygon _polygon;
         private bool _start;
         private string _color;
         private string _scale;
@@ -26,7 +26,7 @@ namespace IconCtrl {
             string color, bool bStart) {
             _start = bStart;
             _color = color;
-            _polygon = new Polygon();
+            _polygon = new System.Windows.Shapes.Polygon();
             _polygon.Points.Add(new Point(0, 0));
             // The shape is a notched dart, about 10 by 10 at scale 1, with its tip at the origin
             // so that rotation and translation act on the tip.
@@ -70,7 +70,7 @@ namespace IconCtrl {
         {
             _start = bStart;
 
-            _polygon = cv.Children[0] as Polygon;
+            _polygon = cv.Children[0] as System.Windows.Shapes.Polygon;
 
             // The polygon is removed from the canvas first because an element may have only one
             // visual parent.

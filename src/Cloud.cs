@@ -37,7 +37,7 @@ using System.Windows.Media;
 			// Scale for the offsets; with 3 the vertices span 120 units, e.g. (-20,-20) lands at
 			// (x-60, y-60).
 			double d = 3;
-			Polyline polyline = new Polyline();
+			System.Windows.Shapes.Polyline polyline = new System.Windows.Shapes.Polyline();
 			for (int i = 0; i < coords.Length / 2; i++)
 			{
 				// Even indexes hold x offsets and odd indexes hold y offsets.
@@ -51,7 +51,7 @@ using System.Windows.Media;
 		/// Load from Xml
 		/// </summary>
 		/// <param name="polyline"></param>
-		public Cloud(Polyline polyline)
+		public Cloud(System.Windows.Shapes.Polyline polyline)
 		{
 			Initialize(polyline);
 		}
@@ -107,7 +107,7 @@ using System.Windows.Media;
 			// Old visuals must be cleared first, otherwise Initialize adds a second shape beside
 			// the old one.
 			Children.Clear();
-			Initialize((Polyline)element);
+			Initialize((System.Windows.Shapes.Polyline)element);
 			RefreshHandles();
 		}
 
@@ -169,7 +169,7 @@ using System.Windows.Media;
 
 		protected override void Refresh()
 		{
-			Path element = (Path)_element;
+			System.Windows.Shapes.Path element = (System.Windows.Shapes.Path)_element;
 			PointsToPath(element);
 			element.Stroke = new SolidColorBrush(ColorFromString(_stroke));
 			element.StrokeThickness = Double.Parse(_strokethickness, CultureInfo.InvariantCulture.NumberFormat);

@@ -320,7 +320,7 @@ using System.Windows.Media;
 				// History is recorded before the change so the old value can be restored.
 				_element.Control.AddToHistory(HistoryCode.Change, _fill ? HistorySubcode.Fill : HistorySubcode.Stroke,
 					_element, null, false);
-				_element.ChangeProperty(_fill ? "Fill" : "Stroke", Color);
+				_element.ChangeProperty(_fill ? "Fill" : "Stroke", Color, null, null);
 			}
 			if (ColorSelected != null)
 				ColorSelected(this, new EventArgs());
@@ -347,7 +347,7 @@ using System.Windows.Media;
 			{
 				_element.Control.AddToHistory(HistoryCode.Change, HistorySubcode.Fill,
 					_element, null, false);
-				_element.ChangeProperty("Fill", Color);
+				_element.ChangeProperty("Fill", Color, null, null);
 			}
 			if (ColorSelected != null)
 				ColorSelected(this, new EventArgs());

@@ -20,7 +20,7 @@ namespace IconCtrl
         private double _y0;
 
         private TranslateTransform _tform;
-        private Rectangle _back;
+        private System.Windows.Shapes.Rectangle _back;
 
         private bool _indrag;
 
@@ -59,7 +59,7 @@ namespace IconCtrl
             this.RenderTransform = tg;
 
             // background
-            _back = new Rectangle();
+            _back = new System.Windows.Shapes.Rectangle();
             Canvas.SetTop(_back, -6);
             Canvas.SetLeft(_back, -6);
             _back.Width = 12;
@@ -67,7 +67,7 @@ namespace IconCtrl
             _back.Fill = Brushes.Transparent;
             this.Children.Add(_back);
 
-            Polygon pg = new Polygon();
+            System.Windows.Shapes.Polygon pg = new System.Windows.Shapes.Polygon();
             pg.Fill = Brushes.Blue;
             pg.Points.Add(new Point(-6, 0));
             pg.Points.Add(new Point(-1, 1));

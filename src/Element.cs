@@ -1350,7 +1350,7 @@ namespace IconCtrl
             GenCanvasGeometry(gg);
             // The path is only a carrier for the geometry; its stroke settings do not affect the
             // outline returned.
-            Path path = new Path();
+            System.Windows.Shapes.Path path = new System.Windows.Shapes.Path();
             path.Stroke = Brushes.Red;
             path.StrokeThickness = 0.1;
             path.Data = gg;

@@ -38,7 +38,7 @@ namespace IconCtrl
         }
 
         // used when creating ellipse with LineIndicator
-        public Ellipse(Polyline poly, bool nomap = false)
+        public Ellipse(System.Windows.Shapes.Polyline poly, bool nomap = false)
         {
             System.Windows.Shapes.Ellipse e = new System.Windows.Shapes.Ellipse();
 

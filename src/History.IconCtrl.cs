@@ -109,7 +109,7 @@ namespace IconCtrl
     public class HistoryItem : HistoryObj
     {
         protected int m_class;
-        protected string h;
+        protected string _type;
         protected BaseObj m_obj;
 
         protected HistoryObj m_supplement;
@@ -142,12 +142,12 @@ namespace IconCtrl
                 return;
             }
             m_obj = obj;
-            h = obj.GetType().ToString();
-            if (h.StartsWith("IconCtrl."))
+            _type = obj.GetType().ToString();
+            if (_type.StartsWith("IconCtrl."))
             {
                 // Cutting the 9-character "IconCtrl." prefix leaves the short type name, for
                 // example "Line", which is used in descriptions.
-                h = h.Substring(9);
+                _type = _type.Substring(9);
             }
             if (obj is Line)
             {
@@ -257,7 +257,7 @@ namespace IconCtrl
             get
             {
                 string run = "Add";
-                string detail = h;
+                string detail = _type;
                 switch (m_subcode)
                 {
                     case HistorySubcode.Add: run = "Add"; break;
@@ -526,17 +526,17 @@ namespace IconCtrl
                     case HistorySubcode.ArrowRemove: run = "Remove Arrow"; break;
                     case HistorySubcode.ArrowSize: run = "Change Arrow Size"; break;
                 }
-                return run + " " + h;// h = Line, Rectangle,...
+                return run + " " + _type;// _type = Line, Rectangle,...
             }
         }
 
         public override void Commit(IconCtrl iconctrl, BaseObj obj, HistorySubcode subcode)
         {
             m_obj = obj;
-            h = obj.GetType().ToString();
-            if (h.StartsWith("IconCtrl."))
+            _type = obj.GetType().ToString();
+            if (_type.StartsWith("IconCtrl."))
             {
-                h = h.Substring(9);
+                _type = _type.Substring(9);
             }
             // Text keeps a full snapshot for everything except stroke, which goes through the
             // general property path.

@@ -194,7 +194,7 @@ namespace IconCtrl
                 else
                 {
                     m_parent.Children.Add(o);
-                    m_parent.Members.Add(o);
+                    m_parent.Members.Insert(0, o);
                     m_parent.DataNode.InsertBefore(n, m_parent.DataNode.FirstChild);
                 }
             }

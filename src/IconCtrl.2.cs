@@ -88,7 +88,7 @@ namespace IconCtrl
         private AnchorSelector _anchorselector;
         private bool _onPfs;
         private int _groupcount;
-        private System.Windows.Shapes.Path _tempPath;
+        private Path _tempPath;
         private ColorSelector _colorselector;
         private Popup m_menupopup;
         private double m_savedScale;
@@ -115,6 +115,10 @@ namespace IconCtrl
         private TagObj _toselectanchor;
         private string _anchorselecthandle;
         public event EventHandler LayerReset;
+        internal Canvas RootPanel;
+        internal Canvas GridPanel;
+        internal Canvas ScalePanel;
+        internal Canvas IconPanel;
 
 
         public IconCtrl()

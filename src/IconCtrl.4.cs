@@ -7,7 +7,7 @@ using System.Xml;
 
 namespace IconCtrl
 {
-    public partial class IconCtrl : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector
+    public partial class IconCtrl : System.Windows.Controls.UserControl
     {
         /// <summary>
         /// Builds a concrete gradient from a derived gradient node. The base node's first child
@@ -1071,9 +1071,9 @@ namespace IconCtrl
             {
                 this.CleanElementList();
             }
-            if (this.k != null)
+            if (this.LayerReset != null)
             {
-                this.k(this, new System.EventArgs());
+                this.LayerReset(this, new System.EventArgs());
             }
         }
         private void ResetGradients()

@@ -513,6 +513,7 @@ namespace IconCtrl
             if (element is Group)
                (element as Group).Parent = g;
             element.Control = this;
+            element.XmlNode(elemnode);
             g.Add(element);
          }
          g.CalcSize(false, true);

@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows;
 using System.Windows.Markup;
 using System.Windows.Shapes;
+using Shapes = System.Windows.Shapes;
 using System.Windows.Media;
 using System.Xml;
 using System.IO;
@@ -139,7 +140,7 @@ namespace IconCtrl
                 double actualWidth = RootPanel.ActualWidth;
                 this.ScalePanel.Children.Clear();
                 {
-                    Line line = new Line();
+                    Shapes.Line line = new Shapes.Line();
                     line.Y1 = origy;
                     line.Y2 = origy + 10;
                     line.X1 = 0;
@@ -149,7 +150,7 @@ namespace IconCtrl
                     this.ScalePanel.Children.Add(line);
                 }
                 {
-                    Line line = new Line();
+                    Shapes.Line line = new Shapes.Line();
                     line.Y1 = 0;
                     line.Y2 = 0;
                     line.X1 = origx;
@@ -164,7 +165,7 @@ namespace IconCtrl
                     linecounter += 1;
                     double len = (linecounter % 5) == 0 ? 5 : 3;
 
-                    Line line = new Line();
+                    Shapes.Line line = new Shapes.Line();
                     line.X1 = x;
                     line.X2 = x;
                     line.Y1 = origy;
@@ -173,7 +174,7 @@ namespace IconCtrl
                     line.StrokeThickness = 1;
                     this.ScalePanel.Children.Add(line);
 
-                    line = new Line();
+                    line = new Shapes.Line();
                     line.X1 = -x;
                     line.X2 = -x;
                     line.Y1 = origy;
@@ -211,7 +212,7 @@ namespace IconCtrl
                     linecounter += 1;
                     double len = (linecounter % 5) == 0 ? 5 : 3;
 
-                    Line line = new Line();
+                    Shapes.Line line = new Shapes.Line();
                     line.X1 = origx;
                     line.X2 = origx + len;
                     line.Y1 = x;
@@ -220,7 +221,7 @@ namespace IconCtrl
                     line.StrokeThickness = 1;
                     this.ScalePanel.Children.Add(line);
 
-                    line = new Line();
+                    line = new Shapes.Line();
                     line.X1 = origx;
                     line.X2 = origx + len;
                     line.Y1 = -x;
@@ -272,7 +273,7 @@ namespace IconCtrl
             }
 
             {
-                Line line = new Line();
+                Shapes.Line line = new Shapes.Line();
                 line.Y1 = -actualHeight;
                 line.Y2 = actualHeight;
                 line.X1 = 0;
@@ -284,7 +285,7 @@ namespace IconCtrl
 
             for (double x = gridsize; x < actualWidth; x += gridsize)
             {
-                Line line = new Line();
+                Shapes.Line line = new Shapes.Line();
                 line.X1 = x;
                 line.X2 = x;
                 line.Y1 = -actualWidth;
@@ -294,7 +295,7 @@ namespace IconCtrl
                 line.StrokeThickness = 0.5;
                 this.GridPanel.Children.Add(line);
 
-                line = new Line();
+                line = new Shapes.Line();
                 line.X1 = -x;
                 line.X2 = -x;
                 line.Y1 = -actualWidth;
@@ -308,7 +309,7 @@ namespace IconCtrl
             if (_isometric)
             {
                 gridsize = (_grid < 5.0) ? 5.0 : _grid;
-                Line line = new Line();
+                Shapes.Line line = new Shapes.Line();
                 line.X1 = -actualWidth;
                 line.X2 = actualWidth;
                 line.Y1 = -actualWidth * _tanval;
@@ -319,7 +320,7 @@ namespace IconCtrl
 
                 for (double x = gridsize; x < actualHeight; x += gridsize)
                 {
-                    line = new Line();
+                    line = new Shapes.Line();
                     line.X1 = -actualWidth;
                     line.X2 = actualWidth;
                     line.Y1 = x - actualWidth * _tanval;
@@ -328,7 +329,7 @@ namespace IconCtrl
                     line.StrokeThickness = 0.5;
                     this.GridPanel.Children.Add(line);
 
-                    line = new Line();
+                    line = new Shapes.Line();
                     line.X1 = -actualWidth;
                     line.X2 = actualWidth;
                     line.Y1 = -x - actualWidth * _tanval;
@@ -339,7 +340,7 @@ namespace IconCtrl
                 }
 
                 gridsize = (_grid < 5.0) ? 5.0 : _grid;
-                line = new Line();
+                line = new Shapes.Line();
                 line.X1 = -actualWidth;
                 line.X2 = actualWidth;
                 line.Y1 = actualWidth * _tanval;
@@ -350,7 +351,7 @@ namespace IconCtrl
 
                 for (double x = gridsize; x < actualHeight; x += gridsize)
                 {
-                    line = new Line();
+                    line = new Shapes.Line();
                     line.X1 = -actualWidth;
                     line.X2 = actualWidth;
                     line.Y1 = x + actualWidth * _tanval;
@@ -359,7 +360,7 @@ namespace IconCtrl
                     line.StrokeThickness = 0.5;
                     this.GridPanel.Children.Add(line);
 
-                    line = new Line();
+                    line = new Shapes.Line();
                     line.X1 = -actualWidth;
                     line.X2 = actualWidth;
                     line.Y1 = -x + actualWidth * _tanval;
@@ -371,7 +372,7 @@ namespace IconCtrl
             }
             else
             {
-                Line line = new Line();
+                Shapes.Line line = new Shapes.Line();
                 line.X1 = -actualWidth;
                 line.X2 = actualWidth;
                 line.Y1 = 0;
@@ -382,7 +383,7 @@ namespace IconCtrl
 
                 for (double x = gridsize; x < actualHeight; x += gridsize)
                 {
-                    line = new Line();
+                    line = new Shapes.Line();
                     line.X1 = -actualWidth;
                     line.X2 = actualWidth;
                     line.Y1 = x;
@@ -392,7 +393,7 @@ namespace IconCtrl
                     line.StrokeThickness = 0.5;
                     this.GridPanel.Children.Add(line);
 
-                    line = new Line();
+                    line = new Shapes.Line();
                     line.X1 = -actualWidth;
                     line.X2 = actualWidth;
                     line.Y1 = -x;

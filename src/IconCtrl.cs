@@ -24,6 +24,7 @@ namespace IconCtrl
         public IconEditorEventArgs(string EventName, string EventValue) { m_EventName = EventName; m_EventValue = EventValue; }
         public string Event { get { return m_EventName; } }
         public string Value { get { return m_EventValue; } }
+        public string Message { get; set; }
         #endregion
     }
 

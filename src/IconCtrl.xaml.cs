@@ -64,7 +64,7 @@ namespace IconCtrl
                 {
                     var port = FindPort(node);
                     AddToHistory(HistoryCode.Port, HistorySubcode.Rename, port);
-                    port.ChangeName(tb.Text);
+                    port.ChangeName(tb.Text, false);
                 }
                 else if (tb.Name == "xparam" || tb.Name == "xconv" || tb.Name == "yparam" || tb.Name == "yconv")
                 {
@@ -246,7 +246,7 @@ namespace IconCtrl
                     if (port.Name != cb.Text)
                     {
                         AddToHistory(HistoryCode.Port, HistorySubcode.Rename, port);
-                        port.ChangeName(cb.Text);
+                        port.ChangeName(cb.Text, false);
                         // A port whose name is cleared also loses its port type, but only when the
                         // node has that attribute.
                         if (string.IsNullOrEmpty(cb.Text) && node.Attributes["porttype"] != null)
@@ -417,7 +417,7 @@ namespace IconCtrl
                         else if (cc.Name == "RotateLeft" || cc.Name == "RotateRight")
                         {
                             var el = (Group)FindElement(node);
-                            AddToHistory(HistoryCode.Move, (cc.Name == "RotateLeft" ? HistorySubcode.RotLeft : HistorySubcode.RotRight), el);
+                            AddToHistory(HistoryCode.Move, (cc.Name == "RotateLeft" ? HistorySubcode.RotateLeft : HistorySubcode.RotateRight), el);
 
                             el.Rotate(cc.Name == "RotateLeft");
                         }

@@ -53,7 +53,7 @@ namespace IconCtrl
 
 		private System.Windows.Shapes.Path _path;
 
-		private Ellipse _shadow;
+		private System.Windows.Shapes.Ellipse _shadow;
 
 		private double _rxSaved;
 
@@ -169,7 +169,7 @@ namespace IconCtrl
 		/// and points 2 and 3 are the arc's ends. This arc lives in its own _path, not in _element,
 		/// and its handles and back stroke are never set up.
 		/// </summary>
-		public Path(Polyline poly)
+		public Path(System.Windows.Shapes.Polyline poly)
 		{
 			_path = new System.Windows.Shapes.Path();
 			_points = new System.Windows.Point[4];
@@ -215,7 +215,7 @@ namespace IconCtrl
 		/// stroke to the mapped "Color" brush. _element must be set before AddBack, which reads its
 		/// Data.
 		/// </summary>
-		public Path(Polyline poly, bool closed, bool nomap = false)
+		public Path(System.Windows.Shapes.Polyline poly, bool closed, bool nomap = false)
 		{
 			_closed = closed;
 			System.Windows.Shapes.Path path = new System.Windows.Shapes.Path();
@@ -372,7 +372,7 @@ namespace IconCtrl
 		{
 			if (_shadow == null)
 			{
-				_shadow = new Ellipse();
+				_shadow = new System.Windows.Shapes.Ellipse();
 				_shadow.Stroke = Brushes.Red;
 				DoubleCollection doubleCollection = new DoubleCollection();
 				doubleCollection.Add(3.0);
@@ -1463,7 +1463,7 @@ namespace IconCtrl
 			}
 		}
 
-		public void Resize(Polyline poly)
+		public void Resize(System.Windows.Shapes.Polyline poly)
 		{
 			_points[2].X = poly.Points[0].X;
 			_points[2].Y = poly.Points[0].Y;

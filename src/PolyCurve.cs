@@ -11,13 +11,13 @@ namespace IconCtrl
   public class PolyCurve : PolyElement
   {
     string _data;
-    Path _back, _path;
+    System.Windows.Shapes.Path _back, _path;
 
     // By inheriting classes: Cloud
     public PolyCurve() { }
 
     // By ReadXml.FromElement, ScanContainer, ReadXml.GetNamedProperty
-    public PolyCurve(Path path) : base(path)
+    public PolyCurve(System.Windows.Shapes.Path path) : base(path)
     {
       ExtractAnchors();
       InitializeAnchored(_points.Count);
@@ -33,7 +33,7 @@ namespace IconCtrl
     // By Loader.ToPath: Call this from a constructor of itself or its son class
     protected void Initialize(System.Windows.Shapes.Polyline elem)
     {
-      _path = new Path();
+      _path = new System.Windows.Shapes.Path();
       int N = elem.Points.Count;
       // A quadratic chain needs an odd count: start plus pairs of control and end. An even count
       // drops the last point; 6 points become 5.
@@ -58,8 +58,8 @@ namespace IconCtrl
 
     protected override void AddBack()
     {
-      Path element = (Path)_element;
-      _back = new Path();
+      System.Windows.Shapes.Path element = (System.Windows.Shapes.Path)_element;
+      _back = new System.Windows.Shapes.Path();
       _back.Data = element.Data;
       _back.StrokeThickness = _thickness;
       _back.Stroke = Brushes.Transparent;
@@ -73,7 +73,7 @@ namespace IconCtrl
     }
 
 
-    protected void PointsToPath(Path path)
+    protected void PointsToPath(System.Windows.Shapes.Path path)
     {
       StreamGeometry sg = new StreamGeometry();
       sg.FillRule = FillRule.EvenOdd;
@@ -98,7 +98,7 @@ namespace IconCtrl
     // Called from contructor only
     private void ExtractAnchors()
     {
-      Path element = (Path)_element;
+      System.Windows.Shapes.Path element = (System.Windows.Shapes.Path)_element;
       StreamGeometry stg = (StreamGeometry)element.Data;
       // Invariant culture so the decimal separator is a dot, which the split in DataToPoints
       // relies on.
@@ -210,7 +210,7 @@ namespace IconCtrl
     // Called from Move(), Resize(), Modify(). _points reflected to the path
     protected override void Refresh()
     {
-      Path element = (Path)_element;
+      System.Windows.Shapes.Path element = (System.Windows.Shapes.Path)_element;
       PointsToPath(element);
     }
 

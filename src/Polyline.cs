@@ -5,7 +5,6 @@ using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Xml;
-using SvgFilters;
 using Shapes = System.Windows.Shapes;
 
 namespace IconCtrl

@@ -26,7 +26,7 @@ namespace IconCtrl
         private string _porttype;
         private bool _bNoRange;
         private IconCtrl _parent;
-        private Rectangle _back;
+        private System.Windows.Shapes.Rectangle _back;
         private Canvas _canvas;
         private double _anchordx, _anchordy;
         private int _side;
@@ -726,13 +726,13 @@ namespace IconCtrl
         {
             this.ToolTip = _name;
             int dx = _type == "0" ? 0 : 50;
-            _back = new Rectangle();
+            _back = new System.Windows.Shapes.Rectangle();
             Canvas.SetTop(_back, -10);
             Canvas.SetLeft(_back, -dx);
             _back.Width = 50;
             _back.Height = 20;
             _back.Fill = Brushes.Transparent;
-            Rectangle rect = new Rectangle();
+            System.Windows.Shapes.Rectangle rect = new System.Windows.Shapes.Rectangle();
             Canvas.SetTop(rect, -3);
             Canvas.SetLeft(rect, 20 - dx);
             if (_type == "-1")
@@ -744,7 +744,7 @@ namespace IconCtrl
                 rect.Width = 30;
             }
             rect.Height = 6;
-            Path path = new Path();
+            System.Windows.Shapes.Path path = new System.Windows.Shapes.Path();
             PathGeometry geo = new PathGeometry();
             PathFigureCollection pfc = new PathFigureCollection();
             PathFigure pf = new PathFigure();

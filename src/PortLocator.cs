@@ -10,7 +10,7 @@ namespace IconCtrl
     public class PortLocator
     {
         private Canvas _panel;       //the containing canvas
-        private Path m_path;        //for hit test
+        private System.Windows.Shapes.Path m_path;        //for hit test
         private Port m_port;        //port to move
         private Pen m_pen;          //pen to use
         private TransformGroup m_transformgroup;    //the transform to use    
@@ -125,7 +125,7 @@ namespace IconCtrl
             gg.Transform = _panel.RenderTransform;
             //recursively add all geometry
             GenCanvasGeometry(_panel, gg);
-            m_path = new Path();
+            m_path = new System.Windows.Shapes.Path();
             m_path.Stroke = Brushes.Red;
             m_path.StrokeThickness = 1;
             m_path.Data = gg;

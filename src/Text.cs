@@ -598,7 +598,7 @@ namespace IconCtrl
 
             if (_rectangle != null)
             {
-                _rectangle.Highlight(true);
+                _rectangle.Highlight(true, null);
                 return;
             }
 
@@ -627,7 +627,7 @@ namespace IconCtrl
 
             if (_rectangle != null)
             {
-                _rectangle.Highlight(false);
+                _rectangle.Highlight(false, null);
                 return;
             }
 
@@ -1185,7 +1185,7 @@ namespace IconCtrl
 
                     if (bCurrent)
                     {
-                        string val = Control.GetAttribValue(param);
+                        string val = Control.GetAttribValue(param, null);
                         str += "<Run>" + val + "</Run>";
                     }
                     else
@@ -1266,7 +1266,7 @@ namespace IconCtrl
                 }
 
                 _params.Add(param);
-                string val = Control.GetAttribValue(param);
+                string val = Control.GetAttribValue(param, null);
                 str += val;
 
                 // A token with no space after it ends the text, so the loop stops here instead of

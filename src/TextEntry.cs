@@ -21,7 +21,7 @@ namespace IconCtrl
         double _width;
         double _height;
 
-        Rectangle _back;
+        System.Windows.Shapes.Rectangle _back;
         TranslateTransform _tform;
 
         bool _readonly;
@@ -109,7 +109,7 @@ namespace IconCtrl
             TransformGroup group = (TransformGroup)RenderTransform;
             group.Children.Add(_tform);
 
-            _back = new Rectangle();
+            _back = new System.Windows.Shapes.Rectangle();
             // A transparent 30 by 30 rectangle at -5 gives a 5 unit margin around the 20 by 20
             // box, e.g. for picking.
             Canvas.SetTop(_back, -5);
@@ -253,7 +253,7 @@ namespace IconCtrl
         public override void AddHandles()
         {
             //Base Handle
-            AddHandle("Base", _x, _y, (Anchor)_anchored[0], 0);
+            AddHandle("Base", _x, _y, _anchored[0], 0);
         }
 
         // Move element

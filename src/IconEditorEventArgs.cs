@@ -1,9 +1,0 @@
-using System;
-
-namespace IconCtrl
-{
-    public class IconEditorEventArgs : EventArgs
-    {
-        public string Message { get; set; }
-    }
-}
