@@ -230,8 +230,7 @@ namespace IconCtrl
             // The center handle passes _anchored[4], and the constructors pass 6 to
             // InitializeAnchored, matching the six handles added here.
             AddHandle("Center", _cx, _cy, _anchored[4]);
-            // NE reuses the center's anchor flag _anchored[4]; no sixth flag is read here.
-            AddHandle("NE", _cx + _rx, _cy - _ry, _anchored[4]);
+            AddHandle("NE", _cx + _rx, _cy - _ry, _anchored[5]);
         }
 
         // return Xml representation of the Ellipse

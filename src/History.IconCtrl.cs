@@ -361,9 +361,6 @@ namespace IconCtrl
     {
         HistorySubcode m_subcode;
         double m_x, m_y;
-        /// <summary>
-        /// This is never set in Commit, so the first Motion undo applies 0.
-        /// </summary>
         int    m_direction;
         bool   m_ashandle;
         string m_param;
@@ -403,6 +400,10 @@ namespace IconCtrl
             {
                 m_x = arrow.X;
                 m_y = arrow.Y;
+            }
+            else if (subcode == HistorySubcode.Motion)
+            {
+                m_direction = arrow.Direction;
             }
             else if (subcode == HistorySubcode.Handle)
             {
@@ -584,9 +585,7 @@ namespace IconCtrl
                 // is the opposite of the subcode.
                 e.AddArrow(m_description, m_subcode == HistorySubcode.ArrowRemove ? true : false, true);
             }
-            // This is not joined to the chain above, so arrow changes and Text also run this
-            // block, with m_property possibly null.
-            if (m_subcode == HistorySubcode.ArrowSize)
+            else if (m_subcode == HistorySubcode.ArrowSize)
             {
                 string current = e.GetArrowSize(m_description == "Start" ? true : false);
                 e.ChangeArrowSize(m_description == "Start" ? true : false, m_property, true);

@@ -1042,9 +1042,9 @@ namespace IconCtrl
                     o.ChangeIOType(m_type);
                     // IO type codes: "0" is in, "1" is out and "-1" is bi-directional. Exactly one
                     // flag is set to true.
-                    o.UpdateData("inport", m_type == "0" ? "true" : "false");
-                    o.UpdateData("outport", m_type == "1" ? "true" : "false");
-                    o.UpdateData("biport", m_type == "-1" ? "true" : "false");
+                    o.UpdateData("inport", m_type == "0" ? "True" : "False");
+                    o.UpdateData("outport", m_type == "1" ? "True" : "False");
+                    o.UpdateData("biport", m_type == "-1" ? "True" : "False");
                     m_type = type;
                     break;
                 case HistorySubcode.PortType: //이전 porttype으로 변경

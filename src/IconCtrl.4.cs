@@ -310,8 +310,8 @@ namespace IconCtrl
                 this.SetAttribute(xmlNode, "MaxY", num4.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat));
             }
             this.SaveFields(node, nsmgr);
-            // A Gradients element is written only when local gradients exist. SaveGradients always
-            // appends a new element and does not reuse an existing one.
+            // A Gradients element is written only when local gradients exist. SaveGradients replaces
+            // an existing one.
             if (this._localgradients != null && this._localgradients.Count > 0)
             {
                 this.SaveGradients(node, nsmgr);
@@ -537,6 +537,11 @@ namespace IconCtrl
         }
         private void SaveGradients(System.Xml.XmlNode root, System.Xml.XmlNamespaceManager nsmgr)
         {
+            System.Xml.XmlNode oldNode = root.SelectSingleNode("y:Gradients", nsmgr);
+            if (oldNode != null)
+            {
+                root.RemoveChild(oldNode);
+            }
             System.Xml.XmlNode xmlNode = root.OwnerDocument.CreateElement("Gradients", nsmgr.LookupNamespace("y"));
             root.AppendChild(xmlNode);
             foreach (System.Xml.XmlNode xmlNode2 in this._localgradients)
@@ -637,6 +642,11 @@ namespace IconCtrl
         }
         private void SaveAnchors(System.Xml.XmlNode root, System.Xml.XmlNamespaceManager nsmgr)
         {
+            System.Xml.XmlNodeList xmlNodeList = root.SelectNodes("y:Anchor", nsmgr);
+            foreach (System.Xml.XmlNode childNode in xmlNodeList)
+            {
+                root.RemoveChild(childNode);
+            }
             foreach (Anchor current in this._anchors)
             {
                 current.Save(root, nsmgr);

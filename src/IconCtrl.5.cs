@@ -422,8 +422,15 @@ namespace IconCtrl
 
          XmlDocument codedoc = new XmlDocument();
          codedoc.LoadXml("<root>" + code + "</root>");
+         FilterCommentOut(codedoc);
          int count = codedoc.DocumentElement.ChildNodes.Count;
-         string template = "<Canvas xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\">";
+         string template = "<Canvas xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" ";
+         template += "xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\" ";
+         template += "xmlns:yy=\"clr-namespace:IconCtrl;assembly=IconCtrl\" >";
+         template += "<Canvas.Resources>";
+         template += "<yy:Calc x:Key=\"Calc\" />";
+         template += "<yy:EnumCalc x:Key=\"EnumCalc\" />";
+         template += "</Canvas.Resources>";
          template = template + code + "</Canvas>";
          MemoryStream ms = new MemoryStream();
          StreamWriter w = new StreamWriter(ms);
@@ -693,7 +700,7 @@ namespace IconCtrl
 
       public void ToggleSnap(bool bOn)
       {
-         _snap = !_snap;
+         _snap = bOn;
       }
 
       public void ToggleScale(bool bOn)
@@ -769,7 +776,7 @@ namespace IconCtrl
          RootPanel.Width = newwidth;
          RootPanel.Height = newheight;
          scale.ScaleX = ratio;
-         scale.ScaleY = ratio;
+         scale.ScaleY = _hysysicon ? -ratio : ratio;
 
          translate.X = newwidth / 2;
          translate.Y = newheight / 2;
@@ -817,7 +824,7 @@ namespace IconCtrl
          TransformGroup group = (TransformGroup)RootPanel.RenderTransform;
          ScaleTransform scaletransform = (ScaleTransform)group.Children[0];
          scaletransform.ScaleX = scale;
-         scaletransform.ScaleY = scale;
+         scaletransform.ScaleY = _hysysicon ? -scale : scale;
          TranslateTransform translate = (TranslateTransform)group.Children[1];
          translate.X = x;
          translate.Y = y;

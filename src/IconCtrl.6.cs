@@ -34,6 +34,18 @@ namespace IconCtrl
             menu.Items.Add(zoomFitItem);
             menu.Items.Add(zoomPreviousItem);
             this.ContextMenu = menu;
+            this.Resources.Add("BackgroundMenu", menu);
+
+            // the delete buttons of the parameter field
+            FrameworkElementFactory cross = new FrameworkElementFactory(typeof(TextBlock));
+            cross.SetValue(TextBlock.TextProperty, "X");
+            cross.SetValue(TextBlock.BackgroundProperty, Brushes.Transparent);
+            ControlTemplate deleteButton = new ControlTemplate(typeof(Button));
+            deleteButton.VisualTree = cross;
+            this.Resources.Add("DeleteButton", deleteButton);
+
+            // names registered by anchors and animated brushes, for their storyboards
+            NameScope.SetNameScope(this, new NameScope());
 
             RootPanel = new Canvas();
             TransformGroup transGroup = new TransformGroup();
@@ -656,6 +668,7 @@ namespace IconCtrl
             xstr += "xmlns:yy=\"clr-namespace:IconCtrl;assembly=IconCtrl\" >";
             xstr += "<Canvas.Resources>";
             xstr += "<yy:Calc x:Key=\"Calc\" />";
+            xstr += "<yy:EnumCalc x:Key=\"EnumCalc\" />";
             xstr += "</Canvas.Resources>";
             xstr += code;
             xstr += "</Canvas>";

@@ -232,6 +232,11 @@ namespace IconCtrl
                         path.Circle = (bool)cb.IsChecked;
                     }
                 }
+                else if (cb.Name == "TextReadOnly")
+                {
+                    var te = (TextEntry)FindElement(node);
+                    te.ReadOnly = (bool)cb.IsChecked;
+                }
             }
             else if (sender is ComboBox)
             {
@@ -445,12 +450,6 @@ namespace IconCtrl
                                 el.AddClipElement(member);
                             }
                             el.UpdateClip();
-                        }
-                        else if (cc.Name == "TextReadOnly")
-                        {
-                            var cb = (CheckBox)cc;
-                            var te = (TextEntry)FindElement(node);
-                            te.ReadOnly = (bool)cb.IsChecked;
                         }
                         else if (node != null && node.ParentNode.Name == "Group")
                         {
@@ -878,7 +877,7 @@ namespace IconCtrl
                         {
                             dir = 0;
                         }
-                        ModifyPort(dir);
+                        port.ChangeAttrib(dir);
                     }
                 }
             }

@@ -44,8 +44,8 @@ namespace IconCtrl
             MenuItem item = FindItem(node);
             if (item != null)
             {
-                // Nested items are removed from their parent; top-level ones only from _items, not
-                // from the panel.
+                // Nested items are removed from their parent; top-level ones from _items and the
+                // panel.
                 if (item.Parent is MenuItem)
                 {
                     ((MenuItem)item.Parent).Items.Remove(item);
@@ -55,6 +55,7 @@ namespace IconCtrl
                     // The XML node is removed whenever the item is found, so the tree and menu
                     // stay in step.
                     _items.Remove(item);
+                    _panel.Children.Remove(item);
                 }
                 node.ParentNode.RemoveChild(node);
             }
@@ -97,6 +98,8 @@ namespace IconCtrl
                         {
                             _items.Remove(item);
                             _items.Insert(i - 1, item);
+                            _panel.Children.Remove(item);
+                            _panel.Children.Insert(i - 1, item);
                         }
                     }
                     else
@@ -105,6 +108,8 @@ namespace IconCtrl
                         {
                             _items.Remove(item);
                             _items.Insert(i + 1, item);
+                            _panel.Children.Remove(item);
+                            _panel.Children.Insert(i + 1, item);
                         }
                     }
                 }
