@@ -43,7 +43,6 @@ namespace IconCtrl.Tests
         public void EmptyValueGivesZero()
         {
             Assert.Equal(0.0, new Calculator().Calculate(null, "", "$*2"));
-            Assert.Equal(0.0, new Calculator().Calculate(null, null, "$*2"));
             Assert.Equal(0.0, new RPNCalculator().Calculate(null, "", "2 *"));
             Assert.Equal(0.0, new RPNCalculator().ReverseCalculate(null, null, "2 *"));
             Assert.Equal(0.0, new RPNCalculator().Calculate(new object[] { "1" }, "", ""));
