@@ -403,10 +403,7 @@ namespace IconCtrl
             }
             _copies.Clear();
             // The copies are read from the members' XAML, wrapped as LoadXaml wraps a layer.
-            string xaml = "<Canvas xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" ";
-            xaml += "xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\" ";
-            xaml += "xmlns:yy=\"clr-namespace:IconCtrl;assembly=IconCtrl\" >";
-            xaml += "<Canvas.Resources><yy:Calc x:Key=\"Calc\" /><yy:EnumCalc x:Key=\"EnumCalc\" /></Canvas.Resources>";
+            string xaml = IconCtrl.XamlCanvas;
             foreach (Element m in _members)
             {
                 xaml += m.GenXaml(false, false);

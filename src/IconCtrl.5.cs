@@ -152,6 +152,18 @@ namespace IconCtrl
          }
       }
 
+      /// <summary>
+      /// Opens the Canvas that a XAML fragment is loaded in: the namespaces and the Calc and
+      /// EnumCalc resources that saved XAML uses.
+      /// </summary>
+      internal const string XamlCanvas = "<Canvas xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" " +
+         "xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\" " +
+         "xmlns:yy=\"clr-namespace:IconCtrl;assembly=IconCtrl\" >" +
+         "<Canvas.Resources>" +
+         "<yy:Calc x:Key=\"Calc\" />" +
+         "<yy:EnumCalc x:Key=\"EnumCalc\" />" +
+         "</Canvas.Resources>";
+
       private void LoadXaml(string code, bool layermode)
       {
          XmlDocument codedoc = new XmlDocument();
@@ -159,14 +171,7 @@ namespace IconCtrl
          FilterCommentOut(codedoc);
          int count = codedoc.DocumentElement.ChildNodes.Count;
          _elements.Clear();
-         string template = "<Canvas xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" ";
-         template += "xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\" ";
-         template += "xmlns:yy=\"clr-namespace:IconCtrl;assembly=IconCtrl\" >";
-         template += "<Canvas.Resources>";
-         template += "<yy:Calc x:Key=\"Calc\" />";
-         template += "<yy:EnumCalc x:Key=\"EnumCalc\" />";
-         template += "</Canvas.Resources>";
-         template = template + code + "</Canvas>";
+         string template = XamlCanvas + code + "</Canvas>";
          MemoryStream ms = new MemoryStream();
          StreamWriter w = new StreamWriter(ms);
          w.WriteLine(template);
@@ -424,14 +429,7 @@ namespace IconCtrl
          codedoc.LoadXml("<root>" + code + "</root>");
          FilterCommentOut(codedoc);
          int count = codedoc.DocumentElement.ChildNodes.Count;
-         string template = "<Canvas xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" ";
-         template += "xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\" ";
-         template += "xmlns:yy=\"clr-namespace:IconCtrl;assembly=IconCtrl\" >";
-         template += "<Canvas.Resources>";
-         template += "<yy:Calc x:Key=\"Calc\" />";
-         template += "<yy:EnumCalc x:Key=\"EnumCalc\" />";
-         template += "</Canvas.Resources>";
-         template = template + code + "</Canvas>";
+         string template = XamlCanvas + code + "</Canvas>";
          MemoryStream ms = new MemoryStream();
          StreamWriter w = new StreamWriter(ms);
          w.WriteLine(template);

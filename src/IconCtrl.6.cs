@@ -663,13 +663,7 @@ namespace IconCtrl
             xdoc.LoadXml("<root>" + code + "</root>");
             FilterCommentOut(xdoc);
             int num = xdoc.DocumentElement.ChildNodes.Count;
-            string xstr = "<Canvas xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" ";
-            xstr += "xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\" ";
-            xstr += "xmlns:yy=\"clr-namespace:IconCtrl;assembly=IconCtrl\" >";
-            xstr += "<Canvas.Resources>";
-            xstr += "<yy:Calc x:Key=\"Calc\" />";
-            xstr += "<yy:EnumCalc x:Key=\"EnumCalc\" />";
-            xstr += "</Canvas.Resources>";
+            string xstr = IconCtrl.XamlCanvas;
             xstr += code;
             xstr += "</Canvas>";
 
