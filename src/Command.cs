@@ -126,7 +126,13 @@ using System.Xml;
 			if (_menu == null)
 				return;
 			var item = new MenuItem();
-			_menu.AddItem(item);
+			// Under a MenuItem row the item goes into that item's submenu, as SetupSubmenu builds
+			// it; under the Menu row it goes to the top level.
+			var parentitem = _menu.FindItem(refnode);
+			if (parentitem != null)
+				parentitem.Items.Add(item);
+			else
+				_menu.AddItem(item);
 			// Requires GetXml to have run first, since _datanode gives the owning document.
 			var node = _menu.GetItemXml(_datanode.OwnerDocument, item);
 			refnode.AppendChild(node);

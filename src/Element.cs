@@ -531,6 +531,16 @@ namespace IconCtrl
 
         virtual public void ChangeDashMotion(string motion)
         {
+            // "----" takes the motion off: the storyboard is stopped and dropped, and no motion is
+            // left to save.
+            if (motion == "----")
+            {
+                if (_storyboard != null)
+                    _storyboard.Remove(this);
+                _storyboard = null;
+                _dashmotion = null;
+                return;
+            }
             XmlNode motionNode = Control.AttribNode.SelectSingleNode(motion);
 
             // A dash motion needs a dash pattern; without one the request is ignored and the

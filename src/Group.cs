@@ -83,11 +83,6 @@ namespace IconCtrl
                 }
             }
             Setup();
-            // The visibility binding read from the canvas is put on the group itself.
-            if (!String.IsNullOrEmpty(_visibilitymap))
-            {
-                SetVisibility();
-            }
         }
 
         private void Setup()

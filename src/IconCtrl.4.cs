@@ -881,6 +881,12 @@ namespace IconCtrl
             }
             this._ports.Clear();
             this._label = null;
+            this._current = null;
+            this._curport = null;
+            if (this._grouping != null)
+            {
+                this._grouping.Clear();
+            }
             this._animatedbrushes.Clear();
             this.ResetGradients();
             // The attribute and gradient documents are created once and reused. Local entries are
@@ -999,18 +1005,15 @@ namespace IconCtrl
                     this.IconPanel.Children.Remove(uIElement);
                 }
             }
-            if (this._layers.Count > 1)
+            // Every layer is removed and a new layer 0 is made, so nothing of the previous icon
+            // (elements, type, offset, visibility) is kept.
+            for (int j = this._layers.Count - 1; j >= 0; j--)
             {
-                // Layer 0 is always kept and reused, and every other layer is removed, so the list
-                // is never empty when indexed below.
-                for (int j = this._layers.Count - 1; j >= 1; j--)
-                {
-                    this.IconPanel.Children.Remove(this._layers[j]);
-                    this._layers.RemoveAt(j);
-                }
+                this.IconPanel.Children.Remove(this._layers[j]);
+                this._layers.RemoveAt(j);
             }
-            this._curLayer = this._layers[0];
-            this._curLayer.Children.Clear();
+            this._curLayer = new Layer(this.IconPanel);
+            this._layers.Add(this._curLayer);
             System.Xml.XmlNodeList xmlNodeList = node.SelectNodes("y:Xaml | y:XamlText", nsmgr);
             count = 0;
             foreach (System.Xml.XmlNode xmlNode in xmlNodeList)
@@ -1114,10 +1117,12 @@ namespace IconCtrl
             }
             foreach (System.Xml.XmlNode xmlNode2 in xmlNode.ChildNodes)
             {
-                // Loaded gradients are imported as they are, and each one must have a "name"
-                // attribute, which is also offered as a Fill choice.
+                // Loaded gradients are imported with the "local" mark, so ResetGradients drops them
+                // before the next icon, and each one must have a "name" attribute, which is also
+                // offered as a Fill choice.
                 System.Xml.XmlNode xmlNode3 = this._gradientsnode.OwnerDocument.ImportNode(xmlNode2, true);
                 this._gradientsnode.AppendChild(xmlNode3);
+                this.SetAttribute(xmlNode3, "local", "True");
                 System.Xml.XmlElement xmlElement = this._wholelist.CreateElement("Fill");
                 xmlElement.InnerText = xmlNode2.Attributes["name"].Value;
                 this._attributelist.AppendChild(xmlElement);

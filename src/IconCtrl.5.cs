@@ -20,6 +20,7 @@ namespace IconCtrl
       private XmlNode LoadReferences(XmlNode root, XmlNamespaceManager nsmgr)
       {
          XmlNode defaultNode = null;
+         _iconrefs.Clear();
          XmlNodeList references = root.SelectNodes("y:IconReference", nsmgr);
          foreach (XmlNode n in references)
          {
@@ -52,13 +53,7 @@ namespace IconCtrl
                      if (attrGlobal != null && attrGlobal.Value == "False")
                      {
                         _attrib.DocumentElement.RemoveChild(n);
-                        string type = attr.Value;
-                        if (type == "COLOR" || type == "ColorAnimation")
-                           RemoveColorFromAttributeList(n.Name);
-                        if (type == "Visibility")
-                           RemoveItemFromList(type, n.Name);
-                        if (type == "string" || type == "int" || type == "double")
-                           RemoveItemFromList("Parameter", n.Name);
+                        RemoveContextItems(n);
                      }
                      else
                      {
@@ -78,6 +73,39 @@ namespace IconCtrl
             AddContext(contextnode);
          if (_parametereditor != null)
             _parametereditor.Reload(_attrib);
+      }
+
+      /// <summary>
+      /// Takes a local parameter out of the lists, gradients and animated brushes that AddContext
+      /// put it in.
+      /// </summary>
+      internal void RemoveContextItems(XmlNode n)
+      {
+         string type = n.Attributes["type"].Value;
+         if (type == "COLOR" || type == "ColorAnimation")
+            RemoveColorFromAttributeList(n.Name);
+         if (type == "ColorAnimation")
+            _animatedbrushes.RemoveAll(b => b.Name == n.Name);
+         if (type == "Visibility")
+            RemoveItemFromList(type, n.Name);
+         if (type == "string" || type == "int" || type == "double" || type == "DoubleAnimation")
+            RemoveItemFromList("Parameter", n.Name);
+         if (type == "DashAnimation")
+            RemoveItemFromList("DashMotion", n.Name);
+         if (type == "enum")
+         {
+            foreach (string item in n.Attributes["values"].Value.Split(','))
+               RemoveItemFromList("Visibility", n.Name + "[" + item + "]");
+         }
+         if (type == "Gradient")
+         {
+            XmlNode gradient = _gradientsnode.SelectSingleNode("y:Gradient[@name='" + n.Name + "']", _nsmgr);
+            if (gradient != null)
+            {
+               _gradientsnode.RemoveChild(gradient);
+               RemoveGradientFromAttributeList(n.Name);
+            }
+         }
       }
 
       private void AddContext(XmlNode contextnode)
@@ -326,6 +354,9 @@ namespace IconCtrl
 
       private void LoadCommands(XmlNode node, XmlNamespaceManager nsmgr)
       {
+         _commands.Clear();
+         if (_commandlist != null)
+            _commandlist.RemoveAll();
          XmlNodeList commandnodes = node.SelectNodes("y:Command|y:Menu", nsmgr);
          if (commandnodes.Count > 0)
          {

@@ -298,6 +298,9 @@ namespace IconCtrl
                 {
                     Layer newlayer = new Layer(IconPanel);
                     _layers.Add(newlayer);
+                    // The host rebuilds its layer list on LayerReset, as after a load.
+                    if (LayerReset != null)
+                        LayerReset(this, new EventArgs());
                 }
                 else
                 {

@@ -427,11 +427,13 @@ namespace IconCtrl
                 var cb = (ComboBox)_parameterfield.FindName("EnumCollection");
                 var val = "";
                 // Enum values are joined with commas, with no separator after the last; an empty
-                // collection gives "".
+                // collection gives "". Each value is offered as a visibility condition, as
+                // AddContext does on load.
                 foreach (string item in cb.Items)
                 {
                     if (val != "") val += ",";
                     val += item;
+                    this.AddItemToList("Visibility", name + "[" + item + "]");
                 }
                 var xav = _attrib.CreateAttribute("values");
                 xav.Value = val;

@@ -775,6 +775,7 @@ namespace IconCtrl
 			XmlNode node = button.DataContext as XmlNode;
 
 			_context.DocumentElement.RemoveChild(node);
+			_parent.RemoveContextItems(node);
 
 			// The grid is rebuilt from scratch because row indices shift once a node is gone.
 			Reload(_context);

@@ -13,7 +13,7 @@ namespace IconCtrl {
 
         /// <summary>
         /// Rebuilds the visibility map from an existing binding, in the form "path" or
-        /// "path[parameter]" when a converter is set.
+        /// "path[parameter]" when a converter is set, and binds this object in its place.
         /// </summary>
         public TagObj(UIElement element) {
             Binding binding = BindingOperations.GetBinding(element, UIElement.VisibilityProperty);
@@ -24,6 +24,10 @@ namespace IconCtrl {
                 else {
                     _visibilitymap = binding.XPath + "[" + (string)binding.ConverterParameter + "]";
                 }
+                // The binding moves to this wrapper, which SetVisibility binds from now on, so the
+                // element does not keep following the old map.
+                BindingOperations.ClearBinding(element, UIElement.VisibilityProperty);
+                SetVisibility();
             }
         }
 
