@@ -57,7 +57,7 @@ using System.Xml;
 			// Mouse handlers are wired only when the parent's OnPfs flag is set.
 			if (parent.OnPfs)
 				SetupEventHandler();
-			if (node.Name == "Menu")
+			if (node.LocalName == "Menu")
 			{
 				// Create a menu
 				_menu = new Menu();

@@ -391,7 +391,7 @@ namespace IconCtrl
             // The dash placeholder and None mean no stroke, so no style is written.
             if (_stroke != null && _stroke != "----" && _stroke != "None")
             {
-                svg += "style=\"stroke:" + _stroke + ";\" ";
+                svg += "style=\"stroke:" + ConvBinding(_stroke) + ";\" ";
             }
             svg += "/>";
             return svg;

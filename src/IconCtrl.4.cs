@@ -226,9 +226,9 @@ namespace IconCtrl
                     if (xmlNode.Attributes["type"] != null)
                     {
                         // A property is saved as global when it has no "global" attribute or when
-                        // that attribute is exactly "True". Entries marked "False" belong to the
-                        // icon context instead, see SaveContext.
-                        if (xmlNode.Attributes["global"] == null || !(xmlNode.Attributes["global"].Value != "True"))
+                        // that attribute is exactly "True". Entries marked "False", and an icon's
+                        // overrides, belong to the icon context instead, see SaveContext.
+                        if ((xmlNode.Attributes["global"] == null || !(xmlNode.Attributes["global"].Value != "True")) && xmlNode.Attributes["override"] == null)
                         {
                             root.AppendChild(root.OwnerDocument.ImportNode(xmlNode, true));
                         }
@@ -309,7 +309,6 @@ namespace IconCtrl
                 this.SetAttribute(xmlNode, "MinY", num3.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat));
                 this.SetAttribute(xmlNode, "MaxY", num4.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat));
             }
-            this.SaveFields(node, nsmgr);
             // A Gradients element is written only when local gradients exist. SaveGradients replaces
             // an existing one.
             if (this._localgradients != null && this._localgradients.Count > 0)
@@ -377,6 +376,9 @@ namespace IconCtrl
                 System.Xml.XmlCDataSection newChild = node.OwnerDocument.CreateCDataSection(text);
                 xmlNode2.AppendChild(newChild);
             }
+            // The fields are computed from the y:Xaml just written, so they describe the shapes
+            // as saved.
+            this.SaveFields(node, nsmgr);
         }
         public string GenCurrentXaml()
         {
@@ -502,13 +504,14 @@ namespace IconCtrl
         {
             System.Xml.XmlDocument xmlDocument = new System.Xml.XmlDocument();
             // The exported control is bound through an XmlDataProvider that holds a copy of the
-            // current attributes under /root. The Calc, MCalc and EnumCalc resources come from the
-            // "local" namespace, which the XAML loading this file must be able to resolve.
-            string text = "<UserControl xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\" xmlns:local=\"http://localhost/pfs\">";
+            // current attributes under /root, kept out of the presentation namespace so that the
+            // XPath matches. The Calc, MCalc and EnumCalc resources come from the "local"
+            // namespace, which this assembly maps to IconCtrl (Properties/AssemblyInfo.cs).
+            string text = "<UserControl xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\" xmlns:local=\"http://localhost/pfs\">";
             text += "<UserControl.Resources>";
             text += "<XmlDataProvider x:Key=\"Data\" XPath=\"/root\">";
             text += "<x:XData>";
-            text += "<root>";
+            text += "<root xmlns=\"\">";
             text += this.AttribNode.InnerXml;
             text += "</root>";
             text += "</x:XData>";
@@ -559,7 +562,7 @@ namespace IconCtrl
             {
                 // The first pass only counts, so an icon with no context entries leaves any
                 // existing Context element as it is and does not create an empty one.
-                if (xmlNode.Attributes["type"] != null && xmlNode.Attributes["global"] != null && xmlNode.Attributes["global"].Value == "False")
+                if (xmlNode.Attributes["type"] != null && (xmlNode.Attributes["override"] != null || xmlNode.Attributes["global"] != null && xmlNode.Attributes["global"].Value == "False"))
                 {
                     num++;
                 }
@@ -580,13 +583,15 @@ namespace IconCtrl
             }
             foreach (System.Xml.XmlNode xmlNode3 in this._attrib.DocumentElement.ChildNodes)
             {
-                if (xmlNode3.Attributes["type"] != null && xmlNode3.Attributes["global"] != null && xmlNode3.Attributes["global"].Value == "False")
+                if (xmlNode3.Attributes["type"] != null && (xmlNode3.Attributes["override"] != null || xmlNode3.Attributes["global"] != null && xmlNode3.Attributes["global"].Value == "False"))
                 {
                     System.Xml.XmlNode xmlNode4 = root.OwnerDocument.ImportNode(xmlNode3, true);
+                    // An icon's override of a global parameter is saved with it as a local entry.
                     // "override" is used only while editing and is left out of the saved context.
                     if (xmlNode4.Attributes["override"] != null)
                     {
                         xmlNode4.Attributes.RemoveNamedItem("override");
+                        xmlNode4.Attributes["global"].Value = "False";
                     }
                     xmlNode2.AppendChild(xmlNode4);
                 }
@@ -594,8 +599,8 @@ namespace IconCtrl
         }
         private void SaveFields(System.Xml.XmlNode root, System.Xml.XmlNamespaceManager nsmgr)
         {
-            // Field bounds are recomputed from root, so this relies on the Range written just
-            // before in SaveIcon.
+            // Field bounds are recomputed from root, so this relies on the Range and the y:Xaml
+            // layers written before it in SaveIcon.
             IconField iconField = new IconField(this.KBase, root, nsmgr);
             iconField.Load();
             iconField.CalcFields();
@@ -627,7 +632,7 @@ namespace IconCtrl
             for (int i = count - 1; i >= 0; i--)
             {
                 System.Xml.XmlNode xmlNode2 = root.ChildNodes[i];
-                if (xmlNode2.Name == "Port")
+                if (xmlNode2.LocalName == "Port")
                 {
                     if (xmlNode2.Attributes["updated"] == null)
                     {
@@ -1034,7 +1039,7 @@ namespace IconCtrl
                     this._layers.Add(layer);
                     this._curLayer = layer;
                 }
-                if (xmlNode.Name == "XamlText")
+                if (xmlNode.LocalName == "XamlText")
                 {
                     this._curLayer.Type = 3;
                 }

@@ -77,10 +77,12 @@ namespace IconCtrl
 
       /// <summary>
       /// Takes a local parameter out of the lists, gradients and animated brushes that AddContext
-      /// put it in.
+      /// put it in. An override leaves them to the global parameter of its name.
       /// </summary>
       internal void RemoveContextItems(XmlNode n)
       {
+         if (n.Attributes["override"] != null)
+            return;
          string type = n.Attributes["type"].Value;
          if (type == "COLOR" || type == "ColorAnimation")
             RemoveColorFromAttributeList(n.Name);

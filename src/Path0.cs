@@ -20,7 +20,11 @@ namespace IconCtrl
         public Path0(System.Windows.Shapes.Path path, XmlNode node)
             : base(path)
         {
-            _xml = node.OuterXml;
+            // The markup is kept with a Generic tag, by which NewElement reads it back as a Path0,
+            // whether or not it came with a namespace declaration.
+            XmlElement copy = (XmlElement)node.CloneNode(true);
+            copy.SetAttribute("Tag", "Generic");
+            _xml = copy.OuterXml;
             PathGeometry pg = path.Data.GetOutlinedPathGeometry();
             _rect = pg.Bounds;
             // Reserves five anchor slots, of which the four corner handles use the first four.
@@ -66,9 +70,9 @@ namespace IconCtrl
 
         public override string GenXaml(bool bCurrent, bool ResolveAnchor, double offx = 0, double offy = 0, bool independent = false)
         {
-            // Drops the presentation namespace declaration in favour of a Generic tag; bCurrent,
+            // Drops the presentation namespace declaration, which the layer's Canvas gives; bCurrent,
             // anchors and offsets have no effect.
-            string v = _xml.Replace("xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\"", "Tag=\"Generic\"");
+            string v = _xml.Replace("xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\"", "");
             return v;
         }
 

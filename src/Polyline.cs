@@ -81,7 +81,6 @@ namespace IconCtrl
 			str += SaveVisibility();
 			str += " Points=" + "\"" + GetPoints() + "\"";
 			str += SimpleProperty();
-			str += GradientFill("Polyline");
 			// Only one Tag is written. The base constructor reads it back to restore the arrows.
 			if (bs && bf)
 				str += " Tag=\"BothArrows\"";
@@ -93,6 +92,7 @@ namespace IconCtrl
 					str += " Tag=\"EndArrow\"";
 			}
 			str += ">";
+			str += GradientFill("Polyline");
 			str += "</Polyline>";
 			// Arrowheads are written as separate elements after the polyline.
 			if (bs)
@@ -109,7 +109,7 @@ namespace IconCtrl
 			str += "points=\"" + GetPoints() + "\" ";
 			// Bound strokes cannot be written to SVG; the fill is used instead.
 			if (_stroke != null && _stroke != "----" && _stroke != "None" && _stroke.Contains("{Binding") == false)
-				str += "style=\"stroke:" + _stroke + ";\" ";
+				str += "style=\"stroke:" + ConvBinding(_stroke) + ";\" ";
 			else if (_fill != null)
 				str += "style=\"stroke:none;fill:" + _fill + ";\" ";
 			str += "/>";

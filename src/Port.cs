@@ -354,6 +354,10 @@ namespace IconCtrl
             {
                 AddAttribute(node, "visibility", _visibilitymap);
             }
+            else if (node.Attributes["visibility"] != null)
+            {
+                node.Attributes.Remove(node.Attributes["visibility"]);
+            }
         }
         /// <summary>
         /// Emits an SVG port element. Coordinates are divided by 100 and the y sign is not flipped,
