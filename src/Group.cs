@@ -249,6 +249,22 @@ namespace IconCtrl
             return null;
         }
 
+        /// <summary>
+        /// Gives the members, at any depth, the rows under node, a row of this group built by
+        /// GetXml, which holds the member rows in Members order.
+        /// </summary>
+        public void SetMemberNodes(XmlNode node)
+        {
+            for (int i = 0; i < _members.Count; i++)
+            {
+                _members[i].DataNode = node.ChildNodes[i];
+                if (_members[i] is Group)
+                {
+                    ((Group)_members[i]).SetMemberNodes(node.ChildNodes[i]);
+                }
+            }
+        }
+
         public XmlNode GetMemberNode(string id)
         {
             Element elem = FindMember(id);
@@ -431,13 +447,55 @@ namespace IconCtrl
         }
 
         /// <summary>
-        /// Left is counter-clockwise. Only the transform turns; the members are untouched.
+        /// Left is counter-clockwise on screen. Only the transform turns; the members are
+        /// untouched. The rotation is applied before the mirror, so with one axis mirrored the
+        /// angle changes the other way, as the rotate handle allows for.
         /// </summary>
         public void Rotate(bool left)
         {
-            _angle += left ? -90 : 90;
+            _angle += (left ? -90 : 90) * Math.Sign(_scalex * _scaley);
             ApplyTransform();
             RefreshHandles();
+        }
+
+        /// <summary>
+        /// The centre of the member bounds as drawn.
+        /// </summary>
+        public override bool GetCenterPoint(out double x, out double y)
+        {
+            Point p = RenderTransform.Transform(new Point((_minx + _maxx) / 2, (_miny + _maxy) / 2));
+            x = p.X;
+            y = p.Y;
+            return _minx <= _maxx;
+        }
+
+        /// <summary>
+        /// Turns or flips the group about its own centre (_cx, _cy) as drawn, then moves that
+        /// centre to where the turn or flip about (cx, cy) takes it.
+        /// </summary>
+        public override void Modify(string command, double cx, double cy)
+        {
+            double px = _cx + _bx;
+            double py = _cy + _by;
+            switch (command)
+            {
+                case "RotLeft":
+                    Rotate(true);
+                    Move(cx + (py - cy) - px, cy - (px - cx) - py);
+                    break;
+                case "RotRight":
+                    Rotate(false);
+                    Move(cx - (py - cy) - px, cy + (px - cx) - py);
+                    break;
+                case "FlipX":
+                    Flip(false);
+                    Move(2 * (cx - px), 0);
+                    break;
+                case "FlipY":
+                    Flip(true);
+                    Move(0, 2 * (cy - py));
+                    break;
+            }
         }
 
         /// <summary>

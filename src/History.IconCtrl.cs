@@ -317,6 +317,9 @@ namespace IconCtrl
                 iconctrl.CurLayer.Children.Insert(m_childindex, obj);
                 iconctrl.CurLayer.Elements.Insert(m_elementindex, obj);
                 obj.DataNode = obj.DataNode.OwnerDocument.ImportNode(m_savednode, true);
+                // A group's members take the rows under the restored one, so their rows stay live.
+                if (obj is Group)
+                    ((Group)obj).SetMemberNodes(obj.DataNode);
                 int index = 0;
                 foreach (XmlNode node in iconctrl.ElementList.ChildNodes)
                 {

@@ -705,6 +705,24 @@ namespace IconCtrl
                 }
             }
         }
+        /// <summary>
+        /// The elements and, after each group, its members at any depth, whose settings are saved
+        /// under their "i.j" index.
+        /// </summary>
+        private System.Collections.Generic.IEnumerable<Element> AllElements(System.Collections.Generic.IEnumerable<Element> elements)
+        {
+            foreach (Element element in elements)
+            {
+                yield return element;
+                if (element is Group)
+                {
+                    foreach (Element member in this.AllElements(((Group)element).Members))
+                    {
+                        yield return member;
+                    }
+                }
+            }
+        }
         private void SaveClipElements(System.Xml.XmlNode root, System.Xml.XmlNamespaceManager nsmgr)
         {
             System.Xml.XmlNodeList xmlNodeList = root.SelectNodes("y:Clip", nsmgr);
@@ -714,7 +732,7 @@ namespace IconCtrl
             }
             foreach (Layer current in this._layers)
             {
-                foreach (Element current2 in current.Elements)
+                foreach (Element current2 in this.AllElements(current.Elements))
                 {
                     current2.SaveClip(root, nsmgr);
                 }
@@ -741,7 +759,7 @@ namespace IconCtrl
             }
             foreach (Layer current in this._layers)
             {
-                foreach (Element current2 in current.Elements)
+                foreach (Element current2 in this.AllElements(current.Elements))
                 {
                     current2.SaveAnimation(root, nsmgr);
                 }
@@ -766,7 +784,7 @@ namespace IconCtrl
             }
             foreach (Layer current in this._layers)
             {
-                foreach (Element current2 in current.Elements)
+                foreach (Element current2 in this.AllElements(current.Elements))
                 {
                     // Only polylines carry plot data, and on load a non-polyline index is ignored.
                     if (current2 is Polyline)

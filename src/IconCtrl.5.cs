@@ -547,6 +547,14 @@ namespace IconCtrl
                   elemnode = rootnode.ChildNodes[j++];
                } while (elemnode is XmlComment || elemnode.Name.StartsWith("Canvas."));
             }
+            // An arrowhead canvas sizes the arrow of the member before it, as in LoadElement.
+            Canvas arrow = elem as Canvas;
+            if (arrow != null && arrow.Tag != null && ((string)arrow.Tag).StartsWith("Arrow"))
+            {
+               if (g.Members.Count > 0)
+                  g.Members[g.Members.Count - 1].SetArrow(arrow);
+               continue;
+            }
             Element element = NewElement(elem, elemnode, import);
             if (element is Group)
                (element as Group).Parent = g;

@@ -463,10 +463,9 @@ namespace IconCtrl
                         {
                             if (cc.Name == "DeletePoint")
                             {
-                                // A point row's parent node is the polyline element, and its index
-                                // in _elements locates it.
-                                var i = FindElementIndex(node.ParentNode);
-                                var poly = _elements[i];
+                                // A point row's parent node is the polyline element's row, which
+                                // FindElement finds at any depth.
+                                var poly = FindElement(node.ParentNode);
                                 AddToHistory(HistoryCode.Move, HistorySubcode.Resize, poly);
 
                                 poly.DeletePoint(node);
@@ -493,9 +492,11 @@ namespace IconCtrl
                                     layer.Children.Remove(el);
                                     _elementlist.RemoveChild(node);
                                 }
-                                // Group of elements
+                                // Group of elements; the row's own element is already removed.
                                 foreach (var member in _grouping)
                                 {
+                                    if (member == el)
+                                        continue;
                                     member.Delete();
                                     _elements.Remove(member);
                                     layer.Children.Remove(member);
