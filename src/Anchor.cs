@@ -856,7 +856,8 @@ namespace IconCtrl
         }
 
         /// <summary>
-        /// Iterates backwards because UntagAnchor can remove the handle from _handles.
+        /// Iterates backwards because UntagAnchor can remove the handle from _handles; the ports
+        /// are untagged from a copy, since each one leaves _ports.
         /// </summary>
         public void Delete()
         {
@@ -865,10 +866,23 @@ namespace IconCtrl
             {
                 _handles[i].UntagAnchor();
             }
-            foreach (Port p in _ports)
+            foreach (Port p in _ports.ToArray())
             {
                 p.UntagAnchor(this);
             }
+        }
+
+        /// <summary>
+        /// The handles and ports that this anchor moves.
+        /// </summary>
+        internal List<Handle> Handles
+        {
+            get { return _handles; }
+        }
+
+        internal List<Port> Ports
+        {
+            get { return _ports; }
         }
         
         /// <summary>

@@ -203,6 +203,11 @@ namespace IconCtrl
             get { return _anchor; }
         }
 
+        internal bool ReverseDirection
+        {
+            get { return _reversedirection; }
+        }
+
         public bool Hidden
         {
             get { return _hidden; }

@@ -368,6 +368,9 @@ namespace IconCtrl
         bool   m_ashandle;
         string m_param;
         string m_value;
+        // For Delete: the handles and ports that the anchor moved, tagged again on undo.
+        List<Handle> m_handles = new List<Handle>();
+        List<Port> m_ports = new List<Port>();
 
         public HistoryAnchor(BaseObj obj, HistorySubcode subcode, string description)
             : base(obj)
@@ -416,6 +419,11 @@ namespace IconCtrl
             {
                 m_value = arrow.GetParam(m_param);
             }
+            else if (subcode == HistorySubcode.Delete)
+            {
+                m_handles.AddRange(arrow.Handles);
+                m_ports.AddRange(arrow.Ports);
+            }
         }
 
         public override void Undo(IconCtrl iconctrl, ref List<string> modified)
@@ -448,12 +456,19 @@ namespace IconCtrl
                 iconctrl.AnchorList.RemoveChild(arrow.DataNode);
                 iconctrl.IconPanel.Children.Remove(arrow);
                 arrow.UpdateData("directinit", "false");
+                arrow.Delete();
             }
             else if (subcode == HistorySubcode.Delete)
             {
+                // As in the Add branch, the row's first direction event is not taken as an edit.
+                arrow.UpdateData("directinit", "false");
                 iconctrl.Anchors.Add(arrow);
                 iconctrl.AnchorList.AppendChild(arrow.DataNode);
                 iconctrl.IconPanel.Children.Add(arrow);
+                foreach (Handle h in m_handles)
+                    h.TagAnchor(arrow, h.ReverseDirection);
+                foreach (Port p in m_ports)
+                    p.TagAnchor(null, arrow, false);
             }
             else if (subcode == HistorySubcode.Move)
             {

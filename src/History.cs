@@ -1027,6 +1027,8 @@ namespace IconCtrl
                     o.GetLocation(out x0, out y0, out side);
                     o.Move(m_x, m_y);
                     o.AccessSide = m_side;
+                    // The attribute list follows the side, as after a drag.
+                    o.SetAttrib();
                     m_x = x0;
                     m_y = y0;
                     m_side = side;
@@ -1045,6 +1047,11 @@ namespace IconCtrl
                     o.UpdateData("inport", m_type == "0" ? "True" : "False");
                     o.UpdateData("outport", m_type == "1" ? "True" : "False");
                     o.UpdateData("biport", m_type == "-1" ? "True" : "False");
+                    // Taken out and put back in place, so a bound list shows the row in the
+                    // template of the IO type, as the forward change does.
+                    XmlNode next = o.DataNode.NextSibling;
+                    iconctrl.PortList.RemoveChild(o.DataNode);
+                    iconctrl.PortList.InsertBefore(o.DataNode, next);
                     m_type = type;
                     break;
                 case HistorySubcode.PortType: //이전 porttype으로 변경

@@ -698,8 +698,21 @@ namespace IconCtrl
             get { return _elements; }
         }
 
+        /// <summary>
+        /// As for ports, the selected index is an index into _anchors; the selected anchor is
+        /// highlighted and the others are shown plain.
+        /// </summary>
         void _anchorlistview_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            foreach (Anchor anchor in _anchors)
+            {
+                anchor.Highlight(false);
+            }
+            int index = _anchorlistview.SelectedIndex;
+            if (index >= 0)
+            {
+                _anchors[index].Highlight(true);
+            }
         }
 
         /// <summary>

@@ -518,6 +518,8 @@ namespace IconCtrl
             this.Children.Remove(_back);
             this.Children.Remove(_canvas);
             Draw(false);
+            // The visibility binding was on the old canvas.
+            SetVisibility();
         }
         /// <summary>
         /// Modifier 0 rotates +90 and 1 rotates -90; any other value only normalizes. The % keeps
@@ -559,10 +561,13 @@ namespace IconCtrl
                 _anchor = null;
             }
         }
+        /// <summary>
+        /// Leaves the anchor's list, also when it was tagged there from a y:Anchor's y:Port.
+        /// </summary>
         public void UntagAnchor(Anchor anchor)
         {
-            if (_anchor != null) { _anchor.UntagPort(this); }
-            _anchor = null;
+            anchor.UntagPort(this);
+            if (_anchor == anchor) { _anchor = null; }
         }
         //move the port, no undo
         public void Move(double x, double y)
