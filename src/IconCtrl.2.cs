@@ -124,6 +124,9 @@ namespace IconCtrl
         public IconCtrl()
         {
             InitializeComponent();
+            // A background makes the empty canvas hit-testable, so the editor's mouse handlers and
+            // background menu work there; the flowsheet constructor keeps none.
+            Background = Brushes.Transparent;
 
             _layers = new List<Layer>();
             _curLayer = new Layer(IconPanel);
@@ -315,7 +318,7 @@ namespace IconCtrl
                 TransformGroup tg = (TransformGroup)RootPanel.RenderTransform;
                 ScaleTransform st = (ScaleTransform)tg.Children[0];
                 st.ScaleX = scale;
-                st.ScaleY = scale;
+                st.ScaleY = _hysysicon ? -scale : scale;
                 TranslateTransform tt = (TranslateTransform)tg.Children[1];
                 tt.X = bx;
                 tt.Y = by;

@@ -410,11 +410,9 @@ namespace IconCtrl
                 }
                 else if (_inInsert == "Icon") //drop it here
                 {
-                    // The icon mode ends after a single drop, but here no "Insert off" event is
-                    // fired, unlike in CancelInsert.
+                    // The icon mode ends after a single drop, as CancelInsert ends every insert.
                     LoadComponent(_insertIcon, x, y);
-                    _inInsert = null; //cancel inserting a new element
-                    Cursor = Cursors.Arrow;
+                    CancelInsert();
                 }
             }
             else //null _inInsert, (re)current may be set here
@@ -549,7 +547,8 @@ namespace IconCtrl
             // Transform order is scale, then translate. Some code reads the translate by its
             // index, so a new child must not be put in front of it.
             TransformGroup transformGroup = new TransformGroup();
-            transformGroup.Children.Add(new ScaleTransform(_scale, _scale));
+            // An icon loaded with the flip flag keeps a negative ScaleY.
+            transformGroup.Children.Add(new ScaleTransform(_scale, _hysysicon ? -_scale : _scale));
             // If no offset was stored, the origin is placed at the centre of the control.
             if (_bx != 0 || _by != 0)
             {

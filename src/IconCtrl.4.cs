@@ -980,6 +980,15 @@ namespace IconCtrl
             this._attrib = new System.Xml.XmlDocument();
             string xml = global::IconCtrl.Properties.Resources.Attributes;
             this._attrib.LoadXml(xml);
+            // The icon's bound parameters read the new document, also when the control has
+            // already loaded; the built-in gradients are loaded here when none are set, as in Load.
+            this.IconPanel.DataContext = this._attrib.DocumentElement;
+            if (this._gradientsnode == null)
+            {
+                System.Xml.XmlDocument xmlDocument = new System.Xml.XmlDocument();
+                xmlDocument.LoadXml(global::IconCtrl.Properties.Resources.Gradients);
+                this._gradientsnode = xmlDocument.DocumentElement;
+            }
             // The icon counts as a HYSYS icon when any port has a "moniker" attribute. Such icons
             // are drawn with Y flipped.
             this._hysysicon = (node.SelectSingleNode("y:Port/attribute::moniker", nsmgr) != null);

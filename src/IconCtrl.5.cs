@@ -822,7 +822,8 @@ namespace IconCtrl
          double updiff = ((scroller.ViewportWidth - (xmax - xmin) * ratio) / 2);
          double vpdiff = ((scroller.ViewportHeight - (ymax - ymin) * ratio) / 2);
          scroller.ScrollToHorizontalOffset(newwidth / 2 + xmin * ratio - updiff);
-         scroller.ScrollToVerticalOffset(newheight / 2 + ymin * ratio - vpdiff);
+         // With Y flipped the top of the icon on screen is -ymax.
+         scroller.ScrollToVerticalOffset(newheight / 2 + (_hysysicon ? -ymax : ymin) * ratio - vpdiff);
       }
 
       public void ZoomBack()

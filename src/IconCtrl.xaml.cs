@@ -743,6 +743,12 @@ namespace IconCtrl
         /// </summary>
         private void DeleteObject(BaseObj obj)
         {
+            // A Text's label Rectangle, selected by a click on the frame, stands for its Text.
+            if (obj is Element && ((Element)obj).OnLabel)
+            {
+                ((Element)obj).ShowHandles(false);
+                obj = (BaseObj)((Element)obj).Parent;
+            }
             if (obj is Element)
             {
                 AddToHistory(HistoryCode.Delete, HistorySubcode.Delete, obj);
