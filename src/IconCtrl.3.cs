@@ -581,13 +581,7 @@ namespace IconCtrl
                 _adsmap.LoadXml(reader.ReadToEnd());
             }
             IconPanel.DataContext = _attrib.DocumentElement; //setup ContextMenu properties
-            if (_gradientsnode == null) //default gradient
-            {
-                string xml = Properties.Resources.Gradients;
-                XmlDocument gradientdocument = new XmlDocument();
-                gradientdocument.LoadXml(xml);
-                _gradientsnode = gradientdocument.DocumentElement;
-            }
+            LoadDefaultGradients();
             // On a PFS sheet the control stops here, so the grid, parameter editor, port locator
             // and context menu are never set up. Code run later must allow for them being null.
             if (_onPfs) //separated from IconCtrl in PFS direct file access
@@ -613,6 +607,19 @@ namespace IconCtrl
         public string GradientsData
         {
             get { return Properties.Resources.Gradients; }
+        }
+
+        /// <summary>
+        /// Loads the built-in gradients when none are set.
+        /// </summary>
+        private void LoadDefaultGradients()
+        {
+            if (_gradientsnode == null) //default gradient
+            {
+                XmlDocument gradientdocument = new XmlDocument();
+                gradientdocument.LoadXml(Properties.Resources.Gradients);
+                _gradientsnode = gradientdocument.DocumentElement;
+            }
         }
 
         private void SetupWholeList()

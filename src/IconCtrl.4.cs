@@ -920,13 +920,7 @@ namespace IconCtrl
                 string xml = global::IconCtrl.Properties.Resources.Attributes;
                 this._attrib.LoadXml(xml);
             }
-            if (this._gradientsnode == null)
-            {
-                string xml2 = global::IconCtrl.Properties.Resources.Gradients;
-                System.Xml.XmlDocument xmlDocument = new System.Xml.XmlDocument();
-                xmlDocument.LoadXml(xml2);
-                this._gradientsnode = xmlDocument.DocumentElement;
-            }
+            this.LoadDefaultGradients();
             this.RemoveLocalColors();
             this.ClearAnchors();
             this.LoadContext(node, nsmgr, 0);
@@ -983,12 +977,7 @@ namespace IconCtrl
             // The icon's bound parameters read the new document, also when the control has
             // already loaded; the built-in gradients are loaded here when none are set, as in Load.
             this.IconPanel.DataContext = this._attrib.DocumentElement;
-            if (this._gradientsnode == null)
-            {
-                System.Xml.XmlDocument xmlDocument = new System.Xml.XmlDocument();
-                xmlDocument.LoadXml(global::IconCtrl.Properties.Resources.Gradients);
-                this._gradientsnode = xmlDocument.DocumentElement;
-            }
+            this.LoadDefaultGradients();
             // The icon counts as a HYSYS icon when any port has a "moniker" attribute. Such icons
             // are drawn with Y flipped.
             this._hysysicon = (node.SelectSingleNode("y:Port/attribute::moniker", nsmgr) != null);
