@@ -119,8 +119,9 @@ namespace IconCtrl
                 Port port = parent.FindPort(pname);
                 if (port != null)
                 {
+                    // Tagged as the handles are, so the AnchorSelector can free or move it.
+                    port.TagAnchor(null, this, reverse);
                     port.SetOffset(dx, dy);
-                    _ports.Add(port);
                 }
             }
 

@@ -263,6 +263,7 @@ namespace IconCtrl
         /// </summary>
         public void TagAnchor(Anchor anchor, bool reversedirection)
         {
+            if (_anchor != null) { _anchor.UntagHandle(this); }
             anchor.TagHandle(this);
             _anchor = anchor;
             _reversedirection = reversedirection;

@@ -979,14 +979,11 @@ namespace IconCtrl
             this.IconPanel.DataContext = this._attrib.DocumentElement;
             this.LoadDefaultGradients();
             // The icon counts as a HYSYS icon when any port has a "moniker" attribute. Such icons
-            // are drawn with Y flipped.
+            // are drawn with Y flipped; the Y scale is written as SetPosition writes it.
             this._hysysicon = (node.SelectSingleNode("y:Port/attribute::moniker", nsmgr) != null);
-            if (this._hysysicon)
-            {
-                TransformGroup transformGroup = (TransformGroup)this.RootPanel.RenderTransform;
-                ScaleTransform scaleTransform = (ScaleTransform)transformGroup.Children[0];
-                scaleTransform.ScaleY = -1.0;
-            }
+            TransformGroup transformGroup = (TransformGroup)this.RootPanel.RenderTransform;
+            ScaleTransform scaleTransform = (ScaleTransform)transformGroup.Children[0];
+            scaleTransform.ScaleY = (this._hysysicon ? -this._scale : this._scale);
             if (context == null)
             {
                 context = node.SelectSingleNode("y:Context", nsmgr);

@@ -259,6 +259,7 @@ namespace IconCtrl
       {
          if (_portlist != null)
             _portlist.RemoveAll();
+         _ports.Clear();
          _portcounter = 0;
          bool bStatic = false;
          if (KBase)

@@ -550,6 +550,7 @@ namespace IconCtrl
         {
             if (anchor != null)
             {
+                if (_anchor != null) { _anchor.UntagPort(this); }
                 anchor.TagPort(this);
                 _anchor = anchor;
                 _anchordx = _x - anchor.X;
@@ -562,7 +563,7 @@ namespace IconCtrl
             }
         }
         /// <summary>
-        /// Leaves the anchor's list, also when it was tagged there from a y:Anchor's y:Port.
+        /// Leaves the given anchor's list; _anchor is cleared only when it is that anchor.
         /// </summary>
         public void UntagAnchor(Anchor anchor)
         {
