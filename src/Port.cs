@@ -548,9 +548,9 @@ namespace IconCtrl
         /// </summary>
         public override void TagAnchor(string id, Anchor anchor, bool reversedirection)
         {
+            if (_anchor != null) { _anchor.UntagPort(this); }
             if (anchor != null)
             {
-                if (_anchor != null) { _anchor.UntagPort(this); }
                 anchor.TagPort(this);
                 _anchor = anchor;
                 _anchordx = _x - anchor.X;
@@ -558,7 +558,6 @@ namespace IconCtrl
             }
             else
             {
-                if (_anchor != null) { _anchor.UntagPort(this); }
                 _anchor = null;
             }
         }
