@@ -167,14 +167,13 @@ namespace IconCtrl
 
                 if (!_storyboards.ContainsKey(name0)) {
                     _storyboards.Add(name0, sb);
-                    _animated.Add(name0, false);
+                    _animated.Add(name0, animbrushes[i].IsRunning);
                 }
 
                 sb.Begin(ctrl, true);
 
-                // The shared storyboard is begun again on every stop added, and its running state
-                // follows the child brush, while _animated for that name stays false until Run
-                // changes it.
+                // The shared storyboard is begun again on every stop added, and its running state,
+                // like _animated for that name, follows the child brush.
                 if (!animbrushes[i].IsRunning)
                 {
                     sb.Pause(ctrl);
@@ -365,6 +364,13 @@ namespace IconCtrl
                 _storyboards[brushName].Pause(_ctrl);
             }
 
+            // Stops that share the child brush share its storyboard: it is emptied once, and each
+            // stop adds its animation back.
+            if (!runflag)
+            {
+                _storyboards[brushName].Children.Clear();
+            }
+
             for (int i = 0; i < _animbrushes.Length; i++)
             {
                 AnimatedBrush ab = _animbrushes[i];
@@ -378,7 +384,6 @@ namespace IconCtrl
                     // reconfigure the animation
 
                     Storyboard sb = _storyboards[brushName];
-                    sb.Children.Clear();
 
                     string targetName = _name + "stop" + i.ToString();
 

@@ -32,6 +32,9 @@ namespace IconCtrl {
             _sp = -1;
             _opsp = -1;
             List<string> tokens = Split(expr);
+            // Each token pushes at most one value or operator.
+            _stack = new double[tokens.Count];
+            _opstack = new string[tokens.Count];
             for (int t = 0; t < tokens.Count; t++)
             {
                 switch (tokens[t])
@@ -119,9 +122,9 @@ namespace IconCtrl {
             for (int i = 0; i < expr.Length; i++)
             {
                 Char ch = expr[i];
-                // A "-" starts a number only when none is pending, so "5-3" gives "5", "-3" and no
-                // operator, and evaluates to -3.
-                if (Char.IsDigit(ch) || ch == '.' || ((num == "") && ch == '-'))
+                // A "-" starts a number only at the start or after an operator or "(", so "5-3" and
+                // "(5)-3" subtract and "5*-3" multiplies by -3.
+                if (Char.IsDigit(ch) || ch == '.' || ((num == "") && ch == '-' && (l.Count == 0 || "(+-*/".Contains(l[l.Count - 1]))))
                 {
                     num += ch;
                     continue;

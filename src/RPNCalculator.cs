@@ -7,7 +7,7 @@ namespace IconCtrl
     public class RPNCalculator
     {
         /// <summary>
-        /// Fixed depth of 4; deeper expressions overflow the array.
+        /// Sized to the tokens of each expression.
         /// </summary>
         double[] _stack;
         int _sp;
@@ -23,12 +23,15 @@ namespace IconCtrl
         {
             // The value itself is pushed first, so "2 *" doubles it: value 3 gives 6.
             double symbol = 0;
+            _sp = -1;
             if (values == null)
             {
                 if (String.IsNullOrEmpty(value))
                     return 0;
                 _stack[++_sp] = double.Parse(value, CultureInfo.InvariantCulture.NumberFormat);
                 symbol = _stack[0];
+                if (String.IsNullOrEmpty(expr))
+                    return symbol;
             }
             else
             {
@@ -36,6 +39,7 @@ namespace IconCtrl
                     return 0;
             }
             string[] tokens = expr.Split(' ');
+            Array.Resize(ref _stack, tokens.Length + 1);
             for (int t = 0; t < tokens.Length; t++)
             {
                 switch (tokens[t])
@@ -90,13 +94,14 @@ namespace IconCtrl
         //convert back operation
         public double ReverseCalculate(Object[] values, string value, string expr)
         {
-            if (values == null)
-            {
+            // The value is what is undone, also when values feed the "@n" tokens.
+            _sp = -1;
             if (String.IsNullOrEmpty(value))
                 return 0;
 
             _stack[++_sp] = double.Parse(value, CultureInfo.InvariantCulture.NumberFormat);
-            }
+            if (String.IsNullOrEmpty(expr))
+                return _stack[_sp];
 
             string op = "";
             string[] tokens = expr.Split(' ');

@@ -19,6 +19,15 @@ namespace IconCtrl.Tests
             Assert.Equal(2.0, new Calculator().Calculate(null, "8", "$/4"));
             // A "-" with no number pending starts a negative number.
             Assert.Equal(-6.0, new Calculator().Calculate(null, "3", "$*-2"));
+            // After ")" or a space a "-" is the operator.
+            Assert.Equal(2.0, new Calculator().Calculate(null, "3", "($)-1"));
+            Assert.Equal(2.0, new Calculator().Calculate(null, "3", "$ -1"));
+        }
+
+        [Fact]
+        public void InfixTakesMoreThanFourOperands()
+        {
+            Assert.Equal(7.0, new Calculator().Calculate(null, "3", "$+1+1+1+1"));
         }
 
         [Fact]
@@ -53,6 +62,28 @@ namespace IconCtrl.Tests
         public void PostfixCalculatesFromBoundValue()
         {
             Assert.Equal(7.0, new RPNCalculator().Calculate(null, "3", "2 * 1 +"));
+            Assert.Equal(15.0, new RPNCalculator().Calculate(null, "5", "1 2 3 4 + + + +"));
+        }
+
+        [Fact]
+        public void PostfixWithoutExpressionKeepsTheValue()
+        {
+            Assert.Equal(3.0, new RPNCalculator().Calculate(null, "3", ""));
+            Assert.Equal(3.0, new RPNCalculator().Calculate(null, "3", null));
+            Assert.Equal(3.0, new RPNCalculator().ReverseCalculate(null, "3", ""));
+            Assert.Equal(3.0, new RPNCalculator().ReverseCalculate(null, "3", null));
+        }
+
+        // One converter call after another on the same calculator.
+        [Fact]
+        public void PostfixCalculatorCanBeReused()
+        {
+            RPNCalculator c = new RPNCalculator();
+            for (int i = 0; i < 5; i++)
+            {
+                Assert.Equal(7.0, c.Calculate(null, "3", "2 * 1 +"));
+                Assert.Equal(3.0, c.ReverseCalculate(null, "7", "2 * 1 +"));
+            }
         }
 
         // Calc.ConvertBack undoes the postfix operations from the last to the first.
@@ -61,6 +92,8 @@ namespace IconCtrl.Tests
         {
             Assert.Equal(3.0, new RPNCalculator().ReverseCalculate(null, "7", "2 * 1 +"));
             Assert.Equal(3.0, new RPNCalculator().ReverseCalculate(null, "-3.5", "10 - 2 /"));
+            // With values, the value is undone back to the first operand.
+            Assert.Equal(2.0, new RPNCalculator().ReverseCalculate(new object[] { "2", "5" }, "7", "@1 @2 +"));
         }
 
         [Fact]
