@@ -127,6 +127,10 @@ namespace IconCtrl {
                 BindingOperations.SetBinding(brush, SolidColorBrush.ColorProperty, binding);
             }
             else {
+                if (color == "Default") {
+                    color = "Black";
+                }
+
                 brush.Color = ColorFromString(color);
             }
             _polygon.Fill = brush;
@@ -224,9 +228,8 @@ namespace IconCtrl {
                         ((RotateTransform)tg.Children[0]).Angle = GetDouble(node, "Angle");
                         break;
                     case "ScaleTransform":
-                        // Only the stored scale string changes here; the live ScaleTransform keeps
-                        // its value until ChangeSize is called.
-                        _scale = GetString(node, "ScaleX");
+                        // The stored scale string and the live ScaleTransform change together.
+                        ChangeSize(GetString(node, "ScaleX"));
                         break;
                     case "TranslateTransform":
                         ((TranslateTransform)tg.Children[2]).X = GetDouble(node, "X");

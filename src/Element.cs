@@ -116,6 +116,8 @@ namespace IconCtrl
         public void SetElement(UIElement element)
         {
             _element = element;
+            // Taken off first, so a replaced element does not answer a click twice.
+            MouseLeftButtonDown -= new MouseButtonEventHandler(_element_MouseDown);
             MouseLeftButtonDown += new MouseButtonEventHandler(_element_MouseDown);
             Children.Add(element);
         }
@@ -520,7 +522,7 @@ namespace IconCtrl
             // none the test fails.
             double xmin = 1e30, xmax = -1e30, ymin = 1e30, ymax = -1e30;
             GetField(ref xmin, ref xmax, ref ymin, ref ymax);
-            if (xmin >= rect.Left && xmax <= rect.Right && ymin >= rect.Top && ymax <= rect.Bottom)
+            if (xmin <= xmax && xmin >= rect.Left && xmax <= rect.Right && ymin >= rect.Top && ymax <= rect.Bottom)
                 return true;
             return false;
         }
@@ -725,7 +727,7 @@ namespace IconCtrl
                         // Empty pieces from repeated spaces and non-numeric pieces are skipped
                         // when building the dash array, unlike the animation code which parses
                         // every piece.
-                        if (pattern[i] != "" && double.TryParse(pattern[i], out val))
+                        if (pattern[i] != "" && double.TryParse(pattern[i], NumberStyles.Float, CultureInfo.InvariantCulture, out val))
                             dc.Add(val);
                     }
                     shape.StrokeDashArray = dc;

@@ -185,9 +185,13 @@ namespace IconCtrl
           _y2 = cy - (_y2 - cy);
           break;
       }
-      // The shape, the handles and the position node are refreshed in turn so that all three show
-      // the new end points.
+      // The shape, the arrowheads, the handles and the position node are refreshed in turn so that
+      // all of them show the new end points.
       Refresh();
+      if (_atstart != null)
+        _atstart.Move(_x1,_y1,_x2,_y2);
+      if (_atend != null)
+        _atend.Move(_x2,_y2,_x1,_y1);
       RefreshHandles();
       UpdateValues(0,0);
     }

@@ -145,8 +145,8 @@ namespace IconCtrl
 
 		/// <summary>
 		/// Wraps an existing Path loaded from XAML. The geometry must be a StreamGeometry holding
-		/// one arc; ExtractAnchors casts to it and parses its text. Its outline bounds are cached
-		/// in _rect for GetField.
+		/// one arc; ExtractAnchors casts to it and parses its text. Its outline bounds are kept
+		/// in _rect, which GetField measures again.
 		/// </summary>
 		public Path(System.Windows.Shapes.Path path)
 			: base((UIElement)path)
@@ -290,7 +290,7 @@ namespace IconCtrl
 				num4 = Math.Atan(num3 / num2) / Math.PI * 180.0;
 				if (num2 < 0.0)
 				{
-					num4 = 180.0 - num4;
+					num4 = 180.0 + num4;
 				}
 			}
 			else
@@ -312,7 +312,7 @@ namespace IconCtrl
 				num4 = Math.Atan(num3 / num2) / Math.PI * 180.0;
 				if (num2 < 0.0)
 				{
-					num4 = 180.0 - num4;
+					num4 = 180.0 + num4;
 				}
 			}
 			else
@@ -325,9 +325,12 @@ namespace IconCtrl
 				}
 			}
 			_endangle = (int)(num4 + 0.5);
-			// The sweep stored here is the absolute difference with no wrap. Start 350 and end 10
-			// give 340, not 20. ChangeValue uses a different, wrapped rule.
-			_angle = Math.Abs(_endangle - _startangle);
+			// The sweep wraps as in ChangeValue, so start 350 and end 10 give 20.
+			_angle = _endangle - _startangle;
+			if (_angle < 0.0)
+			{
+				_angle += 360.0;
+			}
 		}
 
 		/// <summary>
@@ -1025,8 +1028,7 @@ namespace IconCtrl
 						string text7 = anchor.GetParam("yconv").Replace(' ', '_');
 						if (_points[3].Y != 0.0)
 						{
-							// In this branch the Y centre is negated before it is appended, unlike
-							// the X branch.
+							// The centre is negated before it is appended, as in the X branch.
 							text7 = "(" + text7 + ")+" + (-_points[3].Y).ToString(CultureInfo.InvariantCulture.NumberFormat);
 						}
 						text4 = "{Binding XPath=" + param2 + ",Converter={StaticResource Calc},ConverterParameter=" + text7 + "}";
@@ -1037,7 +1039,7 @@ namespace IconCtrl
 						string text8 = anchor.GetParam("xconv").Replace(' ', '_');
 						if (_points[3].X != 0.0)
 						{
-							text8 = "(" + text8 + ")+" + _points[3].X.ToString(CultureInfo.InvariantCulture.NumberFormat);
+							text8 = "(" + text8 + ")+" + (-_points[3].X).ToString(CultureInfo.InvariantCulture.NumberFormat);
 						}
 						text3 = "{Binding XPath=" + param3 + ",Converter={StaticResource Calc},ConverterParameter=" + text8 + "}";
 					}
@@ -1193,6 +1195,8 @@ namespace IconCtrl
 
 		public override void GetField(ref double minx, ref double maxx, ref double miny, ref double maxy)
 		{
+			// Measured again, since moves, resizes and typed values change the arc.
+			_rect = ((System.Windows.Shapes.Path)(object)_element).Data.GetOutlinedPathGeometry().Bounds;
 			if (_rect.Left < minx)
 			{
 				minx = _rect.Left;

@@ -19,6 +19,7 @@ namespace IconCtrl
     // By ReadXml.FromElement, ScanContainer, ReadXml.GetNamedProperty
     public PolyCurve(System.Windows.Shapes.Path path) : base(path)
     {
+      _path = path;
       ExtractAnchors();
       InitializeAnchored(_points.Count);
       AddBack();

@@ -290,7 +290,7 @@ namespace IconCtrl
           {
             for (int i = 0; i < _pointnodes.Count; i++)
             {
-              _pointnodes[i].Attributes["delete"].Value = "Visible";
+              AddAttribute(_pointnodes[i], "delete", "Visible");
             }
           }
         }
@@ -438,8 +438,9 @@ namespace IconCtrl
 
     public void DeletePoint(Point p)
     {
-      // Removes the matching point but always drops the last node; RefreshPointNodes then rewrites
-      // names and coordinates from _points so the nodes match again.
+      // Removes the matching point and its anchor slot but always drops the last node;
+      // RefreshPointNodes then rewrites names and coordinates from _points so the nodes match again.
+      _anchored.RemoveAt(_points.IndexOf(p));
       _points.Remove(p);
       XmlNode node = _pointnodes[_pointnodes.Count - 1];
       _pointnodes.Remove(node);

@@ -59,7 +59,7 @@ namespace IconCtrl
             }
             else if (count == 1)    // parametric polyline
             {
-                // With one point, arrowheads requested by the Tag would read _points[1] and fail.
+                // One point gives no direction, so arrowheads requested by the Tag are not made.
                 _parametric = true;
             }
             _points = new List<Point>();
@@ -72,14 +72,14 @@ namespace IconCtrl
                 p.Stroke = MappedBrush("Color");
             }
             // Parse arrow config from tag
-            if ((string)p.Tag == "BothArrows" || (string)p.Tag == "StartArrow")
+            if (!_parametric && ((string)p.Tag == "BothArrows" || (string)p.Tag == "StartArrow"))
             {
                 _arrowAtStart = true;
                 // Passes colorset false so the arrow gets the "Default" colour; GetXml recolours
                 // it on first export.
                 AddArrow("ArrowAtStart", true, false);
             }
-            if ((string)p.Tag == "BothArrows" || (string)p.Tag == "EndArrow")
+            if (!_parametric && ((string)p.Tag == "BothArrows" || (string)p.Tag == "EndArrow"))
             {
                 _arrowAtEnd = true;
                 AddArrow("ArrowAtEnd", true, false);

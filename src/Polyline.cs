@@ -18,11 +18,13 @@ namespace IconCtrl
 		Shapes.Polyline _back;
 
 		/// <summary>
-		/// Plot origin: the first point as of the last GetXml. Plotted values are offsets from it
-		/// and stay zero until GetXml runs.
+		/// Plot origin: the first point as of the last GetXml, less the first plotted value it
+		/// shows. Plotted values are offsets from it and stay zero until GetXml runs.
 		/// </summary>
 		double _bx;
 		double _by;
+		double _px0;
+		double _py0;
 		string _xyparam;
 		string _xconv;
 		string _yconv;
@@ -68,8 +70,12 @@ namespace IconCtrl
 			AddAttribute(_node, "xyparam", _xyparam);
 			AddAttribute(_node, "xconv", _xconv);
 			AddAttribute(_node, "yconv", _yconv);
-			_bx = _points[0].X;
-			_by = _points[0].Y;
+			// A cleared plot leaves no points, and the origin stays.
+			if (_points.Count > 0)
+			{
+				_bx = _points[0].X - _px0;
+				_by = _points[0].Y - _py0;
+			}
 			return _node;
 		}
 
@@ -79,7 +85,8 @@ namespace IconCtrl
 			bool bf = (_atend != null && _atend.IsVisible);
 			string str = "<Polyline ";
 			str += SaveVisibility();
-			str += " Points=" + "\"" + GetPoints() + "\"";
+			// A plot with no data is written as its origin, the single point a plot loads from.
+			str += " Points=" + "\"" + (_points.Count > 0 ? GetPoints() : _bx.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat) + "," + _by.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat)) + "\"";
 			str += SimpleProperty();
 			// Only one Tag is written. The base constructor reads it back to restore the arrows.
 			if (bs && bf)
@@ -174,8 +181,8 @@ namespace IconCtrl
 				Refresh();
 				return;
 			}
-			string[] px = PlotX.Trim().Split(' ');
-			string[] py = PlotY.Trim().Split(' ');
+			string[] px = PlotX.Trim().Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+			string[] py = PlotY.Trim().Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 			if (px.Length != py.Length)
 				return;
 
@@ -186,13 +193,17 @@ namespace IconCtrl
 				string ss = px[i];
 				if (String.IsNullOrEmpty(_xconv) == false)
 					ss = (string)calc.Convert(ss, null, _xconv, null);
-				// Uses the current culture, unlike the invariant parsing elsewhere; a token that
-				// won't parse throws FormatException.
-				double x = double.Parse(ss);
+				// Invariant, as Calc writes it; a token that won't parse throws FormatException.
+				double x = double.Parse(ss, System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
 				ss = py[i];
 				if (String.IsNullOrEmpty(_yconv) == false)
 					ss = (string)calc.Convert(ss, null, _yconv, null);
-				double y = double.Parse(ss);
+				double y = double.Parse(ss, System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
+				if (i == 0)
+				{
+					_px0 = x;
+					_py0 = y;
+				}
 				Point p = new Point(_bx + x, _by + y);
 				_points.Add(p);
 			}

@@ -717,7 +717,7 @@ namespace IconCtrl
                 double right = _x + _width;
                 double space = x - _bx - right;
                 width = _width + space * 2;
-                _x = x - width;
+                _x = x - _bx - width;
                 height = _height;
             }
             else if (handle[0] == 'N')

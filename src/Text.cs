@@ -1048,8 +1048,8 @@ namespace IconCtrl
         }
 
         /// <summary>
-        /// The x used for the TextBlock transform and the new-label Viewbox is the left edge. The
-        /// existing-Viewbox branch writes _x as it is.
+        /// The x used for the TextBlock transform and the Viewbox is the left edge. A read-only
+        /// label with a Viewbox keeps the left edge in _x and writes it as it is.
         /// </summary>
         public override string GenXaml(bool bCurrent, bool ResolveAnchor, double offx = 0, double offy = 0, bool independent = false)
         {
@@ -1080,7 +1080,7 @@ namespace IconCtrl
             {
                 str += "<Viewbox";
                 str += " StretchDirection=\"Both\" Stretch=\"Uniform\"";
-                str += " Canvas.Left=\"" + _x.ToString(CultureInfo.InvariantCulture.NumberFormat) + "\"";
+                str += " Canvas.Left=\"" + (_textbox != null ? x : _x).ToString(CultureInfo.InvariantCulture.NumberFormat) + "\"";
                 str += " Canvas.Top=\"" + _y.ToString(CultureInfo.InvariantCulture.NumberFormat) + "\"";
                 str += " Width=\"" + _width.ToString(CultureInfo.InvariantCulture.NumberFormat) + "\"";
                 str += " Height=\"" + _height.ToString(CultureInfo.InvariantCulture.NumberFormat) + "\"";
@@ -1358,7 +1358,7 @@ namespace IconCtrl
                 fragment += "</metadata>";
             }
  
-            fragment += "<text fill=\"black\" " + "x=\"" + _x + "\" " + "y=\"" + _y + "\">";
+            fragment += "<text fill=\"black\" " + "x=\"" + _x.ToString(CultureInfo.InvariantCulture.NumberFormat) + "\" " + "y=\"" + _y.ToString(CultureInfo.InvariantCulture.NumberFormat) + "\">";
             fragment += text;
             fragment += "</text>";
 
@@ -1545,9 +1545,9 @@ namespace IconCtrl
         }
 
         /// <summary>
-        /// Converts world to device coordinates. If the shown text differed from the raw text, the
-        /// box is re-measured first, and the size difference is split for centered text so the
-        /// anchor stays put.
+        /// Converts world to device coordinates. If the shown text differed from the text it should
+        /// show (parameters resolved while read-only), the box is re-measured first, and the size
+        /// difference is split for centered text so the anchor stays put.
         /// </summary>
         public override void WcToDvc(ViewCoeff coeff)
         {
@@ -1555,10 +1555,11 @@ namespace IconCtrl
             coeff.WcToDvc(_wx, _wy, out dx, out dy);
 
             bool bChange = false;
+            string text = _textbox.IsReadOnly ? ConvertParam(_text) : _text;
 
-            if (_textbox.Text != _text)
+            if (_textbox.Text != text)
             {
-                _textbox.Text = _text;
+                _textbox.Text = text;
                 bChange = true;
             }
 

@@ -238,11 +238,11 @@ namespace IconCtrl
             // update the textbox text binding
             if (property == "TextMap")
             {
-                // "----" and "None" clear the mapping, but the existing binding on the box is left
-                // in place.
+                // "----" and "None" clear the mapping and the binding on the box.
                 if (value == "----" || value == "None")
                 {
                     _textmap = "";
+                    BindingOperations.ClearBinding(_element, TextBox.TextProperty);
                     return;
                 }
                 _textmap = value;
