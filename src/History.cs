@@ -398,12 +398,20 @@ namespace IconCtrl
         }
 
         /// <summary>
-        /// Always replays in insertion order, whatever m_reverse is set to.
+        /// Replays in the order opposite to Undo's.
         /// </summary>
         public override void Redo(IconCtrl iconctrl, ref List<string> modified)
         { //undo순서와 역순으로 처리
-            foreach (History h in m_list)
-                h.Redo(iconctrl, ref modified);
+            if (m_reverse)
+            {
+                for (int i = m_list.Count - 1; i >= 0; i--)
+                    m_list[i].Redo(iconctrl, ref modified);
+            }
+            else
+            {
+                foreach (History h in m_list)
+                    h.Redo(iconctrl, ref modified);
+            }
         }
     }
 

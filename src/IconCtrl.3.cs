@@ -576,9 +576,11 @@ namespace IconCtrl
                 // The resource name must match the embedded resource exactly, or a null stream is
                 // returned and the reader throws.
                 Stream csvStream = assm.GetManifestResourceStream("IconCtrl.Ads-Metadata.xml");
-                StreamReader reader = new StreamReader(csvStream);
-                _adsmap = new XmlDocument();
-                _adsmap.LoadXml(reader.ReadToEnd());
+                using (StreamReader reader = new StreamReader(csvStream))
+                {
+                    _adsmap = new XmlDocument();
+                    _adsmap.LoadXml(reader.ReadToEnd());
+                }
             }
             IconPanel.DataContext = _attrib.DocumentElement; //setup ContextMenu properties
             LoadDefaultGradients();

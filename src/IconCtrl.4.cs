@@ -451,7 +451,7 @@ namespace IconCtrl
                         {
                             text4,
                             "max=\"",
-                            xmlNode.Attributes["max"].Value,
+                            System.Security.SecurityElement.Escape(xmlNode.Attributes["max"].Value),
                             "\" "
                         });
                     }
@@ -462,14 +462,13 @@ namespace IconCtrl
                         {
                             text5,
                             "min=\"",
-                            xmlNode.Attributes["min"].Value,
+                            System.Security.SecurityElement.Escape(xmlNode.Attributes["min"].Value),
                             "\" "
                         });
                     }
                     text += ">";
-                    // InnerText and the attribute values are put in without escaping, so special
-                    // XML characters in them would land in the output as they are.
-                    text += xmlNode.InnerText;
+                    // The value and the limits are escaped, so special XML characters stay text.
+                    text += System.Security.SecurityElement.Escape(xmlNode.InnerText);
                     text += "</item>";
                 }
             }
@@ -560,18 +559,22 @@ namespace IconCtrl
             int num = 0;
             foreach (System.Xml.XmlNode xmlNode in this._attrib.DocumentElement.ChildNodes)
             {
-                // The first pass only counts, so an icon with no context entries leaves any
-                // existing Context element as it is and does not create an empty one.
+                // The first pass only counts, so an icon with no context entries loses any
+                // existing Context element and does not get an empty one.
                 if (xmlNode.Attributes["type"] != null && (xmlNode.Attributes["override"] != null || xmlNode.Attributes["global"] != null && xmlNode.Attributes["global"].Value == "False"))
                 {
                     num++;
                 }
             }
+            System.Xml.XmlNode xmlNode2 = root.SelectSingleNode("y:Context", nsmgr);
             if (num == 0)
             {
+                if (xmlNode2 != null)
+                {
+                    root.RemoveChild(xmlNode2);
+                }
                 return;
             }
-            System.Xml.XmlNode xmlNode2 = root.SelectSingleNode("y:Context", nsmgr);
             if (xmlNode2 == null)
             {
                 xmlNode2 = root.OwnerDocument.CreateElement("Context", nsmgr.LookupNamespace("y"));

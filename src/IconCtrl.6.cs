@@ -300,8 +300,8 @@ namespace IconCtrl
                 Shapes.Line line = new Shapes.Line();
                 line.X1 = x;
                 line.X2 = x;
-                line.Y1 = -actualWidth;
-                line.Y2 = actualWidth;
+                line.Y1 = -actualHeight;
+                line.Y2 = actualHeight;
                 if (((int)(Math.Abs(x)) % 50) == 0) { line.Stroke = Brushes.Gray; }
                 else { line.Stroke = Brushes.LightGray; }
                 line.StrokeThickness = 0.5;
@@ -310,8 +310,8 @@ namespace IconCtrl
                 line = new Shapes.Line();
                 line.X1 = -x;
                 line.X2 = -x;
-                line.Y1 = -actualWidth;
-                line.Y2 = actualWidth;
+                line.Y1 = -actualHeight;
+                line.Y2 = actualHeight;
                 if (((int)(Math.Abs(x)) % 50) == 0) { line.Stroke = Brushes.Gray; }
                 else { line.Stroke = Brushes.LightGray; }
                 line.StrokeThickness = 0.5;

@@ -479,7 +479,8 @@ namespace IconCtrl
                                 el = _elements[index];
                             }
                             // Delete removes the element in this row and also every checked
-                            // element; only the single element gets a history entry.
+                            // element; only the single element and the checked members of a group,
+                            // which their group deletes, get a history entry.
                             if (cc.Name == "Delete")
                             {
                                 // Single element
@@ -497,6 +498,11 @@ namespace IconCtrl
                                 {
                                     if (member == el)
                                         continue;
+                                    if (member.Parent is Group)
+                                    {
+                                        ((Group)member.Parent).ButtonCommand("Delete", member.DataNode);
+                                        continue;
+                                    }
                                     member.Delete();
                                     _elements.Remove(member);
                                     layer.Children.Remove(member);
@@ -916,6 +922,10 @@ namespace IconCtrl
                     var port2 = FindPort(node2);
                     if (port2 != null)
                     {
+                        if (port2 == _curport)
+                        {
+                            SetCurrent(null);
+                        }
                         AddToHistory(HistoryCode.Port, HistorySubcode.Delete, port2);
                         _ports.Remove(port2);
                         IconPanel.Children.Remove(port2);
