@@ -525,16 +525,16 @@ namespace IconCtrl
         }
 
         /// <summary>
-        /// Stops both animations and clears their parameters, so Run and UpdateAnimation ignore
-        /// this anchor afterwards.
+        /// Stops and removes both animations and clears their parameters, so Run and
+        /// UpdateAnimation ignore this anchor afterwards.
         /// </summary>
         public void ResetAnimation()
         {
             if (_xstoryboard != null)
             {
                 _xstoryboard.Pause(_parent);
-                var da = (DoubleAnimation)_xstoryboard.Children[0];
-                da.ClearValue(AnchorXProperty);
+                // The clocks leave the anchor, so the value set or bound next takes effect.
+                _xstoryboard.Remove(_parent);
 
                 _xstoryboard = null;
                 SetXParam("");
@@ -543,8 +543,8 @@ namespace IconCtrl
             if (_ystoryboard != null)
             {
                 _ystoryboard.Pause(_parent);
-                var da = (DoubleAnimation)_ystoryboard.Children[0];
-                da.ClearValue(AnchorYProperty);
+                // The clocks leave the anchor, so the value set or bound next takes effect.
+                _ystoryboard.Remove(_parent);
 
                 _ystoryboard = null;
                 SetYParam("");

@@ -110,9 +110,9 @@ using System.Xml;
 					}
 					if (property == "Command")
 					{
-						// A menu item's command string is stored in its Name; item_Click reads it
-						// from there.
-						item.Name = value;
+						// A menu item's command string, any text, is stored in its CommandParameter;
+						// item_Click reads it from there.
+						item.CommandParameter = value;
 						return;
 					}
 					return;
@@ -227,7 +227,7 @@ using System.Xml;
 					else
 					{
 						if (node.Attributes["Command"] != null)
-							item.Name = node.Attributes["Command"].Value;
+							item.CommandParameter = node.Attributes["Command"].Value;
 						item.Click += new RoutedEventHandler(item_Click);
 					}
 					_menu.AddItem(item);
@@ -256,7 +256,7 @@ using System.Xml;
 					else
 					{
 						if (node.Attributes["Command"] != null)
-							item.Name = node.Attributes["Command"].Value;
+							item.CommandParameter = node.Attributes["Command"].Value;
 						item.Click += new RoutedEventHandler(item_Click);
 					}
 					parent.Items.Add(item);
@@ -284,9 +284,9 @@ using System.Xml;
 		private void item_Click(object sender, RoutedEventArgs e)
 		{
 			MenuItem item = (MenuItem)sender;
-			if (!string.IsNullOrEmpty(item.Name))
+			if (!string.IsNullOrEmpty((string)item.CommandParameter))
 			{
-				var name = item.Name;
+				var name = (string)item.CommandParameter;
 				_parent.FireEvent("Command", name);
 				_parent.HideMenu();
 			}

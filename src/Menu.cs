@@ -153,9 +153,9 @@ namespace IconCtrl
 
             AddAttribute(node, "type", "MenuItem");
             AddAttribute(node, "header", (string)item.Header);
-            if (!string.IsNullOrEmpty(item.Name))
+            if (!string.IsNullOrEmpty((string)item.CommandParameter))
             {
-                AddAttribute(node, "command", item.Name);
+                AddAttribute(node, "command", (string)item.CommandParameter);
             }
 
             if (item.HasItems)
@@ -237,10 +237,10 @@ namespace IconCtrl
             {
                 SaveSubmenu(node, nsmgr, item);
             }
-            else if (!string.IsNullOrEmpty(item.Name))
+            else if (!string.IsNullOrEmpty((string)item.CommandParameter))
             {
                 // no submenu, we have a command
-                AddAttribute(node, "Command", item.Name);
+                AddAttribute(node, "Command", (string)item.CommandParameter);
             }
 
             return node;

@@ -81,6 +81,8 @@ namespace IconCtrl
 
 			_field.Children.Clear();
 			_field.RowDefinitions.Clear();
+			// The variable lists of the old rows go with them, before the model selection changes.
+			_adsmaps.Clear();
 			// Cleared so the first mapped row in the new document sets the model selection again
 			// in AddItem.
 			_modelmap.SelectedIndex = -1;
@@ -92,9 +94,8 @@ namespace IconCtrl
 			{
 				if (node.Attributes["type"] != null)
 				{
-					// A node lacking a "global" attribute throws here, although AddItem treats a
-					// missing one as global.
-					if (node.Attributes["global"].Value == "True")
+					// A node lacking a "global" attribute is global, as in AddItem.
+					if (node.Attributes["global"] == null || node.Attributes["global"].Value == "True")
 					{
 						if (node.Attributes["override"] != null)
 						{
@@ -636,10 +637,13 @@ namespace IconCtrl
 
 			if (cb.IsChecked.Value)
 			{
-				// The copy is imported into _context, marked local and tagged "override", then
-				// placed before the original so Reload shows it instead of the global node.
+				// The copy is imported into _context, marked global and tagged "override", as
+				// AddContext marks a loaded one, then placed before the original so Reload shows
+				// it instead of the global node.
 				var newnode = _context.ImportNode(node, true);
-				newnode.Attributes["global"].Value = "False";
+				var globalattrib = _context.CreateAttribute("global");
+				globalattrib.Value = "True";
+				newnode.Attributes.SetNamedItem(globalattrib);
 				var attrib = _context.CreateAttribute("override");
 				newnode.Attributes.Append(attrib);
 				_context.DocumentElement.InsertBefore(newnode, node);
@@ -679,6 +683,15 @@ namespace IconCtrl
 							if (fel.Tag == oldtag)
 							{
 								fel.Tag = newtag;
+							}
+							// Attribute editors (gradient, animation) and the enum list follow too.
+							else if (fel.Tag is XmlAttribute && ((XmlAttribute)fel.Tag).OwnerElement == oldtag)
+							{
+								fel.Tag = newtag.Attributes[((XmlAttribute)fel.Tag).Name];
+							}
+							if (fel.DataContext == oldtag)
+							{
+								fel.DataContext = newtag;
 							}
 						}
 					}

@@ -263,19 +263,19 @@ namespace IconCtrl
         /// <summary>
         /// Writes this port into the icon XML, creating the element if no match is found. In kbase
         /// mode the lookup uses _oldname, so a renamed port still finds its original element and
-        /// the name attribute is updated in place. _oldname is never reset here, so later saves
-        /// keep searching by the first name.
+        /// the name attribute is updated in place; _oldname then takes the new name for later saves.
         /// </summary>
         public void Save(XmlNode root, XmlNamespaceManager nsmgr)
         {
-            XmlNode node;
-            if (_kbase)
+            XmlNode node = null;
+            // The name is compared as a value, so any character may stand in it.
+            foreach (XmlNode port in root.SelectNodes("y:Port", nsmgr))
             {
-                node = root.SelectSingleNode("y:Port[@name='" + _oldname + "']", nsmgr);
-            }
-            else
-            {
-                node = root.SelectSingleNode("y:Port[@name='" + _name + "']", nsmgr);
+                if (port.Attributes["name"] != null && port.Attributes["name"].Value == (_kbase ? _oldname : _name))
+                {
+                    node = port;
+                    break;
+                }
             }
             if (node == null)
             {
@@ -288,6 +288,7 @@ namespace IconCtrl
                 if (_oldname != _name)
                 {
                     node.Attributes["name"].Value = _name;
+                    _oldname = _name;
                 }
             }
             AddAttribute(node, "updated", "true");
@@ -361,12 +362,12 @@ namespace IconCtrl
         }
         /// <summary>
         /// Emits an SVG port element. Coordinates are divided by 100 and the y sign is not flipped,
-        /// unlike Save. Names and groups are concatenated without XML escaping.
+        /// unlike Save. Names and groups are escaped for XML.
         /// </summary>
         public string GenSvg()
         {
             string xml = "<port ";
-            xml += "id=\"" + Name + "\" ";
+            xml += "id=\"" + System.Security.SecurityElement.Escape(Name) + "\" ";
             xml += "iotype=\"" + IOtype + "\" ";
             //save autostream info
             string direction = GetAutoStreamDirection();
@@ -376,7 +377,7 @@ namespace IconCtrl
             }
             if (_group != null)
             {
-                xml += "group=\"" + _group + "\" ";
+                xml += "group=\"" + System.Security.SecurityElement.Escape(_group) + "\" ";
             }
             xml += "x=\"" + (_x / 100).ToString(CultureInfo.InvariantCulture.NumberFormat) + "\" ";
             xml += "y=\"" + (_y / 100).ToString(CultureInfo.InvariantCulture.NumberFormat) + "\" ";
