@@ -288,9 +288,9 @@ namespace IconCtrl
                 if (_oldname != _name)
                 {
                     node.Attributes["name"].Value = _name;
-                    _oldname = _name;
                 }
             }
+            _oldname = _name;
             AddAttribute(node, "updated", "true");
             // The divisor undoes the load-time scaling: 100, or 2500 for the dx/dy format.
             // Example: _x=5000 in kbase mode saves as x=2.
