@@ -13,12 +13,6 @@ namespace IconCtrl {
         int _sp;
         int _opsp;
 
-        public Calculator()
-        {
-            _stack = new double[4];
-            _opstack = new string[4];
-        }
-
         public double Calculate(Object[] values, string value, string expr)
         {
             double symbol = 0;

@@ -145,14 +145,11 @@ namespace IconCtrl
 
 		/// <summary>
 		/// Wraps an existing Path loaded from XAML. The geometry must be a StreamGeometry holding
-		/// one arc; ExtractAnchors casts to it and parses its text. Its outline bounds are kept
-		/// in _rect, which GetField measures again.
+		/// one arc; ExtractAnchors casts to it and parses its text.
 		/// </summary>
 		public Path(System.Windows.Shapes.Path path)
 			: base((UIElement)path)
 		{
-			PathGeometry pathGeometry = path.Data.GetOutlinedPathGeometry();
-			_rect = pathGeometry.Bounds;
 			InitializeAnchored(5);
 			ExtractAnchors();
 			// Only a lowercase "z" marks the loaded data as closed. GetData and GetWData also
@@ -262,8 +259,6 @@ namespace IconCtrl
 			SetElement(path);
 			InitializeAnchored(5);
 			AddBack();
-			PathGeometry pathGeometry = path.Data.GetOutlinedPathGeometry();
-			_rect = pathGeometry.Bounds;
 		}
 
 		/// <summary>
