@@ -23,47 +23,47 @@ namespace IconCtrl
             // and the shared base definition stays unchanged.
             System.Xml.XmlNode gradientNode = this._gradientsnode.OwnerDocument.ImportNode(basenode.FirstChild, true);
             string innerXml = gradientNode.InnerText;
-            bool flag = false;
+            bool animated = false;
             System.Xml.XmlDocument xmlDocument = new System.Xml.XmlDocument();
             xmlDocument.LoadXml(innerXml);
-            System.Xml.XmlNodeList xmlNodeList = xmlDocument.DocumentElement.SelectNodes("//GradientStop");
+            System.Xml.XmlNodeList stops = xmlDocument.DocumentElement.SelectNodes("//GradientStop");
             // Stop numbering starts at 1 to match the attribute names color1/offset1, and so on.
-            int num = 1;
-            foreach (System.Xml.XmlNode xmlNode in xmlNodeList)
+            int index = 1;
+            foreach (System.Xml.XmlNode stop in stops)
             {
                 // Each stop needs a matching colorN and offsetN attribute, and the value must not
                 // be empty, because its first character is read.
-                string value = node.Attributes["color" + num.ToString()].Value;
-                System.Xml.XmlAttribute colorAttribute = xmlNode.Attributes["Color"];
-                if (value[0] == '@')
+                string color = node.Attributes["color" + index.ToString()].Value;
+                System.Xml.XmlAttribute colorAttribute = stop.Attributes["Color"];
+                if (color[0] == '@')
                 {
-                    colorAttribute.Value = "{Binding XPath=" + value.Substring(1) + "}";
+                    colorAttribute.Value = "{Binding XPath=" + color.Substring(1) + "}";
                     // A binding to an animated parameter means the whole gradient must be
                     // registered as an animated brush after the loop.
-                    if (this.AnimatedBrush(value.Substring(1)) != null)
+                    if (this.AnimatedBrush(color.Substring(1)) != null)
                     {
-                        flag = true;
+                        animated = true;
                     }
                 }
                 else
                 {
-                    colorAttribute.Value = value;
+                    colorAttribute.Value = color;
                 }
-                string value2 = node.Attributes["offset" + num.ToString()].Value;
-                System.Xml.XmlAttribute offsetAttribute = xmlNode.Attributes["Offset"];
-                if (value2[0] == '@')
+                string offset = node.Attributes["offset" + index.ToString()].Value;
+                System.Xml.XmlAttribute offsetAttribute = stop.Attributes["Offset"];
+                if (offset[0] == '@')
                 {
-                    offsetAttribute.Value = "{Binding XPath=" + value2.Substring(1) + "}";
-                    if (this.AnimatedParameter(value2.Substring(1)) != null)
+                    offsetAttribute.Value = "{Binding XPath=" + offset.Substring(1) + "}";
+                    if (this.AnimatedParameter(offset.Substring(1)) != null)
                     {
-                        flag = true;
+                        animated = true;
                     }
                 }
                 else
                 {
-                    offsetAttribute.Value = value2;
+                    offsetAttribute.Value = offset;
                 }
-                num++;
+                index++;
             }
             // Writes the edited stops back as text, keeping the same escaped form the base node
             // used.
@@ -73,10 +73,9 @@ namespace IconCtrl
             // re-created one is not listed twice.
             if (this.AnimatedBrush(name) != null)
             {
-                AnimatedBrush item = this.AnimatedBrush(name);
-                this._animatedbrushes.Remove(item);
+                this._animatedbrushes.Remove(this.AnimatedBrush(name));
             }
-            if (flag)
+            if (animated)
             {
                 this.CreateGradientBrush(name, xmlDocument.DocumentElement);
             }
@@ -91,24 +90,24 @@ namespace IconCtrl
             {
                 return;
             }
-            System.Xml.XmlElement xmlElement = this._wholelist.CreateElement("Fill");
+            System.Xml.XmlElement fill = this._wholelist.CreateElement("Fill");
             // The "local" mark lets RemoveLocalColors drop these entries without touching the
             // parameter colors, which have no such mark.
-            this.AddAttribute(xmlElement, "local", "true");
-            xmlElement.InnerText = color;
-            this._attributelist.AppendChild(xmlElement);
-            System.Xml.XmlElement xmlElement2 = this._wholelist.CreateElement("Stroke");
-            this.AddAttribute(xmlElement2, "local", "true");
-            xmlElement2.InnerText = color;
-            this._attributelist.AppendChild(xmlElement2);
+            this.AddAttribute(fill, "local", "true");
+            fill.InnerText = color;
+            this._attributelist.AppendChild(fill);
+            System.Xml.XmlElement stroke = this._wholelist.CreateElement("Stroke");
+            this.AddAttribute(stroke, "local", "true");
+            stroke.InnerText = color;
+            this._attributelist.AppendChild(stroke);
         }
         private void RemoveLocalColors()
         {
             int count = this._attributelist.ChildNodes.Count;
             // Walks backwards because removing a child shifts the indexes of the ones after it.
-            for (int num = count - 1; num >= 0; num--)
+            for (int i = count - 1; i >= 0; i--)
             {
-                System.Xml.XmlNode xmlNode = this._attributelist.ChildNodes[num];
+                System.Xml.XmlNode xmlNode = this._attributelist.ChildNodes[i];
                 if ((xmlNode.Name == "Stroke" || xmlNode.Name == "Fill") && xmlNode.Attributes["local"] != null)
                 {
                     this._attributelist.RemoveChild(xmlNode);
@@ -124,19 +123,19 @@ namespace IconCtrl
             // With no list document there is nothing to add to. Otherwise the color is offered
             // both as a fill and as a stroke, prefixed with '@' so it reads as a parameter
             // reference, the same form ConvertDerivedGradientContent binds.
-            System.Xml.XmlElement xmlElement = this._wholelist.CreateElement("Fill");
-            xmlElement.InnerText = "@" + color;
-            this._attributelist.AppendChild(xmlElement);
-            System.Xml.XmlElement xmlElement2 = this._wholelist.CreateElement("Stroke");
-            xmlElement2.InnerText = "@" + color;
-            this._attributelist.AppendChild(xmlElement2);
+            System.Xml.XmlElement fill = this._wholelist.CreateElement("Fill");
+            fill.InnerText = "@" + color;
+            this._attributelist.AppendChild(fill);
+            System.Xml.XmlElement stroke = this._wholelist.CreateElement("Stroke");
+            stroke.InnerText = "@" + color;
+            this._attributelist.AppendChild(stroke);
         }
         private void RemoveColorFromAttributeList(string color)
         {
             int count = this._attributelist.ChildNodes.Count;
-            for (int num = count - 1; num >= 0; num--)
+            for (int i = count - 1; i >= 0; i--)
             {
-                System.Xml.XmlNode xmlNode = this._attributelist.ChildNodes[num];
+                System.Xml.XmlNode xmlNode = this._attributelist.ChildNodes[i];
                 // Matches on text only, so both the Fill and the Stroke entry for this parameter
                 // are removed.
                 if (xmlNode.InnerText == "@" + color)
@@ -148,9 +147,9 @@ namespace IconCtrl
         private void RemoveGradientFromAttributeList(string gradient)
         {
             int count = this._attributelist.ChildNodes.Count;
-            for (int num = count - 1; num >= 0; num--)
+            for (int i = count - 1; i >= 0; i--)
             {
-                System.Xml.XmlNode xmlNode = this._attributelist.ChildNodes[num];
+                System.Xml.XmlNode xmlNode = this._attributelist.ChildNodes[i];
                 // Gradients are listed only as Fill entries, each added once, so the loop stops at
                 // the first match.
                 if (xmlNode.Name == "Fill" && xmlNode.InnerText == gradient)
@@ -169,9 +168,9 @@ namespace IconCtrl
             this.TogglePorts(false);
             this._ports.Clear();
             this._elements.Clear();
-            foreach (Layer current in this._layers)
+            foreach (Layer layer in this._layers)
             {
-                current.Children.Clear();
+                layer.Children.Clear();
             }
             this.CleanElementList();
             this._portlist.RemoveAll();
@@ -185,33 +184,33 @@ namespace IconCtrl
             }
             // A property already present in the attribute document is skipped, so loading the same
             // root twice adds no duplicates and does not overwrite local edits.
-            foreach (System.Xml.XmlNode xmlNode in root.ChildNodes)
+            foreach (System.Xml.XmlNode property in root.ChildNodes)
             {
-                if (this._attrib.DocumentElement.SelectSingleNode(xmlNode.Name) == null)
+                if (this._attrib.DocumentElement.SelectSingleNode(property.Name) == null)
                 {
-                    System.Xml.XmlNode xmlNode2 = this._attrib.ImportNode(xmlNode, true);
-                    this._attrib.DocumentElement.AppendChild(xmlNode2);
-                    this._parametereditor.Add(xmlNode2);
+                    System.Xml.XmlNode imported = this._attrib.ImportNode(property, true);
+                    this._attrib.DocumentElement.AppendChild(imported);
+                    this._parametereditor.Add(imported);
                     // Every imported property must carry a "type" attribute. That type decides
                     // which picker list the name joins: colors go to Fill/Stroke, visibility to
                     // Visibility, scalars and double animations to Parameter, and dash animations
                     // to DashMotion.
-                    string value = xmlNode2.Attributes["type"].Value;
-                    if (value == "COLOR" || value == "ColorAnimation")
+                    string type = imported.Attributes["type"].Value;
+                    if (type == "COLOR" || type == "ColorAnimation")
                     {
-                        this.AddColorToAttributeList(xmlNode2.Name);
+                        this.AddColorToAttributeList(imported.Name);
                     }
-                    if (value == "Visibility")
+                    if (type == "Visibility")
                     {
-                        this.AddItemToList(value, xmlNode2.Name);
+                        this.AddItemToList(type, imported.Name);
                     }
-                    if (value == "string" || value == "int" || value == "double" || value == "DoubleAnimation")
+                    if (type == "string" || type == "int" || type == "double" || type == "DoubleAnimation")
                     {
-                        this.AddItemToList("Parameter", xmlNode2.Name);
+                        this.AddItemToList("Parameter", imported.Name);
                     }
-                    if (value == "DashAnimation")
+                    if (type == "DashAnimation")
                     {
-                        this.AddItemToList("DashMotion", xmlNode2.Name);
+                        this.AddItemToList("DashMotion", imported.Name);
                     }
                 }
             }
@@ -221,16 +220,16 @@ namespace IconCtrl
             if (root != null)
             {
                 root.RemoveAll();
-                foreach (System.Xml.XmlNode xmlNode in this._attrib.DocumentElement.ChildNodes)
+                foreach (System.Xml.XmlNode property in this._attrib.DocumentElement.ChildNodes)
                 {
-                    if (xmlNode.Attributes["type"] != null)
+                    if (property.Attributes["type"] != null)
                     {
                         // A property is saved as global when it has no "global" attribute or when
                         // that attribute is exactly "True". Entries marked "False", and an icon's
                         // overrides, belong to the icon context instead, see SaveContext.
-                        if ((xmlNode.Attributes["global"] == null || !(xmlNode.Attributes["global"].Value != "True")) && xmlNode.Attributes["override"] == null)
+                        if ((property.Attributes["global"] == null || property.Attributes["global"].Value == "True") && property.Attributes["override"] == null)
                         {
-                            root.AppendChild(root.OwnerDocument.ImportNode(xmlNode, true));
+                            root.AppendChild(root.OwnerDocument.ImportNode(property, true));
                         }
                     }
                 }
@@ -249,17 +248,17 @@ namespace IconCtrl
             // The lookup is rebuilt on each load. Dictionary.Add throws if two models share a
             // name.
             this._porttypenames = new System.Collections.Generic.Dictionary<string, string>();
-            System.Xml.XmlNodeList xmlNodeList = root.SelectNodes("y:Model", nsmgr);
-            foreach (System.Xml.XmlNode xmlNode in xmlNodeList)
+            System.Xml.XmlNodeList models = root.SelectNodes("y:Model", nsmgr);
+            foreach (System.Xml.XmlNode model in models)
             {
-                string value = xmlNode.Attributes["name"].Value;
-                string value2 = xmlNode.Attributes["displayName"].Value;
-                this._porttypenames.Add(value, value2);
+                string modelname = model.Attributes["name"].Value;
+                string displayname = model.Attributes["displayName"].Value;
+                this._porttypenames.Add(modelname, displayname);
                 System.Xml.XmlElement nameElement = this._wholelist.CreateElement("Name");
-                nameElement.InnerText = value;
-                System.Xml.XmlAttribute xmlAttribute = this._wholelist.CreateAttribute("dispName");
-                xmlAttribute.Value = value2;
-                nameElement.Attributes.Append(xmlAttribute);
+                nameElement.InnerText = modelname;
+                System.Xml.XmlAttribute dispNameAttribute = this._wholelist.CreateAttribute("dispName");
+                dispNameAttribute.Value = displayname;
+                nameElement.Attributes.Append(dispNameAttribute);
                 this._porttypelist.AppendChild(nameElement);
             }
         }
@@ -279,35 +278,32 @@ namespace IconCtrl
         /// </summary>
         public void SaveIcon(System.Xml.XmlNode node, System.Xml.XmlNamespaceManager nsmgr)
         {
-            double num;
-            double num2;
-            double num3;
-            double num4;
-            // The out order here is minx, miny, maxx, maxy held in num, num3, num2, num4. GenSvg
-            // passes the same outs in a different order of locals, so the names differ between the
-            // two methods.
-            this.GetField(out num, out num3, out num2, out num4);
-            System.Xml.XmlNode xmlNode = node.SelectSingleNode("y:Range", nsmgr);
-            if (xmlNode == null)
+            double minx;
+            double maxx;
+            double miny;
+            double maxy;
+            this.GetField(out minx, out miny, out maxx, out maxy);
+            System.Xml.XmlNode range = node.SelectSingleNode("y:Range", nsmgr);
+            if (range == null)
             {
-                xmlNode = node.OwnerDocument.CreateElement("Range", nsmgr.LookupNamespace("y"));
-                node.AppendChild(xmlNode);
+                range = node.OwnerDocument.CreateElement("Range", nsmgr.LookupNamespace("y"));
+                node.AppendChild(range);
             }
             // Invariant culture keeps '.' as the decimal separator, so the file reads back the
             // same in any locale, matching the invariant parse in LoadLayers.
-            this.SetAttribute(xmlNode, "MinX", num.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat));
-            this.SetAttribute(xmlNode, "MaxX", num2.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat));
+            this.SetAttribute(range, "MinX", minx.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat));
+            this.SetAttribute(range, "MaxX", maxx.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat));
             // In KBase mode Y is stored flipped, so the range is negated and swapped. For example,
             // miny -20 and maxy 50 are saved as MinY -50 and MaxY 20.
             if (this.KBase)
             {
-                this.SetAttribute(xmlNode, "MinY", (-num4).ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat));
-                this.SetAttribute(xmlNode, "MaxY", (-num3).ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat));
+                this.SetAttribute(range, "MinY", (-maxy).ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat));
+                this.SetAttribute(range, "MaxY", (-miny).ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat));
             }
             else
             {
-                this.SetAttribute(xmlNode, "MinY", num3.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat));
-                this.SetAttribute(xmlNode, "MaxY", num4.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat));
+                this.SetAttribute(range, "MinY", miny.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat));
+                this.SetAttribute(range, "MaxY", maxy.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat));
             }
             // A Gradients element is written only when local gradients exist. SaveGradients replaces
             // an existing one.
@@ -329,52 +325,52 @@ namespace IconCtrl
             }
             // All layer elements are removed and rebuilt, because the number and type of layers
             // may have changed since loading.
-            System.Xml.XmlNodeList xmlNodeList = node.SelectNodes("y:Xaml | y:XamlText", nsmgr);
-            foreach (System.Xml.XmlNode childNode in xmlNodeList)
+            System.Xml.XmlNodeList xamlnodes = node.SelectNodes("y:Xaml | y:XamlText", nsmgr);
+            foreach (System.Xml.XmlNode childNode in xamlnodes)
             {
                 node.RemoveChild(childNode);
             }
-            foreach (Layer current in this._layers)
+            foreach (Layer layer in this._layers)
             {
                 string name = "Xaml";
                 // Layer type 3 is text, saved as XamlText. Types 1 and 2 carry "relative", and
                 // type 2 also carries "repeat". LoadLayers reads these attributes back into the
                 // same types.
-                if (current.Type == 3)
+                if (layer.Type == 3)
                 {
                     name = "XamlText";
                 }
-                System.Xml.XmlNode xmlNode2 = node.OwnerDocument.CreateElement(name, nsmgr.LookupNamespace("y"));
-                if (current.Type == 1 || current.Type == 2)
+                System.Xml.XmlNode layernode = node.OwnerDocument.CreateElement(name, nsmgr.LookupNamespace("y"));
+                if (layer.Type == 1 || layer.Type == 2)
                 {
-                    this.SetAttribute(xmlNode2, "relative", current.Relative.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat));
+                    this.SetAttribute(layernode, "relative", layer.Relative.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat));
                 }
-                if (current.Type == 2)
+                if (layer.Type == 2)
                 {
-                    this.SetAttribute(xmlNode2, "repeat", current.Repeat.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat));
+                    this.SetAttribute(layernode, "repeat", layer.Repeat.ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat));
                 }
-                if (current.growthmoniker != null)
+                if (layer.growthmoniker != null)
                 {
-                    this.SetAttribute(xmlNode2, "growthmoniker", current.growthmoniker);
+                    this.SetAttribute(layernode, "growthmoniker", layer.growthmoniker);
                 }
-                if (current.labelinfo != null)
+                if (layer.labelinfo != null)
                 {
-                    this.SetAttribute(xmlNode2, "labelinfo", current.labelinfo);
+                    this.SetAttribute(layernode, "labelinfo", layer.labelinfo);
                 }
-                if (!string.IsNullOrEmpty(current.visibility))
+                if (!string.IsNullOrEmpty(layer.visibility))
                 {
-                    this.SetAttribute(xmlNode2, "Visibility", current.visibility);
+                    this.SetAttribute(layernode, "Visibility", layer.visibility);
                 }
-                node.AppendChild(xmlNode2);
+                node.AppendChild(layernode);
                 string text = "";
-                foreach (Element current2 in current.Elements)
+                foreach (Element element in layer.Elements)
                 {
-                    text += current2.GenXaml(false, false, 0.0, 0.0, false);
+                    text += element.GenXaml(false, false, 0.0, 0.0, false);
                 }
                 // Element XAML goes into CDATA so its markup is kept as text. LoadLayers and
                 // GetXamlCode read it back through FirstChild.
-                System.Xml.XmlCDataSection newChild = node.OwnerDocument.CreateCDataSection(text);
-                xmlNode2.AppendChild(newChild);
+                System.Xml.XmlCDataSection cdata = node.OwnerDocument.CreateCDataSection(text);
+                layernode.AppendChild(cdata);
             }
             // The fields are computed from the y:Xaml just written, so they describe the shapes
             // as saved.
@@ -383,13 +379,13 @@ namespace IconCtrl
         public string GenCurrentXaml()
         {
             string text = "";
-            foreach (Layer current in this._layers)
+            foreach (Layer layer in this._layers)
             {
-                foreach (Element current2 in current.Elements)
+                foreach (Element element in layer.Elements)
                 {
                     // The flags differ from SaveIcon: the first GenXaml argument is true here and
                     // false when saving.
-                    text += current2.GenXaml(true, false, 0.0, 0.0, false);
+                    text += element.GenXaml(true, false, 0.0, 0.0, false);
                 }
             }
             return text;
@@ -398,91 +394,63 @@ namespace IconCtrl
         {
             string text = "";
             text += "<metadata>";
-            double num;
-            double num2;
-            double num3;
-            double num4;
-            this.GetField(out num, out num2, out num3, out num4);
+            double minx;
+            double miny;
+            double maxx;
+            double maxy;
+            this.GetField(out minx, out miny, out maxx, out maxy);
             // Coordinates are divided by 100 for SVG. For example, a minx of -250 gives
             // <left>-2.5</left>.
-            text = text + "<left>" + (num / 100.0).ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat) + "</left>";
-            text = text + "<top>" + (num2 / 100.0).ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat) + "</top>";
-            text = text + "<right>" + (num3 / 100.0).ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat) + "</right>";
-            text = text + "<bottom>" + (num4 / 100.0).ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat) + "</bottom>";
+            text = text + "<left>" + (minx / 100.0).ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat) + "</left>";
+            text = text + "<top>" + (miny / 100.0).ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat) + "</top>";
+            text = text + "<right>" + (maxx / 100.0).ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat) + "</right>";
+            text = text + "<bottom>" + (maxy / 100.0).ToString(System.Globalization.CultureInfo.InvariantCulture.NumberFormat) + "</bottom>";
             // A "def" attribute on the icon node marks it as an automatic stream icon.
             if (this._iconnode.Attributes["def"] != null)
             {
                 text += "<autostream>true</autostream>";
             }
-            bool flag = false;
-            foreach (System.Xml.XmlNode xmlNode in this._attrib.DocumentElement.ChildNodes)
+            bool contextopen = false;
+            foreach (System.Xml.XmlNode property in this._attrib.DocumentElement.ChildNodes)
             {
                 // Only context properties, marked global="False", go into the metadata, in the
                 // same way as SaveContext. The <context> wrapper is opened at the first match and
                 // is left out entirely when there is none.
-                if (xmlNode.Attributes["type"] != null && xmlNode.Attributes["global"] != null && xmlNode.Attributes["global"].Value == "False")
+                if (property.Attributes["type"] != null && property.Attributes["global"] != null && property.Attributes["global"].Value == "False")
                 {
-                    if (!flag)
+                    if (!contextopen)
                     {
-                        flag = true;
+                        contextopen = true;
                         text += "<context>";
                     }
                     text += "<item ";
-                    string text2 = text;
-                    text = string.Concat(new string[]
+                    text += "name=\"" + property.Name + "\" ";
+                    text += "type=\"" + property.Attributes["type"].Value + "\" ";
+                    if (property.Attributes["max"] != null)
                     {
-                        text2,
-                        "name=\"",
-                        xmlNode.Name,
-                        "\" "
-                    });
-                    string text3 = text;
-                    text = string.Concat(new string[]
-                    {
-                        text3,
-                        "type=\"",
-                        xmlNode.Attributes["type"].Value,
-                        "\" "
-                    });
-                    if (xmlNode.Attributes["max"] != null)
-                    {
-                        string text4 = text;
-                        text = string.Concat(new string[]
-                        {
-                            text4,
-                            "max=\"",
-                            System.Security.SecurityElement.Escape(xmlNode.Attributes["max"].Value),
-                            "\" "
-                        });
+                        text += "max=\"" + System.Security.SecurityElement.Escape(property.Attributes["max"].Value) + "\" ";
                     }
-                    if (xmlNode.Attributes["min"] != null)
+                    if (property.Attributes["min"] != null)
                     {
-                        string text5 = text;
-                        text = string.Concat(new string[]
-                        {
-                            text5,
-                            "min=\"",
-                            System.Security.SecurityElement.Escape(xmlNode.Attributes["min"].Value),
-                            "\" "
-                        });
+                        text += "min=\"" + System.Security.SecurityElement.Escape(property.Attributes["min"].Value) + "\" ";
                     }
                     text += ">";
                     // The value and the limits are escaped, so special XML characters stay text.
-                    text += System.Security.SecurityElement.Escape(xmlNode.InnerText);
+                    text += System.Security.SecurityElement.Escape(property.InnerText);
                     text += "</item>";
                 }
             }
-            if (flag)
+            if (contextopen)
             {
                 text += "</context>";
             }
-            foreach (Port current in this._ports)
+            foreach (Port port in this._ports)
             {
-                text += current.GenSvg();
+                text += port.GenSvg();
             }
-            foreach (Anchor current2 in this._anchors)
+            foreach (Anchor anchor in this._anchors)
             {
-                text += current2.GenSvg();
+                text += anchor.GenSvg();
             }
             text += "</metadata>";
             // Metadata-only output stops before the drawing elements are added.
@@ -490,11 +458,11 @@ namespace IconCtrl
             {
                 return text;
             }
-            foreach (Layer current3 in this._layers)
+            foreach (Layer layer in this._layers)
             {
-                foreach (Element current4 in current3.Elements)
+                foreach (Element element in layer.Elements)
                 {
-                    text += current4.GenSvg();
+                    text += element.GenSvg();
                 }
             }
             return text;
@@ -520,14 +488,14 @@ namespace IconCtrl
             text += "<local:EnumCalc x:Key=\"EnumCalc\" />";
             text += "</UserControl.Resources>";
             text += "<Canvas DataContext=\"{Binding Source={StaticResource Data}}\">";
-            foreach (Layer current in this._layers)
+            foreach (Layer layer in this._layers)
             {
-                foreach (Element current2 in current.Elements)
+                foreach (Element element in layer.Elements)
                 {
                     // The XAML is generated with the second flag set and then run through
                     // ParseCode, the same way loaded layer code is handled.
-                    string text2 = current2.GenXaml(false, true, 0.0, 0.0, false);
-                    text += this.ParseCode(text2, this._nsmgr);
+                    string xaml = element.GenXaml(false, true, 0.0, 0.0, false);
+                    text += this.ParseCode(xaml, this._nsmgr);
                 }
             }
             text += "</Canvas>";
@@ -544,59 +512,59 @@ namespace IconCtrl
             {
                 root.RemoveChild(oldNode);
             }
-            System.Xml.XmlNode xmlNode = root.OwnerDocument.CreateElement("Gradients", nsmgr.LookupNamespace("y"));
-            root.AppendChild(xmlNode);
-            foreach (System.Xml.XmlNode xmlNode2 in this._localgradients)
+            System.Xml.XmlNode gradients = root.OwnerDocument.CreateElement("Gradients", nsmgr.LookupNamespace("y"));
+            root.AppendChild(gradients);
+            foreach (System.Xml.XmlNode gradient in this._localgradients)
             {
-                System.Xml.XmlNode xmlNode3 = root.OwnerDocument.ImportNode(xmlNode2, true);
+                System.Xml.XmlNode imported = root.OwnerDocument.ImportNode(gradient, true);
                 // The "new" mark is used only while editing and is not saved.
-                xmlNode3.Attributes.RemoveNamedItem("new");
-                xmlNode.AppendChild(xmlNode3);
+                imported.Attributes.RemoveNamedItem("new");
+                gradients.AppendChild(imported);
             }
         }
         private void SaveContext(System.Xml.XmlNode root, System.Xml.XmlNamespaceManager nsmgr)
         {
-            int num = 0;
-            foreach (System.Xml.XmlNode xmlNode in this._attrib.DocumentElement.ChildNodes)
+            int count = 0;
+            foreach (System.Xml.XmlNode property in this._attrib.DocumentElement.ChildNodes)
             {
                 // The first pass only counts, so an icon with no context entries loses any
                 // existing Context element and does not get an empty one.
-                if (xmlNode.Attributes["type"] != null && (xmlNode.Attributes["override"] != null || xmlNode.Attributes["global"] != null && xmlNode.Attributes["global"].Value == "False"))
+                if (property.Attributes["type"] != null && (property.Attributes["override"] != null || property.Attributes["global"] != null && property.Attributes["global"].Value == "False"))
                 {
-                    num++;
+                    count++;
                 }
             }
-            System.Xml.XmlNode xmlNode2 = root.SelectSingleNode("y:Context", nsmgr);
-            if (num == 0)
+            System.Xml.XmlNode context = root.SelectSingleNode("y:Context", nsmgr);
+            if (count == 0)
             {
-                if (xmlNode2 != null)
+                if (context != null)
                 {
-                    root.RemoveChild(xmlNode2);
+                    root.RemoveChild(context);
                 }
                 return;
             }
-            if (xmlNode2 == null)
+            if (context == null)
             {
-                xmlNode2 = root.OwnerDocument.CreateElement("Context", nsmgr.LookupNamespace("y"));
-                root.AppendChild(xmlNode2);
+                context = root.OwnerDocument.CreateElement("Context", nsmgr.LookupNamespace("y"));
+                root.AppendChild(context);
             }
             else
             {
-                xmlNode2.RemoveAll();
+                context.RemoveAll();
             }
-            foreach (System.Xml.XmlNode xmlNode3 in this._attrib.DocumentElement.ChildNodes)
+            foreach (System.Xml.XmlNode property in this._attrib.DocumentElement.ChildNodes)
             {
-                if (xmlNode3.Attributes["type"] != null && (xmlNode3.Attributes["override"] != null || xmlNode3.Attributes["global"] != null && xmlNode3.Attributes["global"].Value == "False"))
+                if (property.Attributes["type"] != null && (property.Attributes["override"] != null || property.Attributes["global"] != null && property.Attributes["global"].Value == "False"))
                 {
-                    System.Xml.XmlNode xmlNode4 = root.OwnerDocument.ImportNode(xmlNode3, true);
+                    System.Xml.XmlNode imported = root.OwnerDocument.ImportNode(property, true);
                     // An icon's override of a global parameter is saved with it as a local entry.
                     // "override" is used only while editing and is left out of the saved context.
-                    if (xmlNode4.Attributes["override"] != null)
+                    if (imported.Attributes["override"] != null)
                     {
-                        xmlNode4.Attributes.RemoveNamedItem("override");
-                        xmlNode4.Attributes["global"].Value = "False";
+                        imported.Attributes.RemoveNamedItem("override");
+                        imported.Attributes["global"].Value = "False";
                     }
-                    xmlNode2.AppendChild(xmlNode4);
+                    context.AppendChild(imported);
                 }
             }
         }
@@ -615,17 +583,17 @@ namespace IconCtrl
             // Other icons keep them directly under root.
             if (this.KBase)
             {
-                System.Xml.XmlNode xmlNode = root.SelectSingleNode("y:Ports", nsmgr);
-                if (xmlNode == null)
+                System.Xml.XmlNode ports = root.SelectSingleNode("y:Ports", nsmgr);
+                if (ports == null)
                 {
-                    xmlNode = root.OwnerDocument.CreateElement("Ports", nsmgr.LookupNamespace("y"));
-                    root.AppendChild(xmlNode);
+                    ports = root.OwnerDocument.CreateElement("Ports", nsmgr.LookupNamespace("y"));
+                    root.AppendChild(ports);
                 }
-                root = xmlNode;
+                root = ports;
             }
-            foreach (Port current in this._ports)
+            foreach (Port port in this._ports)
             {
-                current.Save(root, nsmgr);
+                port.Save(root, nsmgr);
             }
             // Each Port.Save is expected to mark the XML it writes with "updated". Port elements
             // left unmarked belong to ports that were deleted, so they are removed, and the mark
@@ -634,16 +602,16 @@ namespace IconCtrl
             int count = root.ChildNodes.Count;
             for (int i = count - 1; i >= 0; i--)
             {
-                System.Xml.XmlNode xmlNode2 = root.ChildNodes[i];
-                if (xmlNode2.LocalName == "Port")
+                System.Xml.XmlNode child = root.ChildNodes[i];
+                if (child.LocalName == "Port")
                 {
-                    if (xmlNode2.Attributes["updated"] == null)
+                    if (child.Attributes["updated"] == null)
                     {
-                        root.RemoveChild(xmlNode2);
+                        root.RemoveChild(child);
                     }
                     else
                     {
-                        xmlNode2.Attributes.RemoveNamedItem("updated");
+                        child.Attributes.RemoveNamedItem("updated");
                     }
                 }
             }
@@ -655,9 +623,9 @@ namespace IconCtrl
             {
                 root.RemoveChild(childNode);
             }
-            foreach (Anchor current in this._anchors)
+            foreach (Anchor anchor in this._anchors)
             {
-                current.Save(root, nsmgr);
+                anchor.Save(root, nsmgr);
             }
         }
         private void SaveCommands(System.Xml.XmlNode root, System.Xml.XmlNamespaceManager nsmgr)
@@ -667,9 +635,9 @@ namespace IconCtrl
             {
                 root.RemoveChild(childNode);
             }
-            foreach (Command current in this._commands)
+            foreach (Command command in this._commands)
             {
-                current.Save(root, nsmgr);
+                command.Save(root, nsmgr);
             }
         }
         private void SaveRepeaters(System.Xml.XmlNode root, System.Xml.XmlNamespaceManager nsmgr)
@@ -679,15 +647,15 @@ namespace IconCtrl
             {
                 root.RemoveChild(childNode);
             }
-            foreach (Layer current in this._layers)
+            foreach (Layer layer in this._layers)
             {
-                foreach (Element current2 in current.Elements)
+                foreach (Element element in layer.Elements)
                 {
                     // Only groups carry repeater data.
-                    if (current2 is Group)
+                    if (element is Group)
                     {
-                        Group @group = (Group)current2;
-                        @group.SaveRepeater(root, nsmgr);
+                        Group group = (Group)element;
+                        group.SaveRepeater(root, nsmgr);
                     }
                 }
             }
@@ -697,14 +665,14 @@ namespace IconCtrl
             System.Xml.XmlNodeList xmlNodeList = root.SelectNodes("y:Repeater", nsmgr);
             foreach (System.Xml.XmlNode xmlNode in xmlNodeList)
             {
-                string value = xmlNode.Attributes["index"].Value;
+                string index = xmlNode.Attributes["index"].Value;
                 // The "index" attribute is resolved through FindElement, so layers must be loaded
                 // first. A non-Group element here makes the cast throw, while a missing element is
                 // skipped.
-                Group @group = (Group)this.FindElement(value, 0);
-                if (@group != null)
+                Group group = (Group)this.FindElement(index, 0);
+                if (group != null)
                 {
-                    @group.LoadRepeater(xmlNode);
+                    group.LoadRepeater(xmlNode);
                 }
             }
         }
@@ -733,11 +701,11 @@ namespace IconCtrl
             {
                 root.RemoveChild(childNode);
             }
-            foreach (Layer current in this._layers)
+            foreach (Layer layer in this._layers)
             {
-                foreach (Element current2 in this.AllElements(current.Elements))
+                foreach (Element element in this.AllElements(layer.Elements))
                 {
-                    current2.SaveClip(root, nsmgr);
+                    element.SaveClip(root, nsmgr);
                 }
             }
         }
@@ -747,10 +715,10 @@ namespace IconCtrl
             foreach (System.Xml.XmlNode xmlNode in xmlNodeList)
             {
                 // Every Clip element needs both "index" and "elements" attributes.
-                string value = xmlNode.Attributes["index"].Value;
-                string value2 = xmlNode.Attributes["elements"].Value;
-                Element element = this.FindElement(value, 0);
-                element.LoadClip(value2);
+                string index = xmlNode.Attributes["index"].Value;
+                string elements = xmlNode.Attributes["elements"].Value;
+                Element element = this.FindElement(index, 0);
+                element.LoadClip(elements);
             }
         }
         private void SaveAnimation(System.Xml.XmlNode root, System.Xml.XmlNamespaceManager nsmgr)
@@ -760,11 +728,11 @@ namespace IconCtrl
             {
                 root.RemoveChild(childNode);
             }
-            foreach (Layer current in this._layers)
+            foreach (Layer layer in this._layers)
             {
-                foreach (Element current2 in this.AllElements(current.Elements))
+                foreach (Element element in this.AllElements(layer.Elements))
                 {
-                    current2.SaveAnimation(root, nsmgr);
+                    element.SaveAnimation(root, nsmgr);
                 }
             }
         }
@@ -773,8 +741,8 @@ namespace IconCtrl
             System.Xml.XmlNodeList xmlNodeList = root.SelectNodes("y:Animation", nsmgr);
             foreach (System.Xml.XmlNode xmlNode in xmlNodeList)
             {
-                string value = xmlNode.Attributes["index"].Value;
-                Element element = this.FindElement(value, 0);
+                string index = xmlNode.Attributes["index"].Value;
+                Element element = this.FindElement(index, 0);
                 element.LoadAnimation(xmlNode);
             }
         }
@@ -785,14 +753,14 @@ namespace IconCtrl
             {
                 root.RemoveChild(childNode);
             }
-            foreach (Layer current in this._layers)
+            foreach (Layer layer in this._layers)
             {
-                foreach (Element current2 in this.AllElements(current.Elements))
+                foreach (Element element in this.AllElements(layer.Elements))
                 {
                     // Only polylines carry plot data, and on load a non-polyline index is ignored.
-                    if (current2 is Polyline)
+                    if (element is Polyline)
                     {
-                        Polyline polyline = (Polyline)current2;
+                        Polyline polyline = (Polyline)element;
                         polyline.SavePlot(root, nsmgr);
                     }
                 }
@@ -803,8 +771,8 @@ namespace IconCtrl
             System.Xml.XmlNodeList xmlNodeList = root.SelectNodes("y:Plot", nsmgr);
             foreach (System.Xml.XmlNode xmlNode in xmlNodeList)
             {
-                string value = xmlNode.Attributes["index"].Value;
-                Element element = this.FindElement(value, 0);
+                string index = xmlNode.Attributes["index"].Value;
+                Element element = this.FindElement(index, 0);
                 if (element is Polyline)
                 {
                     Polyline polyline = (Polyline)element;
@@ -828,12 +796,12 @@ namespace IconCtrl
         }
         public System.Windows.Rect GetSize()
         {
-            double num;
-            double num2;
-            double num3;
-            double num4;
-            this.GetField(out num, out num3, out num2, out num4);
-            return new System.Windows.Rect(num, num3, num2 - num, num4 - num3);
+            double minx;
+            double maxx;
+            double miny;
+            double maxy;
+            this.GetField(out minx, out miny, out maxx, out maxy);
+            return new System.Windows.Rect(minx, miny, maxx - minx, maxy - miny);
         }
         private void GetField(out double minx, out double miny, out double maxx, out double maxy)
         {
@@ -843,9 +811,9 @@ namespace IconCtrl
             miny = 1E+10;
             maxx = -1E+10;
             maxy = -1E+10;
-            foreach (Layer current in this._layers)
+            foreach (Layer layer in this._layers)
             {
-                current.GetField(ref minx, ref miny, ref maxx, ref maxy);
+                layer.GetField(ref minx, ref miny, ref maxx, ref maxy);
             }
         }
         public string GetXamlCode(System.Xml.XmlNode node, System.Xml.XmlNamespaceManager nsmgr)
@@ -930,10 +898,10 @@ namespace IconCtrl
             // When references resolve to another node, that node becomes the source for everything
             // loaded after this point, and its context is loaded at level 1 on top of the icon's
             // own context at level 0.
-            System.Xml.XmlNode xmlNode = this.LoadReferences(node, nsmgr);
-            if (xmlNode != null)
+            System.Xml.XmlNode referenced = this.LoadReferences(node, nsmgr);
+            if (referenced != null)
             {
-                node = xmlNode;
+                node = referenced;
                 this.LoadContext(node, nsmgr, 1);
             }
             this.LoadGradients(node, nsmgr);
@@ -995,10 +963,10 @@ namespace IconCtrl
             {
                 this.AddContext(context);
             }
-            System.Xml.XmlNode xmlNode = this.LoadReferences(node, nsmgr);
-            if (xmlNode != null)
+            System.Xml.XmlNode referenced = this.LoadReferences(node, nsmgr);
+            if (referenced != null)
             {
-                node = xmlNode;
+                node = referenced;
                 this.LoadContext(node, nsmgr, 1);
             }
             this.LoadGradients(node, nsmgr);
@@ -1020,10 +988,10 @@ namespace IconCtrl
             // Only the Layer children are kept. All other overlays on the panel are removed.
             for (int i = count - 1; i >= 0; i--)
             {
-                UIElement uIElement = this.IconPanel.Children[i];
-                if (!(uIElement is Layer))
+                UIElement child = this.IconPanel.Children[i];
+                if (!(child is Layer))
                 {
-                    this.IconPanel.Children.Remove(uIElement);
+                    this.IconPanel.Children.Remove(child);
                 }
             }
             // Every layer is removed and a new layer 0 is made, so nothing of the previous icon
@@ -1046,9 +1014,9 @@ namespace IconCtrl
                 {
                     if (designmode)
                     {
-                        foreach (Element current in this._elements)
+                        foreach (Element element in this._elements)
                         {
-                            current.Enable(false);
+                            element.Enable(false);
                         }
                     }
                     Layer layer = new Layer(this.IconPanel);
@@ -1117,9 +1085,9 @@ namespace IconCtrl
                 return;
             }
             int count = this._gradientsnode.ChildNodes.Count;
-            for (int num = count - 1; num >= 0; num--)
+            for (int i = count - 1; i >= 0; i--)
             {
-                System.Xml.XmlNode xmlNode = this._gradientsnode.ChildNodes[num];
+                System.Xml.XmlNode xmlNode = this._gradientsnode.ChildNodes[i];
                 // Only gradients marked "local" are removed, together with their Fill entries.
                 // Built-in gradients from resources stay.
                 if (xmlNode.Attributes["local"] != null)
@@ -1131,22 +1099,22 @@ namespace IconCtrl
         }
         private void LoadGradients(System.Xml.XmlNode root, System.Xml.XmlNamespaceManager nsmgr)
         {
-            System.Xml.XmlNode xmlNode = root.SelectSingleNode("y:Gradients", nsmgr);
-            if (xmlNode == null)
+            System.Xml.XmlNode gradients = root.SelectSingleNode("y:Gradients", nsmgr);
+            if (gradients == null)
             {
                 return;
             }
-            foreach (System.Xml.XmlNode xmlNode2 in xmlNode.ChildNodes)
+            foreach (System.Xml.XmlNode gradient in gradients.ChildNodes)
             {
                 // Loaded gradients are imported with the "local" mark, so ResetGradients drops them
                 // before the next icon, and each one must have a "name" attribute, which is also
                 // offered as a Fill choice.
-                System.Xml.XmlNode xmlNode3 = this._gradientsnode.OwnerDocument.ImportNode(xmlNode2, true);
-                this._gradientsnode.AppendChild(xmlNode3);
-                this.SetAttribute(xmlNode3, "local", "True");
-                System.Xml.XmlElement xmlElement = this._wholelist.CreateElement("Fill");
-                xmlElement.InnerText = xmlNode2.Attributes["name"].Value;
-                this._attributelist.AppendChild(xmlElement);
+                System.Xml.XmlNode imported = this._gradientsnode.OwnerDocument.ImportNode(gradient, true);
+                this._gradientsnode.AppendChild(imported);
+                this.SetAttribute(imported, "local", "True");
+                System.Xml.XmlElement fill = this._wholelist.CreateElement("Fill");
+                fill.InnerText = gradient.Attributes["name"].Value;
+                this._attributelist.AppendChild(fill);
             }
         }
     }
