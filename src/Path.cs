@@ -91,49 +91,49 @@ namespace IconCtrl
 					// Making it a circle keeps the smaller radius. The endpoints and the apex are
 					// then moved to that radius around the centre _points[3], and each point stays
 					// on its current side.
-					double num = ((!(_rx < _ry)) ? _rx : _ry);
-					_rx = num;
-					_ry = num;
+					double radius = ((!(_rx < _ry)) ? _rx : _ry);
+					_rx = radius;
+					_ry = radius;
 					if (_vertical)
 					{
 						if (_points[0].Y < _points[3].Y)
 						{
-							_points[0].Y = _points[3].Y - num;
-							_points[1].Y = _points[3].Y + num;
+							_points[0].Y = _points[3].Y - radius;
+							_points[1].Y = _points[3].Y + radius;
 						}
 						else
 						{
-							_points[0].Y = _points[3].Y + num;
-							_points[1].Y = _points[3].Y - num;
+							_points[0].Y = _points[3].Y + radius;
+							_points[1].Y = _points[3].Y - radius;
 						}
 						if (_points[2].X < _points[3].X)
 						{
-							_points[2].X = _points[3].X - num;
+							_points[2].X = _points[3].X - radius;
 						}
 						else
 						{
-							_points[2].X = _points[3].X + num;
+							_points[2].X = _points[3].X + radius;
 						}
 					}
 					else
 					{
 						if (_points[0].X < _points[3].X)
 						{
-							_points[0].X = _points[3].X - num;
-							_points[1].X = _points[3].X + num;
+							_points[0].X = _points[3].X - radius;
+							_points[1].X = _points[3].X + radius;
 						}
 						else
 						{
-							_points[0].X = _points[3].X + num;
-							_points[1].X = _points[3].X - num;
+							_points[0].X = _points[3].X + radius;
+							_points[1].X = _points[3].X - radius;
 						}
 						if (_points[2].Y < _points[3].Y)
 						{
-							_points[2].Y = _points[3].Y - num;
+							_points[2].Y = _points[3].Y - radius;
 						}
 						else
 						{
-							_points[2].Y = _points[3].Y + num;
+							_points[2].Y = _points[3].Y + radius;
 						}
 					}
 					Refresh();
@@ -148,7 +148,7 @@ namespace IconCtrl
 		/// one arc; ExtractAnchors casts to it and parses its text.
 		/// </summary>
 		public Path(System.Windows.Shapes.Path path)
-			: base((UIElement)path)
+			: base(path)
 		{
 			InitializeAnchored(5);
 			ExtractAnchors();
@@ -269,57 +269,57 @@ namespace IconCtrl
 		/// </summary>
 		private void GetAngle()
 		{
-			double num = 1.0;
+			double ratio = 1.0;
 			if (_rx != _ry)
 			{
-				num = _ry / _rx;
+				ratio = _ry / _rx;
 			}
-			double num2 = _points[0].X - _points[3].X;
-			double num3 = _points[3].Y - _points[0].Y;
-			double num4 = 0.0;
+			double dx = _points[0].X - _points[3].X;
+			double dy = _points[3].Y - _points[0].Y;
+			double angle = 0.0;
 			// When the vertical offset is under one unit, atan(dy/dx) is used. This keeps dx/dy
 			// from blowing up near the horizontal axis. A dx of exactly zero still gives ±90
 			// through atan of infinity.
-			if (Math.Abs(num3) < 1.0)
+			if (Math.Abs(dy) < 1.0)
 			{
-				num4 = Math.Atan(num3 / num2) / Math.PI * 180.0;
-				if (num2 < 0.0)
+				angle = Math.Atan(dy / dx) / Math.PI * 180.0;
+				if (dx < 0.0)
 				{
-					num4 = 180.0 + num4;
+					angle = 180.0 + angle;
 				}
 			}
 			else
 			{
-				num3 /= num;
-				num4 = 90.0 - Math.Atan(num2 / num3) / Math.PI * 180.0;
-				if (num3 < 0.0)
+				dy /= ratio;
+				angle = 90.0 - Math.Atan(dx / dy) / Math.PI * 180.0;
+				if (dy < 0.0)
 				{
-					num4 = 180.0 + num4;
+					angle = 180.0 + angle;
 				}
 			}
 			// Adding 0.5 before the int cast rounds to the nearest degree, for example 44.6
 			// becomes 45. This only works for non-negative values.
-			_startangle = (int)(num4 + 0.5);
-			num2 = _points[1].X - _points[3].X;
-			num3 = _points[3].Y - _points[1].Y;
-			if (Math.Abs(num3) < 1.0)
+			_startangle = (int)(angle + 0.5);
+			dx = _points[1].X - _points[3].X;
+			dy = _points[3].Y - _points[1].Y;
+			if (Math.Abs(dy) < 1.0)
 			{
-				num4 = Math.Atan(num3 / num2) / Math.PI * 180.0;
-				if (num2 < 0.0)
+				angle = Math.Atan(dy / dx) / Math.PI * 180.0;
+				if (dx < 0.0)
 				{
-					num4 = 180.0 + num4;
+					angle = 180.0 + angle;
 				}
 			}
 			else
 			{
-				num3 /= num;
-				num4 = 90.0 - Math.Atan(num2 / num3) / Math.PI * 180.0;
-				if (num3 < 0.0)
+				dy /= ratio;
+				angle = 90.0 - Math.Atan(dx / dy) / Math.PI * 180.0;
+				if (dy < 0.0)
 				{
-					num4 = 180.0 + num4;
+					angle = 180.0 + angle;
 				}
 			}
-			_endangle = (int)(num4 + 0.5);
+			_endangle = (int)(angle + 0.5);
 			// The sweep wraps as in ChangeValue, so start 350 and end 10 give 20.
 			_angle = _endangle - _startangle;
 			if (_angle < 0.0)
@@ -334,7 +334,7 @@ namespace IconCtrl
 		/// </summary>
 		protected override void AddBack()
 		{
-			System.Windows.Shapes.Path path = (System.Windows.Shapes.Path)(object)_element;
+			System.Windows.Shapes.Path path = (System.Windows.Shapes.Path)_element;
 			_back = new System.Windows.Shapes.Path();
 			_back.Data = path.Data;
 			_back.StrokeThickness = _thickness;
@@ -414,7 +414,7 @@ namespace IconCtrl
 
 		private void ExtractAnchors()
 		{
-			System.Windows.Shapes.Path path = (System.Windows.Shapes.Path)(object)_element;
+			System.Windows.Shapes.Path path = (System.Windows.Shapes.Path)_element;
 			StreamGeometry streamGeometry = (StreamGeometry)path.Data;
 			_data = streamGeometry.ToString(CultureInfo.InvariantCulture.NumberFormat);
 			_points = new System.Windows.Point[4];
@@ -440,32 +440,32 @@ namespace IconCtrl
 			int ith = 0;
 			points[0].X = double.Parse(NextToken(ref token, ref ith), CultureInfo.InvariantCulture.NumberFormat);
 			points[0].Y = double.Parse(NextToken(ref token, ref ith), CultureInfo.InvariantCulture.NumberFormat);
-			double num;
-			double num2;
+			double rx;
+			double ry;
 			if (world)
 			{
-				num = (_wrx = double.Parse(NextToken(ref token, ref ith), CultureInfo.InvariantCulture.NumberFormat));
-				num2 = (_wry = double.Parse(NextToken(ref token, ref ith), CultureInfo.InvariantCulture.NumberFormat));
+				rx = (_wrx = double.Parse(NextToken(ref token, ref ith), CultureInfo.InvariantCulture.NumberFormat));
+				ry = (_wry = double.Parse(NextToken(ref token, ref ith), CultureInfo.InvariantCulture.NumberFormat));
 			}
 			else
 			{
-				num = (_rx = double.Parse(NextToken(ref token, ref ith), CultureInfo.InvariantCulture.NumberFormat));
-				num2 = (_ry = double.Parse(NextToken(ref token, ref ith), CultureInfo.InvariantCulture.NumberFormat));
+				rx = (_rx = double.Parse(NextToken(ref token, ref ith), CultureInfo.InvariantCulture.NumberFormat));
+				ry = (_ry = double.Parse(NextToken(ref token, ref ith), CultureInfo.InvariantCulture.NumberFormat));
 			}
-			double num3 = double.Parse(NextToken(ref token, ref ith), CultureInfo.InvariantCulture.NumberFormat);
+			double rotation = double.Parse(NextToken(ref token, ref ith), CultureInfo.InvariantCulture.NumberFormat);
 			// The parsed rotation only seeds _angle when _angle is still zero. After that, _angle
 			// holds the sweep in degrees, not the ellipse rotation, so a later parse never
 			// overwrites it.
-			if (num3 != 0.0 && _angle == 0.0)
+			if (rotation != 0.0 && _angle == 0.0)
 			{
-				_angle = num3;
+				_angle = rotation;
 			}
 			_large = int.Parse(NextToken(ref token, ref ith));
 			_largearc = _large == 1;
 			_direction = int.Parse(NextToken(ref token, ref ith));
 			points[1].X = double.Parse(NextToken(ref token, ref ith), CultureInfo.InvariantCulture.NumberFormat);
 			points[1].Y = double.Parse(NextToken(ref token, ref ith), CultureInfo.InvariantCulture.NumberFormat);
-			double num4;
+			double offset;
 			// Endpoints level within 0.01 and a half-ellipse (sweep 180) or circular arc: the
 			// chord is horizontal. _points[2] becomes the apex handle and _points[3] the centre,
 			// both on the chord's perpendicular bisector.
@@ -480,25 +480,25 @@ namespace IconCtrl
 					// For a circular arc, the centre sits radius*cos(sweep/2) from the chord.
 					// Example: r=10 and sweep=120 put the centre 5 from the chord. For a large arc
 					// the centre moves to the other side.
-					num4 = num2 * Math.Cos(_angle * 0.5 * Math.PI / 180.0);
+					offset = ry * Math.Cos(_angle * 0.5 * Math.PI / 180.0);
 					if (_large == 1)
 					{
-						num4 = 0.0 - num4;
+						offset = 0.0 - offset;
 					}
 					if (points[1].X > points[0].X)
 					{
-						points[3].Y = points[0].Y - num4;
-						points[2].Y = points[3].Y + num2;
+						points[3].Y = points[0].Y - offset;
+						points[2].Y = points[3].Y + ry;
 					}
 					else
 					{
-						points[3].Y = points[0].Y + num4;
-						points[2].Y = points[3].Y - num2;
+						points[3].Y = points[0].Y + offset;
+						points[2].Y = points[3].Y - ry;
 					}
 				}
 				else
 				{
-					points[2].Y = ((!(points[0].X < points[1].X)) ? (points[0].Y - num2) : (points[0].Y + num2));
+					points[2].Y = ((!(points[0].X < points[1].X)) ? (points[0].Y - ry) : (points[0].Y + ry));
 					points[3].Y = points[0].Y;
 				}
 			}
@@ -510,25 +510,25 @@ namespace IconCtrl
 				points[3].Y = points[2].Y;
 				if (_circular)
 				{
-					num4 = num * Math.Cos(_angle * 0.5 * Math.PI / 180.0);
+					offset = rx * Math.Cos(_angle * 0.5 * Math.PI / 180.0);
 					if (_large == 1)
 					{
-						num4 = 0.0 - num4;
+						offset = 0.0 - offset;
 					}
 					if (points[1].Y < points[0].Y)
 					{
-						points[3].X = points[0].X - num4;
-						points[2].X = points[3].X + num;
+						points[3].X = points[0].X - offset;
+						points[2].X = points[3].X + rx;
 					}
 					else
 					{
-						points[3].X = points[0].X + num4;
-						points[2].X = points[3].X - num;
+						points[3].X = points[0].X + offset;
+						points[2].X = points[3].X - rx;
 					}
 				}
 				else
 				{
-					points[2].X = ((!(points[0].Y > points[1].Y)) ? (points[0].X - num) : (points[0].X + num));
+					points[2].X = ((!(points[0].Y > points[1].Y)) ? (points[0].X - rx) : (points[0].X + rx));
 					points[3].X = points[0].X;
 				}
 			}
@@ -558,68 +558,68 @@ namespace IconCtrl
 
 		/// <summary>
 		/// Finds the centre of a nonstandard arc from its two endpoints and its radii. The Y axis
-		/// is scaled by ry/rx so the ellipse can be treated as a circle of radius rx. num3 is the
-		/// chord direction, and num4 is the angle from the chord to the centre.
+		/// is scaled by ry/rx so the ellipse can be treated as a circle of radius rx. chordangle is
+		/// the chord direction, and offsetangle is the angle from the chord to the centre.
 		/// </summary>
 		private void CalcCenterPoint()
 		{
-			double num = _rx;
-			double num2 = 1.0;
+			double radius = _rx;
+			double ratio = 1.0;
 			if (_rx != _ry)
 			{
-				num2 = _ry / _rx;
+				ratio = _ry / _rx;
 			}
-			double num3 = 0.0;
+			double chordangle = 0.0;
 			if (Math.Abs(_points[0].X - _points[1].X) < 1E-05)
 			{
 				if (_points[0].Y < _points[1].Y)
 				{
-					num3 = 90.0;
+					chordangle = 90.0;
 				}
 				else
 				{
-					num3 = -90.0;
+					chordangle = -90.0;
 				}
 			}
 			else
 			{
-				num3 = Math.Atan((_points[1].Y - _points[0].Y) / num2 / (_points[1].X - _points[0].X)) * 180.0 / Math.PI;
+				chordangle = Math.Atan((_points[1].Y - _points[0].Y) / ratio / (_points[1].X - _points[0].X)) * 180.0 / Math.PI;
 				if (_points[0].X > _points[1].X)
 				{
-					num3 += 180.0;
+					chordangle += 180.0;
 				}
 			}
-			double num4;
+			double offsetangle;
 			if (_angle != 0.0)
 			{
 				// Given a sweep S, the centre lies 90-(360-S)/2 = S/2-90 degrees off the chord.
 				// Example: S=180 gives 0, so the centre is on the chord.
-				num4 = 90.0 - (360.0 - _angle) / 2.0;
+				offsetangle = 90.0 - (360.0 - _angle) / 2.0;
 			}
 			else
 			{
 				// With no sweep known, the half-chord in the scaled space and acos(half/r) give
 				// the offset angle. If the half-chord exceeds rx, Acos returns NaN.
-				double num5 = Math.Sqrt((_points[1].X - _points[0].X) * (_points[1].X - _points[0].X) + (_points[1].Y - _points[0].Y) / num2 * ((_points[1].Y - _points[0].Y) / num2)) / 2.0;
-				num4 = 0.0 - Math.Acos(num5 / num) * 180.0 / Math.PI;
+				double halfchord = Math.Sqrt((_points[1].X - _points[0].X) * (_points[1].X - _points[0].X) + (_points[1].Y - _points[0].Y) / ratio * ((_points[1].Y - _points[0].Y) / ratio)) / 2.0;
+				offsetangle = 0.0 - Math.Acos(halfchord / radius) * 180.0 / Math.PI;
 			}
-			double num6 = num4 + num3;
-			double num7 = 0.0;
-			double num8 = 0.0;
+			double angle = offsetangle + chordangle;
+			double dx = 0.0;
+			double dy = 0.0;
 			// Near ±90 degrees the offset is set exactly. This avoids a cosine that is nearly zero
 			// but not quite.
-			if (Math.Abs(Math.Abs(num6) - 90.0) < 0.01)
+			if (Math.Abs(Math.Abs(angle) - 90.0) < 0.01)
 			{
-				num7 = 0.0;
-				num8 = ((!(num6 < 0.0)) ? (num * num2) : (0.0 - num * num2));
+				dx = 0.0;
+				dy = ((!(angle < 0.0)) ? (radius * ratio) : (0.0 - radius * ratio));
 			}
 			else
 			{
-				num7 = num * Math.Cos(num6 * Math.PI / 180.0);
-				num8 = num * Math.Sin(num6 * Math.PI / 180.0) * num2;
+				dx = radius * Math.Cos(angle * Math.PI / 180.0);
+				dy = radius * Math.Sin(angle * Math.PI / 180.0) * ratio;
 			}
-			_points[3].X = _points[0].X + num7;
-			_points[3].Y = _points[0].Y + num8;
+			_points[3].X = _points[0].X + dx;
+			_points[3].Y = _points[0].Y + dy;
 		}
 
 		public override bool GetCenterPoint(out double x, out double y)
@@ -644,17 +644,17 @@ namespace IconCtrl
 				case "RotLeft":
 				case "RotRight":
 				{
-					double num2 = x - cx;
-					double num3 = y - cy;
+					double dx = x - cx;
+					double dy = y - cy;
 					if (command == "RotLeft")
 					{
-						x = cx + num3;
-						y = cy - num2;
+						x = cx + dy;
+						y = cy - dx;
 					}
 					else
 					{
-						x = cx - num3;
-						y = cy + num2;
+						x = cx - dy;
+						y = cy + dx;
 					}
 					break;
 				}
@@ -751,10 +751,10 @@ namespace IconCtrl
 			XmlNode xml = base.GetXml(doc);
 			AddAttribute(xml, "type", "Arc");
 			AddElement(xml, "Stroke", "None");
-			int value = MatchProperty(doc, "Stroke", stroke);
-			AddAttribute(xml, "stroke", value.ToString());
-			int value2 = MatchProperty(doc, "Fill", fill);
-			AddAttribute(xml, "fill", value2.ToString());
+			int si = MatchProperty(doc, "Stroke", stroke);
+			AddAttribute(xml, "stroke", si.ToString());
+			int fi = MatchProperty(doc, "Fill", fill);
+			AddAttribute(xml, "fill", fi.ToString());
 			AddAttribute(xml, "arrowactive", "Collapsed");
 			AddAttribute(xml, "pointactive", "Collapsed");
 			AddPositionNode();
@@ -788,7 +788,7 @@ namespace IconCtrl
 
 		private void Refresh()
 		{
-			System.Windows.Shapes.Path path = (System.Windows.Shapes.Path)(object)_element;
+			System.Windows.Shapes.Path path = (System.Windows.Shapes.Path)_element;
 			StreamGeometry streamGeometry = new StreamGeometry();
 			streamGeometry.FillRule = FillRule.EvenOdd;
 			using (StreamGeometryContext streamGeometryContext = streamGeometry.Open())
@@ -822,9 +822,9 @@ namespace IconCtrl
 		/// </summary>
 		public override string ChangeValue(string name, string value)
 		{
-			double num = 0.0;
-			double.TryParse(value, out num);
-			if ((name == "Value3" || name == "Value4") && num <= 0.0)
+			double val = 0.0;
+			double.TryParse(value, out val);
+			if ((name == "Value3" || name == "Value4") && val <= 0.0)
 			{
 				string arg = ((!(name == "Value3")) ? "RY" : "RX");
 				UpdateValues();
@@ -834,84 +834,84 @@ namespace IconCtrl
 			{
 				// Moving the centre shifts both endpoints by the same delta. The centre itself is
 				// stored in _points[3] and only changes when the arc is re-parsed.
-				double num2 = num - _points[3].X;
-				_points[0].X += num2;
-				_points[1].X += num2;
+				double dx = val - _points[3].X;
+				_points[0].X += dx;
+				_points[1].X += dx;
 			}
 			else if (name == "Value2")
 			{
-				double num3 = num - _points[3].Y;
-				_points[0].Y += num3;
-				_points[1].Y += num3;
+				double dy = val - _points[3].Y;
+				_points[0].Y += dy;
+				_points[1].Y += dy;
 			}
 			else if (name == "Value3")
 			{
 				// Changing the radius widens a horizontal chord symmetrically, delta on each side.
 				// Example: rx 10 to 12 moves each end 2 outward.
-				double num4 = num - _rx;
+				double delta = val - _rx;
 				if (Math.Abs(_points[0].Y - _points[1].Y) < 1E-05)
 				{
 					if (_points[0].X < _points[1].X)
 					{
-						_points[0].X -= num4;
-						_points[1].X += num4;
+						_points[0].X -= delta;
+						_points[1].X += delta;
 					}
 					else
 					{
-						_points[0].X += num4;
-						_points[1].X -= num4;
+						_points[0].X += delta;
+						_points[1].X -= delta;
 					}
 				}
-				_rx = num;
+				_rx = val;
 				if (_circle)
 				{
-					_ry = num;
+					_ry = val;
 					if (Math.Abs(_points[0].X - _points[1].X) < 1E-05)
 					{
 						if (_points[0].Y < _points[1].Y)
 						{
-							_points[0].Y -= num4;
-							_points[1].Y += num4;
+							_points[0].Y -= delta;
+							_points[1].Y += delta;
 						}
 						else
 						{
-							_points[0].Y += num4;
-							_points[1].Y -= num4;
+							_points[0].Y += delta;
+							_points[1].Y -= delta;
 						}
 					}
 				}
 			}
 			else if (name == "Value4")
 			{
-				double num5 = num - _ry;
+				double delta = val - _ry;
 				if (Math.Abs(_points[0].X - _points[1].X) < 1E-05)
 				{
 					if (_points[0].Y < _points[1].Y)
 					{
-						_points[0].Y -= num5;
-						_points[1].Y += num5;
+						_points[0].Y -= delta;
+						_points[1].Y += delta;
 					}
 					else
 					{
-						_points[0].Y += num5;
-						_points[1].Y -= num5;
+						_points[0].Y += delta;
+						_points[1].Y -= delta;
 					}
 				}
-				_ry = num;
+				_ry = val;
 				if (_circle)
 				{
-					_rx = num;
+					_rx = val;
 					if (Math.Abs(_points[0].Y - _points[1].Y) < 1E-05)
 					{
 						if (_points[0].X < _points[1].X)
 						{
-							_points[0].X -= num5;
-							_points[1].X += num5;
+							_points[0].X -= delta;
+							_points[1].X += delta;
 						}
 						else
 						{
-							_points[0].X += num5;
-							_points[1].X -= num5;
+							_points[0].X += delta;
+							_points[1].X -= delta;
 						}
 					}
 				}
@@ -919,22 +919,22 @@ namespace IconCtrl
 			else if (name == "StartAngle" || name == "EndAngle")
 			{
 				// The angle is normalised into [0,360) and rounded. Example: -30 becomes 330.
-				while (num < 0.0)
+				while (val < 0.0)
 				{
-					num += 360.0;
+					val += 360.0;
 				}
-				while (num >= 360.0)
+				while (val >= 360.0)
 				{
-					num -= 360.0;
+					val -= 360.0;
 				}
-				int num6 = (int)(num + 0.5);
+				int angle = (int)(val + 0.5);
 				if (name == "StartAngle")
 				{
-					_startangle = num6;
+					_startangle = angle;
 				}
 				else
 				{
-					_endangle = num6;
+					_endangle = angle;
 				}
 				// The sweep here wraps, so start 350 and end 10 give 20. A sweep over 180 sets the
 				// large-arc flag.
@@ -948,15 +948,15 @@ namespace IconCtrl
 				{
 					// The endpoint is placed on the ellipse at the parameter angle. Y is
 					// subtracted because screen Y grows downward.
-					double num7 = (double)_startangle / 180.0 * Math.PI;
-					_points[0].X = _points[3].X + _rx * Math.Cos(num7);
-					_points[0].Y = _points[3].Y - _ry * Math.Sin(num7);
+					double rad = _startangle / 180.0 * Math.PI;
+					_points[0].X = _points[3].X + _rx * Math.Cos(rad);
+					_points[0].Y = _points[3].Y - _ry * Math.Sin(rad);
 				}
 				else
 				{
-					double num8 = (double)_endangle / 180.0 * Math.PI;
-					_points[1].X = _points[3].X + _rx * Math.Cos(num8);
-					_points[1].Y = _points[3].Y - _ry * Math.Sin(num8);
+					double rad = _endangle / 180.0 * Math.PI;
+					_points[1].X = _points[3].X + _rx * Math.Cos(rad);
+					_points[1].Y = _points[3].Y - _ry * Math.Sin(rad);
 				}
 			}
 			Refresh();
@@ -973,96 +973,95 @@ namespace IconCtrl
 		public override string GenXaml(bool bCurrent, bool ResolveAnchor, double offx = 0.0, double offy = 0.0, bool independent = false)
 		{
 			string text = "";
-			bool flag = false;
-			string text2 = "";
-			bool flag2 = false;
+			bool anchored = false;
+			string multiparam = "";
+			bool multibinding = false;
 			if (ResolveAnchor)
 			{
-				string text3 = "0";
-				string text4 = "0";
-				string text5 = null;
+				string translatex = "0";
+				string translatey = "0";
+				string scale = null;
 				foreach (Handle handle in _handles)
 				{
 					if (handle.Anchor == null)
 					{
 						continue;
 					}
-					flag = true;
+					anchored = true;
 					Anchor anchor = handle.Anchor;
-					string iD = handle.ID;
-					if (!(iD == "Base"))
+					if (handle.ID != "Base")
 					{
-						if (iD == "4" && anchor.Direction == 2)
+						if (handle.ID == "4" && anchor.Direction == 2)
 						{
-							string param = anchor.GetParam("xparam");
+							string xparam = anchor.GetParam("xparam");
 							// Spaces in the conversion expression are replaced by underscores so
 							// it survives inside the binding markup.
-							string text6 = anchor.GetParam("xconv").Replace(' ', '_');
+							string xconv = anchor.GetParam("xconv").Replace(' ', '_');
 							handle.GetOffset(out var x, out var _);
 							if (x != 0.0)
 							{
-								text6 = x.ToString(CultureInfo.InvariantCulture.NumberFormat) + "+" + text6;
+								xconv = x.ToString(CultureInfo.InvariantCulture.NumberFormat) + "+" + xconv;
 							}
 							// A comma-separated parameter list needs a MultiBinding element,
 							// because a single-binding attribute cannot hold it.
-							if (param.Contains(','))
+							if (xparam.Contains(','))
 							{
-								flag2 = true;
-								text2 = param;
-								text5 = "(" + text6 + ")/" + _rx.ToString(CultureInfo.InvariantCulture.NumberFormat);
+								multibinding = true;
+								multiparam = xparam;
+								scale = "(" + xconv + ")/" + _rx.ToString(CultureInfo.InvariantCulture.NumberFormat);
 							}
 							else
 							{
-								text5 = "{Binding XPath=" + param + ",Converter={StaticResource Calc},ConverterParameter=(" + text6 + ")/" + _rx.ToString(CultureInfo.InvariantCulture.NumberFormat) + "}";
+								scale = "{Binding XPath=" + xparam + ",Converter={StaticResource Calc},ConverterParameter=(" + xconv + ")/" + _rx.ToString(CultureInfo.InvariantCulture.NumberFormat) + "}";
 							}
 						}
 					}
 					else if (anchor.Direction == 1)
 					{
-						string param2 = anchor.GetParam("yparam");
-						string text7 = anchor.GetParam("yconv").Replace(' ', '_');
+						string yparam = anchor.GetParam("yparam");
+						string yconv = anchor.GetParam("yconv").Replace(' ', '_');
 						if (_points[3].Y != 0.0)
 						{
 							// The centre is negated before it is appended, as in the X branch.
-							text7 = "(" + text7 + ")+" + (-_points[3].Y).ToString(CultureInfo.InvariantCulture.NumberFormat);
+							yconv = "(" + yconv + ")+" + (-_points[3].Y).ToString(CultureInfo.InvariantCulture.NumberFormat);
 						}
-						text4 = "{Binding XPath=" + param2 + ",Converter={StaticResource Calc},ConverterParameter=" + text7 + "}";
+						translatey = "{Binding XPath=" + yparam + ",Converter={StaticResource Calc},ConverterParameter=" + yconv + "}";
 					}
 					else if (anchor.Direction == 2)
 					{
-						string param3 = anchor.GetParam("xparam");
-						string text8 = anchor.GetParam("xconv").Replace(' ', '_');
+						string xparam = anchor.GetParam("xparam");
+						string xconv = anchor.GetParam("xconv").Replace(' ', '_');
 						if (_points[3].X != 0.0)
 						{
-							text8 = "(" + text8 + ")+" + (-_points[3].X).ToString(CultureInfo.InvariantCulture.NumberFormat);
+							xconv = "(" + xconv + ")+" + (-_points[3].X).ToString(CultureInfo.InvariantCulture.NumberFormat);
 						}
-						text3 = "{Binding XPath=" + param3 + ",Converter={StaticResource Calc},ConverterParameter=" + text8 + "}";
+						translatex = "{Binding XPath=" + xparam + ",Converter={StaticResource Calc},ConverterParameter=" + xconv + "}";
 					}
 				}
-				if (flag)
+				if (anchored)
 				{
 					text += "<Canvas>";
 					text += "<Canvas.RenderTransform>";
 					text += "<TransformGroup>";
-					if (text5 != null)
+					if (scale != null)
 					{
-						if (flag2)
+						if (multibinding)
 						{
 							text = text + "<ScaleTransform CenterX=\"" + _points[3].X.ToString(CultureInfo.InvariantCulture.NumberFormat) + "\" CenterY=\"" + _points[3].Y.ToString(CultureInfo.InvariantCulture.NumberFormat) + "\">";
 							text += "<ScaleTransform.ScaleX>";
-							text += MultiBinding(text2, text5);
+							text += MultiBinding(multiparam, scale);
 							text += "</ScaleTransform.ScaleX>";
 							text += "<ScaleTransform.ScaleY>";
-							text += MultiBinding(text2, text5);
+							text += MultiBinding(multiparam, scale);
 							text += "</ScaleTransform.ScaleY>";
 							text += "</ScaleTransform>";
 						}
 						else
 						{
-							text = text + "<ScaleTransform ScaleX=\"" + text5 + "\" ScaleY=\"" + text5 + "\" CenterX=\"" + _points[3].X.ToString(CultureInfo.InvariantCulture.NumberFormat) + "\" CenterY=\"" + _points[3].Y.ToString(CultureInfo.InvariantCulture.NumberFormat) + "\"/>";
+							text = text + "<ScaleTransform ScaleX=\"" + scale + "\" ScaleY=\"" + scale + "\" CenterX=\"" + _points[3].X.ToString(CultureInfo.InvariantCulture.NumberFormat) + "\" CenterY=\"" + _points[3].Y.ToString(CultureInfo.InvariantCulture.NumberFormat) + "\"/>";
 						}
 					}
-					text = text + "<TranslateTransform X=\"" + text3 + "\" Y=\"" + text4 + "\"/>";
+					text = text + "<TranslateTransform X=\"" + translatex + "\" Y=\"" + translatey + "\"/>";
 					text += "</TransformGroup>";
 					text += "</Canvas.RenderTransform>";
 				}
@@ -1074,7 +1073,7 @@ namespace IconCtrl
 			text += ">";
 			text += GradientFill("Path");
 			text += "</Path>";
-			if (flag)
+			if (anchored)
 			{
 				text += "</Canvas>";
 			}
@@ -1084,29 +1083,29 @@ namespace IconCtrl
 		public override string GenSvg()
 		{
 			string text = "";
-			string text2 = null;
+			string radial = null;
 			if (_fill.Contains("Bottom"))
 			{
-				text2 = "bottomradial";
+				radial = "bottomradial";
 			}
 			else if (_fill.Contains("Top"))
 			{
-				text2 = "topradial";
+				radial = "topradial";
 			}
 			else if (_fill.Contains("Left"))
 			{
-				text2 = "leftradial";
+				radial = "leftradial";
 			}
 			else if (_fill.Contains("Right"))
 			{
-				text2 = "rightradial";
+				radial = "rightradial";
 			}
 			text += "<path ";
 			text = text + "d=\"" + GetData() + "\" ";
-			if (text2 != null)
+			if (radial != null)
 			{
 				text += "stroke=\"none\" ";
-				text = text + "fill=\"url(#" + text2 + ")\" ";
+				text = text + "fill=\"url(#" + radial + ")\" ";
 			}
 			else
 			{
@@ -1128,14 +1127,14 @@ namespace IconCtrl
 			XmlDocument xmlDocument = new XmlDocument();
 			xmlDocument.LoadXml(xml);
 			XmlNode documentElement = xmlDocument.DocumentElement;
-			string text = documentElement.Attributes["Data"].Value;
-			text = text.Replace(' ', ',');
+			string data = documentElement.Attributes["Data"].Value;
+			data = data.Replace(' ', ',');
 			_wpoints = new System.Windows.Point[4];
 			for (int i = 0; i < 4; i++)
 			{
 				_wpoints[i] = default(System.Windows.Point);
 			}
-			DataToPoints(text, ref _wpoints, world: true);
+			DataToPoints(data, ref _wpoints, world: true);
 		}
 
 		private string GetData()
@@ -1191,7 +1190,7 @@ namespace IconCtrl
 		public override void GetField(ref double minx, ref double maxx, ref double miny, ref double maxy)
 		{
 			// Measured again, since moves, resizes and typed values change the arc.
-			_rect = ((System.Windows.Shapes.Path)(object)_element).Data.GetOutlinedPathGeometry().Bounds;
+			_rect = ((System.Windows.Shapes.Path)_element).Data.GetOutlinedPathGeometry().Bounds;
 			if (_rect.Left < minx)
 			{
 				minx = _rect.Left;
@@ -1212,7 +1211,7 @@ namespace IconCtrl
 
 		public override void Move(double dx, double dy)
 		{
-			System.Windows.Shapes.Path path = (System.Windows.Shapes.Path)(object)_element;
+			System.Windows.Shapes.Path path = (System.Windows.Shapes.Path)_element;
 			StreamGeometry streamGeometry = new StreamGeometry();
 			streamGeometry.FillRule = FillRule.EvenOdd;
 			using (StreamGeometryContext streamGeometryContext = streamGeometry.Open())
@@ -1246,7 +1245,7 @@ namespace IconCtrl
 				return;
 			}
 			RevConvCoord(ref x, ref y);
-			System.Windows.Shapes.Path path = (System.Windows.Shapes.Path)(object)_element;
+			System.Windows.Shapes.Path path = (System.Windows.Shapes.Path)_element;
 			if (handle == "Base")
 			{
 				// Dragging the centre turns the shape into a circular arc through both ends. The
@@ -1256,30 +1255,30 @@ namespace IconCtrl
 				_circle = false;
 				RemoveHandle("2");
 				RemoveHandle("4");
-				double num;
-				double num2;
+				double halfchord;
+				double offset;
 				if (_vertical)
 				{
 					// The arc is large when the new centre falls between the chord and the apex.
 					_largearc = Math.Abs(x - _points[2].X) < Math.Abs(_points[2].X - _points[0].X);
-					num = Math.Abs(_points[2].Y - _points[0].Y);
-					num2 = Math.Abs(x - _points[0].X);
+					halfchord = Math.Abs(_points[2].Y - _points[0].Y);
+					offset = Math.Abs(x - _points[0].X);
 				}
 				else
 				{
 					_largearc = Math.Abs(y - _points[2].Y) < Math.Abs(_points[2].Y - _points[0].Y);
-					num = Math.Abs(_points[2].X - _points[0].X);
-					num2 = Math.Abs(y - _points[0].Y);
+					halfchord = Math.Abs(_points[2].X - _points[0].X);
+					offset = Math.Abs(y - _points[0].Y);
 				}
-				double num3 = Math.Atan(num2 / num);
-				_rx = num / Math.Cos(num3);
+				double angle = Math.Atan(offset / halfchord);
+				_rx = halfchord / Math.Cos(angle);
 				_ry = _rx;
-				_angle = (90.0 - num3 / Math.PI * 180.0) * 2.0;
+				_angle = (90.0 - angle / Math.PI * 180.0) * 2.0;
 			}
 			else
 			{
-				int num4 = int.Parse(handle);
-				switch (num4)
+				int index = int.Parse(handle);
+				switch (index)
 				{
 				case 2:
 					if (!_circular)
@@ -1325,12 +1324,12 @@ namespace IconCtrl
 				case 4:
 					if (_vertical)
 					{
-						double num9 = Math.Abs(y - _points[2].Y);
+						double radius = Math.Abs(y - _points[2].Y);
 						if (_circle)
 						{
-							_rx = num9;
+							_rx = radius;
 						}
-						_ry = num9;
+						_ry = radius;
 						if (_points[0].Y < _points[1].Y)
 						{
 							_points[0].Y = y;
@@ -1344,12 +1343,12 @@ namespace IconCtrl
 					}
 					else
 					{
-						double num10 = Math.Abs(x - _points[2].X);
+						double radius = Math.Abs(x - _points[2].X);
 						if (_circle)
 						{
-							_ry = num10;
+							_ry = radius;
 						}
-						_rx = num10;
+						_rx = radius;
 						if (_points[0].X > _points[1].X)
 						{
 							_points[0].X = x;
@@ -1365,45 +1364,45 @@ namespace IconCtrl
 				default:
 					if (_vertical)
 					{
-						_points[num4].Y = y;
+						_points[index].Y = y;
 						_ry = Math.Abs(_points[1].Y - _points[0].Y) / 2.0;
 						if (_circle)
 						{
 							_rx = _ry;
 							break;
 						}
-						double num6;
-						double num7;
+						double offset;
+						double angle;
 						if (_circular)
 						{
-							num6 = Math.Abs(_points[3].X - _points[0].X);
-							num7 = Math.Atan(num6 / _ry);
+							offset = Math.Abs(_points[3].X - _points[0].X);
+							angle = Math.Atan(offset / _ry);
 							// For a circular arc, moving an end sets the radius to the hypotenuse
 							// of the half-chord and the centre offset, and the sweep is
 							// recomputed.
-							_rx = Math.Sqrt(_ry * _ry + num6 * num6);
+							_rx = Math.Sqrt(_ry * _ry + offset * offset);
 							_ry = _rx;
-							_angle = (90.0 - num7 / Math.PI * 180.0) * 2.0;
+							_angle = (90.0 - angle / Math.PI * 180.0) * 2.0;
 						}
 					}
 					else
 					{
-						_points[num4].X = x;
+						_points[index].X = x;
 						_rx = Math.Abs(_points[1].X - _points[0].X) / 2.0;
 						if (_circle)
 						{
 							_ry = _rx;
 							break;
 						}
-						double num8;
-						double num7;
+						double offset;
+						double angle;
 						if (_circular)
 						{
-							num8 = Math.Abs(_points[3].Y - _points[0].Y);
-							num7 = Math.Atan(num8 / _rx);
-							_ry = Math.Sqrt(_rx * _rx + num8 * num8);
+							offset = Math.Abs(_points[3].Y - _points[0].Y);
+							angle = Math.Atan(offset / _rx);
+							_ry = Math.Sqrt(_rx * _rx + offset * offset);
 							_rx = _ry;
-							_angle = (90.0 - num7 / Math.PI * 180.0) * 2.0;
+							_angle = (90.0 - angle / Math.PI * 180.0) * 2.0;
 						}
 					}
 					break;
@@ -1492,8 +1491,8 @@ namespace IconCtrl
 		{
 			if (handle == "Base")
 			{
-				System.Windows.Media.TransformGroup transformGroup = (System.Windows.Media.TransformGroup)(object)base.RenderTransform;
-				System.Windows.Media.TranslateTransform translateTransform = (System.Windows.Media.TranslateTransform)(object)transformGroup.Children[0];
+				System.Windows.Media.TransformGroup transformGroup = (System.Windows.Media.TransformGroup)base.RenderTransform;
+				System.Windows.Media.TranslateTransform translateTransform = (System.Windows.Media.TranslateTransform)transformGroup.Children[0];
 				if (_vertical)
 				{
 					translateTransform.X = x - _points[0].X;
@@ -1515,8 +1514,8 @@ namespace IconCtrl
 		{
 			if (handle == "Base")
 			{
-				System.Windows.Media.TransformGroup transformGroup = (System.Windows.Media.TransformGroup)(object)base.RenderTransform;
-				System.Windows.Media.TranslateTransform translateTransform = (System.Windows.Media.TranslateTransform)(object)transformGroup.Children[0];
+				System.Windows.Media.TransformGroup transformGroup = (System.Windows.Media.TransformGroup)base.RenderTransform;
+				System.Windows.Media.TranslateTransform translateTransform = (System.Windows.Media.TranslateTransform)transformGroup.Children[0];
 				Move(translateTransform.X, translateTransform.Y);
 				translateTransform.X = 0.0;
 				translateTransform.Y = 0.0;
@@ -1525,7 +1524,7 @@ namespace IconCtrl
 
 		public override void GenGeometry(GeometryGroup gg)
 		{
-			System.Windows.Shapes.Path path = (System.Windows.Shapes.Path)(object)_element;
+			System.Windows.Shapes.Path path = (System.Windows.Shapes.Path)_element;
 			Geometry data = path.Data;
 			gg.Children.Add(data);
 		}
@@ -1536,8 +1535,8 @@ namespace IconCtrl
 		/// </summary>
 		public override void WcToDvc(ViewCoeff coeff)
 		{
-			int num = _wpoints.Length;
-			for (int i = 0; i < num; i++)
+			int count = _wpoints.Length;
+			for (int i = 0; i < count; i++)
 			{
 				coeff.WcToDvc(_wpoints[i].X, _wpoints[i].Y, out var x, out var y);
 				_points[i].X = x;
@@ -1551,8 +1550,8 @@ namespace IconCtrl
 
 		public override void DvcToWc(ViewCoeff coeff)
 		{
-			int num = _wpoints.Length;
-			for (int i = 0; i < num; i++)
+			int count = _wpoints.Length;
+			for (int i = 0; i < count; i++)
 			{
 				coeff.DvcToWc(_points[i].X, _points[i].Y, out var x, out var y);
 				_wpoints[i].X = x;
