@@ -63,7 +63,7 @@ namespace IconCtrl
                     // Move folds the render-time translate offset into the stored data of the
                     // item.
                     _current.Move(x, y); //update data info
-                    if (_current is Element) //(15)(2)
+                    if (_current is Element)
                     {
                         (_current as Element).UpdateClipping();
                     }
@@ -89,12 +89,12 @@ namespace IconCtrl
                 if (_current is Element && (_current as Element).OnLabel)
                 {
                     Text txt = _current.Parent as Text;
-                    txt.EndMove(this); //(11)
+                    txt.EndMove(this);
                 }
                 _inDrag = false;
                 // The port locator is reset after every drag or resize ends, so no hint is left
                 // over from the finished gesture.
-                _portlocator.Reset(); //(20)
+                _portlocator.Reset();
             }
             if (_inResize)
             {
@@ -107,7 +107,7 @@ namespace IconCtrl
                     txt.Resized();
                 }
                 _inResize = false;
-                _portlocator.Reset(); //(20)
+                _portlocator.Reset();
             }
             // Click-by-click shapes (Polygon, Polyline, PolyCurve) are not finished on button up;
             // they end on the right button. Every other insert mode ends here.
@@ -365,7 +365,7 @@ namespace IconCtrl
                 else if (_inInsert == "Port") //drop it here
                 {
                     FireEvent("TogglePort", "on");
-                    TogglePorts(true); //(18)
+                    TogglePorts(true);
                     // The counter only ever grows, so a port deleted earlier never has its name or
                     // number used again.
                     _portcounter++; //build from scratch if it is deleted
@@ -377,7 +377,7 @@ namespace IconCtrl
                     _portlist.AppendChild(port.GetXml(_wholelist)); //add to port list (Xml)
                     // Ports are rendered and added to the panel last, so their order on the panel
                     // follows the order they were added.
-                    port.Render(false, true); //add at the end to allow port order (1)(2)(11)
+                    port.Render(false, true); //add at the end to allow port order
                     IconPanel.Children.Add(port);
                 }
                 else if (_inInsert == "Anchor") //anchor for Wormhole Attach
@@ -592,7 +592,7 @@ namespace IconCtrl
             }
             SetupGrid();
             _parametereditor = new ParameterEditor(_parameterfield, _adsmodelmap, _attrib, _adsmap, this);
-            _portlocator = new PortLocator(IconPanel); //(20)
+            _portlocator = new PortLocator(IconPanel);
             ContextMenu = this.Resources["BackgroundMenu"] as ContextMenu; //Context menu on background
             FireEvent("History", "UndoClear");
             FireEvent("History", "RedoClear");
@@ -671,8 +671,8 @@ namespace IconCtrl
             _attributelist = _wholelist.SelectSingleNode("/Root/Attributes");
             _elementlist = _wholelist.SelectSingleNode("/Root/Elements");
             _portlist = _wholelist.SelectSingleNode("/Root/Ports");
-            _porttypelist = _wholelist.SelectSingleNode("/Root/PortTypes"); //(14)
-            _inportnamelist = _wholelist.SelectSingleNode("/Root/InPortNames"); //(16)(5)
+            _porttypelist = _wholelist.SelectSingleNode("/Root/PortTypes");
+            _inportnamelist = _wholelist.SelectSingleNode("/Root/InPortNames");
             _outportnamelist = _wholelist.SelectSingleNode("/Root/OutPortNames");
             _biportnamelist = _wholelist.SelectSingleNode("/Root/BiPortNames");
             _anchorlist = _wholelist.SelectSingleNode("/Root/Anchors");
@@ -831,7 +831,7 @@ namespace IconCtrl
                     !node.InnerText.StartsWith("@")
                     && node.InnerText != "Default" && node.InnerText != "Other...")
                 {
-                    _attributelist.RemoveChild(node); //delete the current Gradient list //(2)
+                    _attributelist.RemoveChild(node); //delete the current Gradient list
                 }
             }
             if (_gradientsnode != null)

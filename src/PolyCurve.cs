@@ -7,7 +7,6 @@ using System.Xml;
 
 namespace IconCtrl
 {
-  // Curve.cs
   public class PolyCurve : PolyElement
   {
     string _data;

@@ -8,14 +8,12 @@ using System.Xml;
 
 namespace IconCtrl
 {
-  // Polyline.cs
-
   public class PolyElement : Element
   {
     internal List<Point> _points;
     internal List<Point> _wpoints;
     protected List<XmlNode> _pointnodes;
-    // Only Group.cs sets this true. All other PolyElements set false
+    // Only Polygon sets this true, for a polyline of a single point.
     protected bool _parametric;
 
     protected double _minx;
