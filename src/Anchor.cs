@@ -27,9 +27,12 @@ namespace IconCtrl
         /// </summary>
         public const int Part1 = 0;
 
+        /// <summary>
+        /// Direction 1 moves an anchor only vertically, and its handles follow the y parameter.
+        /// </summary>
         public enum AnchorDirection
         {
-            Horizontal = 1,
+            Vertical = 1,
         }
 
         private double _x;

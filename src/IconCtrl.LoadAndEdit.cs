@@ -531,8 +531,7 @@ namespace IconCtrl
          int newimport = import;
          if (rootnode.ParentNode.Name != "root")
             newimport = 0;
-         Element group = new Group(cv, this, ++_groupcount, newimport);
-         Group g = group as Group;
+         Group g = new Group(cv, this, ++_groupcount, newimport);
          int uiChildrenCount = cv.Children.Count;
          int j = 0;
          for (int i = 0; i < uiChildrenCount; i++)
@@ -565,7 +564,7 @@ namespace IconCtrl
          }
          g.CalcSize(false, true);
 
-         return group;
+         return g;
       }
 
       private Element NewElement(UIElement elem, XmlNode elemnode, int import)

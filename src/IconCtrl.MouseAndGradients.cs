@@ -575,8 +575,8 @@ namespace IconCtrl
                 Assembly assm = Assembly.GetExecutingAssembly();
                 // The resource name must match the embedded resource exactly, or a null stream is
                 // returned and the reader throws.
-                Stream csvStream = assm.GetManifestResourceStream("IconCtrl.Ads-Metadata.xml");
-                using (StreamReader reader = new StreamReader(csvStream))
+                Stream stream = assm.GetManifestResourceStream("IconCtrl.Ads-Metadata.xml");
+                using (StreamReader reader = new StreamReader(stream))
                 {
                     _adsmap = new XmlDocument();
                     _adsmap.LoadXml(reader.ReadToEnd());

@@ -74,28 +74,28 @@ namespace IconCtrl
             tt.Y *= ZoomIntoScale;
 
             Matrix m = transform.Value;   // get current zoom factor
-            double yy = m.M11 * ZoomIntoScale;
-            double xx = _hysysicon ? -yy : yy;
+            double scalex = m.M11 * ZoomIntoScale;
+            double scaley = _hysysicon ? -scalex : scalex;
 
-            double actualWidth = RootPanel.ActualWidth * (ZoomIntoScale - 1.0);
-            double actualHeight = RootPanel.ActualHeight * (ZoomIntoScale - 1.0);
+            double extrawidth = RootPanel.ActualWidth * (ZoomIntoScale - 1.0);
+            double extraheight = RootPanel.ActualHeight * (ZoomIntoScale - 1.0);
 
             RootPanel.Width = RootPanel.ActualWidth * ZoomIntoScale;
             RootPanel.Height = RootPanel.ActualHeight * ZoomIntoScale;
-            transGroup.Children[0] = new ScaleTransform(yy, xx);
+            transGroup.Children[0] = new ScaleTransform(scalex, scaley);
 
-            double xa = actualWidth * (p.X / transform.Value.M11 + scv.HorizontalOffset) / RootPanel.ActualWidth;
-            double ya = actualHeight * (p.Y / transform.Value.M11 + scv.VerticalOffset) / RootPanel.ActualHeight;
+            double xa = extrawidth * (p.X / transform.Value.M11 + scv.HorizontalOffset) / RootPanel.ActualWidth;
+            double ya = extraheight * (p.Y / transform.Value.M11 + scv.VerticalOffset) / RootPanel.ActualHeight;
 
-            double xx2 = scv.HorizontalOffset + xa;
-            xx2 = xx2 < 0 ? 0 : xx2;
-            scv.ScrollToHorizontalOffset(xx2);
+            double offset = scv.HorizontalOffset + xa;
+            offset = offset < 0 ? 0 : offset;
+            scv.ScrollToHorizontalOffset(offset);
 
-            xx2 = scv.VerticalOffset + ya;
-            xx2 = xx2 < 0 ? 0 : xx2;
-            scv.ScrollToVerticalOffset(xx2);
+            offset = scv.VerticalOffset + ya;
+            offset = offset < 0 ? 0 : offset;
+            scv.ScrollToVerticalOffset(offset);
 
-            double labelScale = 1.0 / yy;
+            double labelScale = 1.0 / scalex;
 
             // adjust text size with scale
             XmlNode node = _attrib.SelectSingleNode("/Attributes/LabelScale");

@@ -294,7 +294,7 @@ namespace IconCtrl
             AddAttribute(node, "updated", "true");
             // The divisor undoes the load-time scaling: 100, or 2500 for the dx/dy format.
             // Example: _x=5000 in kbase mode saves as x=2.
-            double ten = 100;
+            double unit = 100;
             if (_kbase)
             {
                 AddAttribute(node, "portType", _porttype);
@@ -322,20 +322,20 @@ namespace IconCtrl
                 }
                 AddAttribute(node, "dx", dx.ToString());
                 AddAttribute(node, "dy", dy.ToString());
-                ten *= 25;
+                unit *= 25;
             }
             else {
                 AddAttribute(node, "type", _type);
                 AddAttribute(node, "attrib", GetAttrib((int)_rform.Angle, _type));            
             }
-            AddAttribute(node, "x", (_x / ten).ToString(CultureInfo.InvariantCulture.NumberFormat));
+            AddAttribute(node, "x", (_x / unit).ToString(CultureInfo.InvariantCulture.NumberFormat));
             if (!_parent.HysysIcon || _moniker == null)
             {
-                AddAttribute(node, "y", (-_y / ten).ToString(CultureInfo.InvariantCulture.NumberFormat));
+                AddAttribute(node, "y", (-_y / unit).ToString(CultureInfo.InvariantCulture.NumberFormat));
             }
             else
             {
-                AddAttribute(node, "y", (_y / ten).ToString(CultureInfo.InvariantCulture.NumberFormat));
+                AddAttribute(node, "y", (_y / unit).ToString(CultureInfo.InvariantCulture.NumberFormat));
             }
             //save autostream info
             string direction = GetAutoStreamDirection();

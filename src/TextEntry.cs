@@ -70,7 +70,7 @@ namespace IconCtrl
 
 
             // Must run before Setup, which casts RenderTransform to a TransformGroup.
-            InitializeAnchored((int)Anchor.AnchorDirection.Horizontal);
+            InitializeAnchored((int)Anchor.AnchorDirection.Vertical);
             Setup();
 
             tb.Background = Brushes.LightGray;
@@ -87,7 +87,7 @@ namespace IconCtrl
             _y = y;
             _width = 20;
             _height = 20;
-            InitializeAnchored((int)Anchor.AnchorDirection.Horizontal);
+            InitializeAnchored((int)Anchor.AnchorDirection.Vertical);
             Setup();
 
             TextBox tb = new TextBox();
@@ -174,7 +174,7 @@ namespace IconCtrl
                     {
                         Anchor a = h.Anchor;
                         string hid = h.ID;
-                        if (hid == "Base" && a.Direction == (int)Anchor.AnchorDirection.Horizontal)
+                        if (hid == "Base" && a.Direction == (int)Anchor.AnchorDirection.Vertical)
                         {
                             string yparam = a.GetParam("yparam");
                             string yconv = a.GetParam("yconv").Replace(' ', '_');
