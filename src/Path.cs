@@ -804,7 +804,7 @@ namespace IconCtrl
 
 		public override void UpdateValues(double dx = 0.0, double dy = 0.0)
 		{
-			if (!(_positionnode == null) && _datanode != null)
+			if (_positionnode != null && _datanode != null)
 			{
 				_datanode.Attributes["startangle"].Value = _startangle.ToString();
 				_datanode.Attributes["endangle"].Value = _endangle.ToString();
@@ -826,7 +826,7 @@ namespace IconCtrl
 			double.TryParse(value, out val);
 			if ((name == "Value3" || name == "Value4") && val <= 0.0)
 			{
-				string arg = ((!(name == "Value3")) ? "RY" : "RX");
+				string arg = name == "Value3" ? "RX" : "RY";
 				UpdateValues();
 				return $"{arg} must be positive.";
 			}
@@ -1126,8 +1126,7 @@ namespace IconCtrl
 		{
 			XmlDocument xmlDocument = new XmlDocument();
 			xmlDocument.LoadXml(xml);
-			XmlNode documentElement = xmlDocument.DocumentElement;
-			string data = documentElement.Attributes["Data"].Value;
+			string data = xmlDocument.DocumentElement.Attributes["Data"].Value;
 			data = data.Replace(' ', ',');
 			_wpoints = new System.Windows.Point[4];
 			for (int i = 0; i < 4; i++)
@@ -1524,9 +1523,7 @@ namespace IconCtrl
 
 		public override void GenGeometry(GeometryGroup gg)
 		{
-			System.Windows.Shapes.Path path = (System.Windows.Shapes.Path)_element;
-			Geometry data = path.Data;
-			gg.Children.Add(data);
+			gg.Children.Add(((System.Windows.Shapes.Path)_element).Data);
 		}
 
 		/// <summary>
