@@ -11,7 +11,7 @@ namespace IconCtrl
 {
     public partial class IconCtrl : UserControl
     {
-        #region spec changes
+        #region list and parameter field handlers
         // called for all combo box selection changes
 #pragma warning disable IDE1006 // naming
         public void ElementListSelectionChange(object sender, SelectionChangedEventArgs e)
